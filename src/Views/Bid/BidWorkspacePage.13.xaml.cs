@@ -1,0 +1,36 @@
+namespace ProcurementMaui.Views.Bid;
+
+public partial class BidWorkspacePage : ContentPage
+{
+    private sealed partial class NoteBindings
+    {
+        /// <summary>
+        /// Returns the body paired with a success flag; a null note yields (null, false), letting a
+        /// binding tell a missing note from an empty body.
+        /// </summary>
+        private static System.ValueTuple<string, bool> GetBody(ProcurementMaui.Models.BidNoteDto a)
+        {
+            ProcurementMaui.Models.BidNoteDto note = a;
+            if (a != null)
+            {
+                return new System.ValueTuple<string, bool>(note.Body, true);
+            }
+            return default(System.ValueTuple<string, bool>);
+        }
+
+        private static void SetBody(ProcurementMaui.Models.BidNoteDto a, string b)
+        {
+            ProcurementMaui.Models.BidNoteDto note = a;
+            // With no note the new text is silently dropped.
+            if (a != null)
+            {
+                note.Body = b;
+            }
+        }
+
+        private static object GetSource(ProcurementMaui.Models.BidNoteDto a)
+        {
+            return a;
+        }
+    }
+}

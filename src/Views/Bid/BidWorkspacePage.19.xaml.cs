@@ -1,0 +1,11 @@
+namespace ProcurementMaui.Views.Bid;
+
+[QueryProperty(nameof(OpportunityId), "id")]
+[QueryProperty(nameof(Section), "section")]
+public partial class BidWorkspacePage : ContentPage
+{
+    private sealed partial class gd
+    {
+        public gd() { }
+    }
+}

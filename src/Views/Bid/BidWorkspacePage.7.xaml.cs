@@ -1,0 +1,61 @@
+using ProcurementMaui.Models;
+using ProcurementMaui.ViewModels;
+using CommunityToolkit.Maui.Views;
+
+namespace ProcurementMaui.Views.Bid;
+
+[QueryProperty(nameof(OpportunityId), "id")]
+[QueryProperty(nameof(Section), "section")]
+public partial class BidWorkspacePage : ContentPage
+{
+    public BidWorkspacePage()
+    {
+        InitializeComponent();
+        // The template is assigned before the items source, so the first items are already built
+        // with it.
+        ProcessStepsView.ItemTemplate = CreateProcessStepTemplate();
+        ProcessStepsView.ItemsSource = BidProcessSteps;
+
+        foreach (var step in BidProcessSteps)
+        {
+            // Ordinal comparison makes keys match only when they are exactly equal, case included.
+            // Two null strings also count as equal.
+            step.IsActive = string.Equals(step.Key, CurrentSection, StringComparison.Ordinal);
+        }
+
+        foreach (var step in ProcurementSteps)
+        {
+            step.IsActive = string.Equals(step.Key, CurrentSection, StringComparison.Ordinal);
+        }
+    }
+
+    private static DataTemplate CreateProcessStepTemplate()
+    {
+        return new DataTemplate(() =>
+        {
+            var selector = new RadioButton();
+            selector.SetBinding(RadioButton.ValueProperty, nameof(BidProcessStep.Key));
+            // Two-way binding writes a user's selection back to IsActive, which the caption's bold
+            // trigger follows.
+            selector.SetBinding(RadioButton.IsCheckedProperty, new Binding(nameof(BidProcessStep.IsActive), BindingMode.TwoWay));
+
+            var caption = new Label { VerticalOptions = LayoutOptions.Center };
+            caption.SetBinding(Label.TextProperty, nameof(BidProcessStep.Caption));
+
+            // The bold setter holds only while IsActive is true. When it turns false, the caption
+            // goes back to its normal weight.
+            var activeTrigger = new DataTrigger(typeof(Label))
+            {
+                Binding = new Binding(nameof(BidProcessStep.IsActive)),
+                Value = true
+            };
+            activeTrigger.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+            caption.Triggers.Add(activeTrigger);
+
+            return new HorizontalStackLayout
+            {
+                Children = { selector, caption }
+            };
+        });
+    }
+}
