@@ -1,12 +1,16 @@
 using Microsoft.Extensions.DependencyInjection;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
+#endif
 using ProcurementMaui.Converters;
 using ProcurementMaui.Helpers;
 using ProcurementMaui.Services;
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Views;
+#if WINDOWS
 using WinRT.Interop;
+#endif
 
 namespace ProcurementMaui;
 
@@ -67,6 +71,7 @@ public partial class App : Application
 
     void ConfigureNativeWindow(Window window)
     {
+#if WINDOWS
         try
         {
             if (window.Handler?.PlatformView is not Microsoft.UI.Xaml.Window native)
@@ -98,10 +103,12 @@ public partial class App : Application
         {
             LogStartup("ConfigureNativeWindow", ex.ToString());
         }
+#endif
     }
 
     static void HookWinUiExceptions()
     {
+#if WINDOWS
         // The static flag means the WinUI handler is attached once, however many windows are
         // created. It is set only after Application.Current exists, so a call made before that is
         // retried on the next window.
@@ -116,8 +123,10 @@ public partial class App : Application
             // it.
             e.Handled = true;
         };
+#endif
     }
 
+#if WINDOWS
     void OnPreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         // Escape closes only the first open helper, in this order: help, assistant, document job,
@@ -167,6 +176,7 @@ public partial class App : Application
         if (menu is null) return;
         _ = menu.ShowContextHelpAsync();
     }
+#endif
 
     static void LogStartup(string kind, string? detail)
     {

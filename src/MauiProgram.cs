@@ -1,7 +1,9 @@
 using CommunityToolkit.Maui;
 using Microsoft.Extensions.Logging;
 using ProcurementMaui.Helpers;
+#if WINDOWS
 using ProcurementMaui.Platforms.Windows;
+#endif
 using ProcurementMaui.Services;
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Views;
@@ -24,8 +26,8 @@ public static class MauiProgram
             })
             .ConfigureMauiHandlers(handlers =>
             {
-                handlers.AddHandler<AppMenuStripView, AppMenuStripHandler>();
 #if WINDOWS
+                handlers.AddHandler<AppMenuStripView, AppMenuStripHandler>();
                 Microsoft.Maui.Handlers.ButtonHandler.Mapper.AppendToMapping("HandCursor", (handler, _) =>
                     PointerCursor.ApplyHand(handler.PlatformView));
 #endif

@@ -147,3 +147,11 @@ public sealed class FontScaleService
         }
     }
 }
+
+public enum FontScaleSize
+{
+    Small,
+    Medium,
+    Large,
+    XLarge
+}

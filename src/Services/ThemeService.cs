@@ -76,3 +76,10 @@ public sealed class ThemeService
             _ => "system"
         };
 }
+
+public enum ThemePreference
+{
+    System,
+    Light,
+    Dark
+}
