@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
-using ProcurementMaui.Data;
 using ProcurementMaui.Models;
 using ProcurementMaui.Services;
-using ProcurementMaui.Services.Bid;
 using ProcurementMaui.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;

@@ -2,9 +2,7 @@ using Microsoft.Maui.Controls;
 using WebView = Microsoft.Maui.Controls.WebView;
 using ProcurementMaui.Services;
 using ProcurementMaui.ViewModels;
-using ProcurementMaui.ViewModels.Technical;
 using CommunityToolkit.Mvvm.Messaging;
-using ProcurementMaui.Messages;
 
 namespace ProcurementMaui.Views.Bid;
 

@@ -1,9 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using ProcurementMaui.Services;
-using ProcurementMaui.Services.Documents;
-using ProcurementMaui.Services.Governance;
-using ProcurementMaui.Services.PackageExport;
-using ProcurementMaui.Services.Scansystem;
 using ProcurementMaui.ViewModels;
 
 namespace ProcurementMaui.Views.Bid;

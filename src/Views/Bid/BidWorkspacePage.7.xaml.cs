@@ -1,6 +1,5 @@
 using ProcurementMaui.Models;
 using ProcurementMaui.ViewModels;
-using CommunityToolkit.Maui.Views;
 
 namespace ProcurementMaui.Views.Bid;
 
@@ -8,27 +7,6 @@ namespace ProcurementMaui.Views.Bid;
 [QueryProperty(nameof(Section), "section")]
 public partial class BidWorkspacePage : ContentPage
 {
-    public BidWorkspacePage()
-    {
-        InitializeComponent();
-        // The template is assigned before the items source, so the first items are already built
-        // with it.
-        ProcessStepsView.ItemTemplate = CreateProcessStepTemplate();
-        ProcessStepsView.ItemsSource = BidProcessSteps;
-
-        foreach (var step in BidProcessSteps)
-        {
-            // Ordinal comparison makes keys match only when they are exactly equal, case included.
-            // Two null strings also count as equal.
-            step.IsActive = string.Equals(step.Key, CurrentSection, StringComparison.Ordinal);
-        }
-
-        foreach (var step in ProcurementSteps)
-        {
-            step.IsActive = string.Equals(step.Key, CurrentSection, StringComparison.Ordinal);
-        }
-    }
-
     private static DataTemplate CreateProcessStepTemplate()
     {
         return new DataTemplate(() =>
