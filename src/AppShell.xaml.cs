@@ -44,6 +44,9 @@ public partial class AppShell : Shell
             // CurrentPage is only set once the shell has loaded, so chrome cannot be attached in
             // the constructor.
             AppChromeHost.Ensure(CurrentPage, _services);
+            // The one update check of the run waits for the shell, so an update prompt has a page
+            // to show on. Not awaited; it fails silently and the release stream retries.
+            _ = _services.GetService<AppUpdateService>()?.CheckOnStartupAsync();
         };
     }
 
@@ -67,7 +70,10 @@ public partial class AppShell : Shell
                 // Normalise and save the last-visited route.
                 if (!loc2.StartsWith("//", StringComparison.Ordinal))
                     loc2 = "//" + loc2.TrimStart('/');
-                Preferences.Default.Set("last_shell_route", loc2);
+                // Connect is not saved: the start opens on it, and saving it would overwrite the
+                // route that sign-in is about to restore.
+                if (NavigationMemory.IsRestorable(loc2))
+                    Preferences.Default.Set("last_shell_route", loc2);
             }
         }
         catch { }

@@ -43,4 +43,25 @@ public static class CollectionMerge
 
     public static void ByValue<T>(ObservableCollection<T> target, IEnumerable<T> incoming)
         => ByKey(target, incoming, static item => item);
+
+    /// <summary>
+    /// The default merge key: the row's Id property. Rows without an Id property, or with a
+    /// blank Id, key on themselves, so rows that cannot be matched are replaced rather than
+    /// folded onto one another.
+    /// </summary>
+    public static Func<T, object?> IdKey<T>()
+        => static item => IdProperty<T>.Get is { } get && get(item) is { } id && !(id is string s && s.Length == 0)
+            ? id
+            : item;
+
+    private static class IdProperty<T>
+    {
+        public static readonly Func<T, object?>? Get = Build();
+
+        private static Func<T, object?>? Build()
+        {
+            var prop = typeof(T).GetProperty("Id");
+            return prop is null ? null : item => item is null ? null : prop.GetValue(item);
+        }
+    }
 }

@@ -121,6 +121,51 @@ public static class CursorRequirementPrompt
         return sb.ToString();
     }
 
+    /// <summary>
+    /// Prompt for the feature database check: the rows settled or drafted as gaps (N) or partial
+    /// (P), so Cursor can say whether the product already has the capability under another name.
+    /// Uses the same reply format as Build, so Apply Cursor reply reads the answer.
+    /// </summary>
+    public static string BuildFeatureDb(
+        string opportunityId,
+        string title,
+        string organization,
+        IEnumerable<BidRequirementDto> requirements)
+    {
+        var gaps = requirements
+            .Where(r => !string.IsNullOrWhiteSpace(r.RequirementText)
+                        && (r.Status is "unmet" or "partial"
+                            || (r.FinalCode ?? r.DraftCode) is "N" or "P" or "No"))
+            .ToList();
+
+        var sb = new StringBuilder();
+        sb.AppendLine("I am in Cursor with the Zallavo / Tenders codebase open.");
+        sb.AppendLine("The requirements below came out as gaps or partial for this bid. For each one, check the feature database (FeatureBank / product catalog) and the code:");
+        sb.AppendLine("- if the capability exists, give its capability id and where it lives;");
+        sb.AppendLine("- if it is only partly there, say what is missing;");
+        sb.AppendLine("- if it is not there, say so. Do not invent capabilities.");
+        sb.AppendLine();
+        sb.AppendLine($"Opportunity: {NullDash(title)}");
+        sb.AppendLine($"Organization: {NullDash(organization)}");
+        sb.AppendLine($"Id: {NullDash(opportunityId)}");
+        sb.AppendLine($"Rows to check: {gaps.Count}");
+        sb.AppendLine();
+
+        foreach (var r in gaps)
+        {
+            var refLabel = string.IsNullOrWhiteSpace(r.ExternalRef) ? $"#{r.Id}" : r.ExternalRef.Trim();
+            sb.AppendLine($"### {refLabel} ({NullDash(r.Status)})");
+            sb.AppendLine(r.RequirementText!.Trim());
+            if (!string.IsNullOrWhiteSpace(r.CapabilityIds))
+                sb.AppendLine("Capability ids so far: " + r.CapabilityIds.Trim());
+            sb.AppendLine();
+        }
+
+        sb.AppendLine("Reply as a compact list, one line per item:");
+        sb.AppendLine("ref | Y/C/N/D | portal comment | reason with capability id");
+        return sb.ToString();
+    }
+
     public static IReadOnlyList<EvalRow> Parse(string? text)
     {
         var rows = new List<EvalRow>();

@@ -8,9 +8,10 @@ public static class PageActions
 {
     public static Page? HostPage()
     {
-        // Prefers the visible Shell page. Without a Shell it uses the first window's page. All
-        // helpers do nothing when neither exists.
-        return Shell.Current?.CurrentPage
+        // Prefers the visible page of the window that holds the Shell. Without a Shell it uses the
+        // first window's page. All helpers do nothing when neither exists. Shell.Current is not
+        // asked: with a tool window open it throws when it cannot tell which window is current.
+        return Application.Current?.Windows.Select(w => w.Page).OfType<Shell>().FirstOrDefault()?.CurrentPage
             ?? Application.Current?.Windows.Select(w => w.Page).OfType<Page>().FirstOrDefault();
     }
 

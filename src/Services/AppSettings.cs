@@ -45,7 +45,7 @@ public sealed class AppSettings
             if (!string.IsNullOrWhiteSpace(custom))
                 return custom;
 
-            return ZallavoRepoLocator.DefaultSelvizoRoot();
+            return ZallavoRepoLocator.DefaultKonioRoot();
         }
     }
 

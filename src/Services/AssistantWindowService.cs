@@ -1,6 +1,8 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
+#if WINDOWS
 using ProcurementMaui.Platforms.Windows;
+#endif
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Views;
 
@@ -119,7 +121,9 @@ public sealed class AssistantWindowService
         if (sender is not Window tool) return;
 
         var owner = Application.Current?.Windows.FirstOrDefault(w => !ReferenceEquals(w, tool));
+#if WINDOWS
         HelpWindowNative.AttachOwnedAlwaysOnTop(tool, owner);
+#endif
         AttachEscapeClose(tool);
     }
 
@@ -129,20 +133,25 @@ public sealed class AssistantWindowService
     /// </summary>
     private void AttachEscapeClose(Window tool)
     {
+        // The native key hook exists only on Windows; elsewhere the Close button closes the tool.
+#if WINDOWS
         if (tool.Handler?.PlatformView is not Microsoft.UI.Xaml.Window nativeWindow) return;
         if (nativeWindow.Content is not Microsoft.UI.Xaml.FrameworkElement content) return;
         if (content.Tag as string == EscTag) return;
 
         content.Tag = EscTag;
         content.PreviewKeyDown += OnPreviewKeyDown;
+#endif
     }
 
+#if WINDOWS
     private void OnPreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         if (e.Key != global::Windows.System.VirtualKey.Escape) return;
         e.Handled = true;
         Close();
     }
+#endif
 
     /// <summary>
     /// Float the tool beside the main window (right edge, slightly below top)

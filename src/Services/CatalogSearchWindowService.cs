@@ -87,12 +87,16 @@ public sealed class CatalogSearchWindowService
         if (sender is not Window tool) return;
         // The owner is the first window that isn't this tool, so it is never attached to itself.
         var owner = Application.Current?.Windows.FirstOrDefault(w => !ReferenceEquals(w, tool));
+#if WINDOWS
         ProcurementMaui.Platforms.Windows.HelpWindowNative.AttachOwnedAlwaysOnTop(tool, owner);
+#endif
         AttachEscapeClose(tool);
     }
 
     private void AttachEscapeClose(Window tool)
     {
+        // The native key hook exists only on Windows; elsewhere the Close button closes the tool.
+#if WINDOWS
         var native = tool.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (native?.Content is not Microsoft.UI.Xaml.FrameworkElement root) return;
         // The tag marks the root as already hooked, so the two attach paths don't register Escape
@@ -100,14 +104,17 @@ public sealed class CatalogSearchWindowService
         if (root.Tag as string == "catalog-esc") return;
         root.Tag = "catalog-esc";
         root.PreviewKeyDown += OnPreviewKeyDown;
+#endif
     }
 
+#if WINDOWS
     private void OnPreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         if (e.Key != Windows.System.VirtualKey.Escape) return;
         e.Handled = true;
         Close();
     }
+#endif
 
     private static void PlaceBesideOwner(Window tool, Window? owner)
     {

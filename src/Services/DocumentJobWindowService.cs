@@ -95,12 +95,16 @@ public sealed class DocumentJobWindowService
     {
         if (sender is not Window dialog) return;
         var owner = Application.Current?.Windows.FirstOrDefault(w => !ReferenceEquals(w, dialog));
+#if WINDOWS
         ProcurementMaui.Platforms.Windows.HelpWindowNative.AttachOwned(dialog, owner, false);
+#endif
         AttachEscapeClose(dialog);
     }
 
     private void AttachEscapeClose(Window dialog)
     {
+        // The native key hook exists only on Windows; elsewhere the Close button closes the monitor.
+#if WINDOWS
         var native = dialog.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (native?.Content is not Microsoft.UI.Xaml.FrameworkElement root) return;
         // The tag guards against adding the Escape handler twice from the load and handler-change
@@ -108,14 +112,17 @@ public sealed class DocumentJobWindowService
         if (root.Tag as string == "docs-esc") return;
         root.Tag = "docs-esc";
         root.PreviewKeyDown += OnDocsPreviewKeyDown;
+#endif
     }
 
+#if WINDOWS
     private void OnDocsPreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         if (e.Key != Windows.System.VirtualKey.Escape) return;
         e.Handled = true;
         Close();
     }
+#endif
 
     private static void PlaceOverOwner(Window dialog, Window? owner)
     {

@@ -1,4 +1,6 @@
+#if WINDOWS
 using ProcurementMaui.Platforms.Windows;
+#endif
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Views;
 
@@ -105,7 +107,7 @@ public sealed class HelpWindowService
             _pinnedTopic = "";
         };
         Microsoft.Maui.Controls.Application.Current?.OpenWindow(_window);
-        _ = IPlatformApplication.Current?.Services.GetService<FontScaleService>()?.Watch(_window);
+        IPlatformApplication.Current?.Services.GetService<FontScaleService>()?.Watch(_window);
         await Task.CompletedTask;
     }
 
@@ -116,12 +118,16 @@ public sealed class HelpWindowService
         // The owner is the first window other than help itself, since help is already in the
         // Windows list by now.
         var owner = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault(w => w != help);
+#if WINDOWS
         HelpWindowNative.AttachOwnedAlwaysOnTop(help, owner);
+#endif
         AttachEscapeClose(help);
     }
 
     private void AttachEscapeClose(Microsoft.Maui.Controls.Window help)
     {
+        // The native key hook exists only on Windows; elsewhere the Close button closes help.
+#if WINDOWS
         if (help.Handler?.PlatformView is not Microsoft.UI.Xaml.Window nw)
             return;
         if (nw.Content is not Microsoft.UI.Xaml.FrameworkElement fe)
@@ -132,8 +138,10 @@ public sealed class HelpWindowService
             return;
         fe.Tag = "help-esc";
         fe.PreviewKeyDown += OnHelpPreviewKeyDown;
+#endif
     }
 
+#if WINDOWS
     private void OnHelpPreviewKeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         if (e.Key != Windows.System.VirtualKey.Escape)
@@ -142,6 +150,7 @@ public sealed class HelpWindowService
         e.Handled = true;
         Close();
     }
+#endif
 
     /// <summary>Right edge of the owner window, y aligned under the top bar; movable afterwards.</summary>
     private static void PlaceBesideOwner(Microsoft.Maui.Controls.Window help, Microsoft.Maui.Controls.Window? owner)

@@ -1,4 +1,6 @@
+#if WINDOWS
 using ProcurementMaui.Platforms.Windows;
+#endif
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Views;
 
@@ -98,7 +100,7 @@ public sealed class PortalBrowserWindowService(IServiceProvider services)
         try
         {
             Microsoft.Maui.Controls.Application.Current?.OpenWindow(_window);
-            _ = IPlatformApplication.Current?.Services.GetService<FontScaleService>()?.Watch(_window);
+            IPlatformApplication.Current?.Services.GetService<FontScaleService>()?.Watch(_window);
         }
         catch (Exception ex)
         {
@@ -120,6 +122,8 @@ public sealed class PortalBrowserWindowService(IServiceProvider services)
         var owner = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault(w => w != child);
         // Owned by the main window but not raised to the front, unlike help, which uses the
         // always-on-top attach.
+#if WINDOWS
         HelpWindowNative.AttachOwned(child, owner, bringToFront: false);
+#endif
     }
 }

@@ -52,15 +52,16 @@ public static class ZallavoRepoLocator
         if (!string.IsNullOrWhiteSpace(archive))
             return Path.Combine(archive, ProposalPackLayout.AppAreaFolder);
 
+        // DoNotVerify: a profile without a Documents folder yet still gets its path, not "".
         return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
             "Proposals",
             ProposalPackLayout.AppAreaFolder);
     }
 
     public static string DocumentsFallbackRoot() =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify),
             "Proposals",
             ProposalPackLayout.AppAreaFolder);
 

@@ -483,9 +483,8 @@ public partial class AppMenuViewModel : ObservableObject
     [RelayCommand]
     private async Task CheckAddendaAsync()
     {
-        var choice = await PageActions.ActionSheetAsync(
+        var choice = await PageActions.SheetAsync(
             "Check addenda",
-            "Cancel",
             null,
             "Select all synced and check",
             "Check selected synced only",
@@ -551,9 +550,8 @@ public partial class AppMenuViewModel : ObservableObject
 
         // Spell out exactly how Konio is involved — don't guess. CLI packs hand
         // off to Codex; the desktop pack drafts inside the app via Konio.
-        var choice = await PageActions.ActionSheetAsync(
+        var choice = await PageActions.SheetAsync(
             "Write proposal",
-            "Cancel",
             null,
             "CLI — reasoned draft for Codex",
             "CLI + Codex — writer + reviewer handoff",

@@ -6,18 +6,6 @@ namespace ProcurementMaui.ViewModels
 {
     public partial class AppMenuViewModel : ObservableObject
     {
-        [ObservableProperty]
-        private int _menuRevision;
-
-        [ObservableProperty]
-        private bool _isBid;
-
-        [ObservableProperty]
-        private bool _isConnect;
-
-        [ObservableProperty]
-        private string _screenKey;
-
         private async Task RunBuyerFilter(Func<BuyerAccountsViewModel, IRelayCommand> command)
         {
             if (TopicViewModel(WorkspacePage()) is not BuyerAccountsViewModel buyers)

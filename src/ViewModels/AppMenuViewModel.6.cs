@@ -29,9 +29,10 @@ public partial class AppMenuViewModel : ObservableObject
     /// Sources-page action: invokes Fetch all on the active SourcesViewModel
     /// if Shell is currently on the Sources page. Falls back to a route-only
     /// Shell.GoToAsync when the user hasn't landed on the page yet (so the
-    /// click still navigates).
+    /// click still navigates). Named apart from .3's SourcesFetchAllAsync, whose
+    /// command the Sources menu binds.
     /// </summary>
-    private static async Task SourcesFetchAllAsync()
+    private static async Task SourcesFetchAllOrOpenAsync()
     {
         // Only the Sources page's own view model can run Fetch all; from any other page the click
         // navigates there instead, and the user must click again to fetch.

@@ -20,8 +20,7 @@ public partial class BidWorkspaceViewModel : BaseViewModel
 
     /// <summary>
     /// Registers this instance as the shared Current workspace, so the most recently constructed
-    /// instance wins; the job-stream and Word-bridge events stay subscribed for the life of the
-    /// injected services.
+    /// instance wins; the job-stream and Word-bridge events stay subscribed until ReleaseJobStream.
     /// </summary>
     public BidWorkspaceViewModel(ApiClient api, ProposalFolderService proposals, ProposalWordBridge word, OpportunityExplorerViewModel explorer, BidJobStreamService jobs, CatalogSearchWindowService catalogSearch)
     {
@@ -31,8 +30,8 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         _explorer = explorer;
         _jobs = jobs;
         _catalogSearch = catalogSearch;
-        // These subscriptions are never removed here, so a discarded workspace still receives
-        // pushed job updates and Word imports while those services live.
+        // The services are singletons; ReleaseJobStream removes these handlers when the workspace
+        // closes, so a discarded workspace stops receiving job pushes and Word imports.
         _jobs.Updated += OnJobPushed;
         _word.MarkdownUpdated += OnWordImported;
         Title = "Bid";

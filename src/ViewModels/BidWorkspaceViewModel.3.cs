@@ -42,16 +42,29 @@ public partial class BidWorkspaceViewModel : BaseViewModel
             await RunBusyAsync(ApplyWorkspaceAsync, "Loading bid workspace…");
         }
         // Watch runs after every load, including a refresh that skipped the busy wrapper, so the
-        // push stream follows the current OpportunityId.
+        // push stream follows the current OpportunityId. A workspace shown again after
+        // ReleaseJobStream takes its handlers back first (removing before adding keeps one each).
+        _jobs.Updated -= OnJobPushed;
+        _jobs.Updated += OnJobPushed;
+        _word.MarkdownUpdated -= OnWordImported;
+        _word.MarkdownUpdated += OnWordImported;
+        Current = this;
         _jobs.Watch(OpportunityId);
     }
 
-    /// <summary>Stop the loaded opp's push stream.</summary>
+    /// <summary>
+    /// Stop the loaded opp's push stream when the workspace closes. The view model is created anew
+    /// for each bid, so it also lets go of the singletons it subscribed to and stops being the
+    /// Current bid.
+    /// </summary>
     public void ReleaseJobStream()
     {
         // The handler is detached before Stop, so no OnJobPushed runs while the stream shuts down.
         _jobs.Updated -= OnJobPushed;
+        _word.MarkdownUpdated -= OnWordImported;
         _jobs.Stop();
+        if (ReferenceEquals(Current, this))
+            Current = null;
     }
 
     private async Task ApplyWorkspaceAsync()
@@ -192,9 +205,10 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         await RefreshJudgmentAsync();
         await PersistLocalPackAsync();
         UpdatePricingTotal();
-        // Similar bids load in the background without being awaited; LoadSimilarAsync handles its
-        // own errors and clears the lists on failure.
+        // Similar bids and the steering notes load in the background without being awaited; each
+        // handles its own errors.
         _ = LoadSimilarAsync();
+        _ = LoadSteeringAsync();
         // Raised again after the awaited steps, because they may have changed state that
         // HasZipAttachment reads.
         OnPropertyChanged(nameof(HasZipAttachment));

@@ -11,9 +11,6 @@ namespace ProcurementMaui.ViewModels;
 
 public partial class BidWorkspaceViewModel
 {
-    [ObservableProperty]
-    private ProposalDocumentRow? _selectedProposalDoc;
-
     /// <summary>
     /// Every property derived from the selected document is raised here, because none of them are
     /// tracked on their own.
@@ -28,9 +25,6 @@ public partial class BidWorkspaceViewModel
         OnPropertyChanged(nameof(CanOpenInWord));
         OnPropertyChanged(nameof(ProposalDocDirectory));
     }
-
-    [ObservableProperty]
-    private string _proposalDocText;
 
     partial void OnProposalDocTextChanged(string value)
     {
@@ -47,48 +41,6 @@ public partial class BidWorkspaceViewModel
 
         OnPropertyChanged(nameof(AssistantContextLabel));
     }
-
-    [ObservableProperty]
-    private bool _proposalDocDirty;
-
-    [ObservableProperty]
-    private string _proposalDocsSummary;
-
-    [ObservableProperty]
-    private string _costSummary;
-
-    [ObservableProperty]
-    private string _costBreakdown;
-
-    [ObservableProperty]
-    private string _costBasis;
-
-    [ObservableProperty]
-    private string _costError;
-
-    [ObservableProperty]
-    private bool _costChecked;
-
-    [ObservableProperty]
-    private string _assessmentMd;
-
-    [ObservableProperty]
-    private string _weightClass;
-
-    [ObservableProperty]
-    private string _weightClassReason;
-
-    [ObservableProperty]
-    private string _suggestedDecision;
-
-    [ObservableProperty]
-    private string _nextActionLabel;
-
-    [ObservableProperty]
-    private string _roughOverallLabel;
-
-    [ObservableProperty]
-    private PursuitJudgmentDto? _judgment;
 
     partial void OnOpportunityIdChanged(string? value)
     {

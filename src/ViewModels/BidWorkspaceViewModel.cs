@@ -65,7 +65,8 @@ public partial class BidWorkspaceViewModel : BaseViewModel
     [ObservableProperty] private string? _closingDateLine;
     [ObservableProperty] private bool _azureAiConfigured;
     [ObservableProperty] private bool _showBoilerplate;
-    [ObservableProperty] private string? _uploadKind;
+    // Uploads default to the first of UploadKinds, so an upload before any pick is filed as a notice document.
+    [ObservableProperty] private string? _uploadKind = "opportunity";
     [ObservableProperty] private string? _newNote;
     [ObservableProperty] private string? _chatInput;
     [ObservableProperty] private bool _chatBusy;

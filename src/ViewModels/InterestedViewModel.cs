@@ -329,11 +329,11 @@ public partial class InterestedViewModel : BaseViewModel
             return;
         }
 
-        if (status is "bid" or "missed")
+        if (status is "bid" or "missed" or "no_fit")
         {
             var removed = ReviewListHelpers.RemoveById(Items, opportunityId);
-            // Only "bid" and "missed" reach this point, so in practice the row is listed again
-            // only when the matching filter is on.
+            // An outcome leaves the active list; the row is listed again only when the matching
+            // filter is on.
             var listed = (status == "bid" && ShowBid)
                          || (status == "missed" && ShowMissed)
                          || (status == "no_fit" && ShowNoFit);
@@ -344,7 +344,7 @@ public partial class InterestedViewModel : BaseViewModel
                     Total = Math.Max(0, Total - 1);
                 }
 
-                StatusMessage = status == "bid" ? "Marked bid on" : "Marked missed close";
+                StatusMessage = status switch { "bid" => "Marked bid on", "missed" => "Marked missed close", _ => "Marked didn't fit" };
                 return;
             }
 
@@ -359,12 +359,12 @@ public partial class InterestedViewModel : BaseViewModel
                 }
             }
 
-            StatusMessage = status == "bid" ? "Marked bid on" : "Marked missed close";
+            StatusMessage = status switch { "bid" => "Marked bid on", "missed" => "Marked missed close", _ => "Marked didn't fit" };
             return;
         }
 
-        // Any other status, such as "no_fit", leaves the list unchanged here. Only these two
-        // values count as leaving the interested list.
+        // Any other status leaves the list unchanged here. Only these two values count as
+        // leaving the interested list.
         if (status is not ("not_interested" or "none"))
         {
             return;

@@ -176,3 +176,9 @@ public partial class LibraryViewModel : BaseViewModel
         }
     }
 }
+
+/// <summary>
+/// Messenger note that a past proposal was saved somewhere else; an open Library page reloads its
+/// list when it gets one.
+/// </summary>
+public sealed record ProposalSavedMessage;

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ProcurementMaui.Core;
+using ProcurementMaui.Helpers;
 using ProcurementMaui.Services;
 using ProcurementMaui.Views;
 
@@ -26,7 +26,23 @@ public partial class SettingsViewModel : BaseViewModel
     [ObservableProperty] private string helpSection = "";
 
     [RelayCommand]
-    private async Task ShowPageMenuAsync() => await FlyoutService.OpenSettingsPageAsync(this);
+    private async Task ShowPageMenuAsync()
+    {
+        // Each "Go to:" entry names a section the way the page's ScrollToSection knows it. It is
+        // passed on through HelpSection, so the page scrolls there and F1 opens that section's help.
+        var pick = await PageActions.SheetAsync("Settings",
+            SectionLabels.Select(s => "Go to: " + s).Concat(["Help for this page", "Check for updates"]).ToArray());
+        if (pick is null) return;
+        if (pick.StartsWith("Go to: ", StringComparison.Ordinal))
+        {
+            var section = pick["Go to: ".Length..];
+            // Picking the same section again still scrolls back to it.
+            if (HelpSection == section) OnPropertyChanged(nameof(HelpSection));
+            else HelpSection = section;
+        }
+        else if (pick == "Help for this page") await AppHelp.ShowContextAsync();
+        else if (pick == "Check for updates") await CheckForUpdatesAsync();
+    }
 
     partial void OnSelectedFontSizeChanged(string value)
     {
@@ -38,7 +54,7 @@ public partial class SettingsViewModel : BaseViewModel
 
     [RelayCommand]
     private async Task OpenHelpAsync() =>
-        await Shell.Current.GoToAsync($"help?section={Uri.EscapeDataString(HelpSection)}");
+        await Shell.Current.GoToAsync($"help?topic={Uri.EscapeDataString(HelpCatalog.ResolveSettings(HelpSection))}");
 
     [RelayCommand]
     private async Task OpenHelpContentsAsync() =>
@@ -46,139 +62,109 @@ public partial class SettingsViewModel : BaseViewModel
 
     [RelayCommand]
     private async Task OpenSourcesAsync() =>
-        await Shell.Current.GoToAsync("sources");
+        await Shell.Current.GoToAsync("//sources");
 
     [RelayCommand]
     private async Task OpenAddonsAsync() =>
-        await Shell.Current.GoToAsync("addons");
+        await Shell.Current.GoToAsync("//addons");
 
     [RelayCommand]
     private async Task OpenLogAsync() =>
-        await Shell.Current.GoToAsync("log");
+        await Shell.Current.GoToAsync("//log");
 
     [RelayCommand]
     private void OpenSection(string? key)
     {
         if (string.IsNullOrWhiteSpace(key)) return;
-        // The key is trimmed and escaped by OpenHelpAsync, so " fit rules " becomes
-        // help?section=fit%20rules. The navigation task is not awaited.
+        // The key is trimmed here and resolved to a help topic by OpenHelpAsync, so " fit rules "
+        // opens help?topic=settings-fit. The navigation task is not awaited.
         HelpSection = key.Trim();
         _ = OpenHelpAsync();
     }
 
     [RelayCommand]
-    private async Task AppearingAsync() => await RefreshFitOverviewAsync();
+    private async Task AppearingAsync() => await LoadAsync();
 
     [RelayCommand]
     private async Task RefreshFitOverviewAsync()
     {
-        var exePath = Config.LocateScriptsExe();
-        var args = new ProcessStartInfo
-        {
-            FileName = exePath ?? "dotnet",
-            ArgumentList = { "fit", "describe", "--json" },
-            WorkingDirectory = Path.GetDirectoryName(exePath ?? Environment.CurrentDirectory)!
-        };
-        // With no scripts executable found, this falls back to "dotnet run --project <path> fit
-        // describe --json"; the three inserts must follow the initializer so they land ahead of
-        // the subcommand words.
-        if (exePath is null) { args.ArgumentList.Insert(0, "run"); args.ArgumentList.Insert(1, "--project"); args.ArgumentList.Insert(2, Path.Combine(Environment.CurrentDirectory, "..", "ProcurementScripts.csproj")); }
-
         await RunBusyAsync(async () =>
         {
-            var ok = await ScriptKernel.Default.RunAsync(args);
-            if (ok.Ok && !string.IsNullOrWhiteSpace(ok.StdOut))
+            // A failed read leaves every field with the value it had before this run; only
+            // FitOverviewError tells.
+            try
             {
-                // A parse failure or non-object root throws before the first assignment, so every
-                // field keeps the value it had before this run.
-                try
-                {
-                    using var doc = System.Text.Json.JsonDocument.Parse(ok.StdOut);
-                    var r = doc.RootElement;
-                    // S yields only JSON string values and null otherwise; J yields raw JSON text
-                    // of any kind, or "" when absent, so "strictAnswer": true prints as
-                    // strict=true.
-                    string? S(string name) => r.TryGetProperty(name, out var p) && p.ValueKind == System.Text.Json.JsonValueKind.String ? p.GetString() : null;
-                    string J(string name) => r.TryGetProperty(name, out var p) ? p.GetRawText() : "";
+                var overview = await _api.FitOverviewAsync();
+                var h = overview.Heuristics;
+                var ai = overview.AiFit;
 
-                    FitHeuristicsSummary = S("heuristicsSummary") ?? "";
-                    FitCapabilityRulesText = S("capabilityRulesText") ?? "";
-                    FitExclusionRulesText = S("exclusionRulesText") ?? "";
-                    FitLearnedTermsText = S("learnedTermsText") ?? "";
-                    FitAiSummary = S("aiSummary") ?? "";
+                FitHeuristicsSummary = $"{h.Version} · threshold {h.Threshold:0.#} · {h.CapabilityRules.Count} capability, {h.ProcurementRules.Count} procurement, {h.ExclusionRules.Count} exclusion rules · {h.FieldWeights.Count} field weights · {h.Bands.Count} bands";
+                FitCapabilityRulesText = RulesText(h.CapabilityRules.Concat(h.ProcurementRules));
+                FitExclusionRulesText = RulesText(h.ExclusionRules);
+                FitLearnedTermsText = h.LearnedTermCount == 0
+                    ? "No learned terms yet."
+                    : $"{h.LearnedTermCount} learned terms ({h.LearnedAt}): {string.Join(", ", h.LearnedTerms)}";
+                FitAiSummary = (ai.AzureConfigured ? $"Azure AI {ai.AzureDeployment} at {ai.AzureEndpoint}" : "Azure AI not configured")
+                    + $" · catalog {ai.CatalogSource} · {ai.CapabilityCount} capabilities · {ai.FactCount} facts ({ai.HighConfidenceFacts} high confidence)"
+                    + (string.IsNullOrWhiteSpace(ai.InventoryWatermark) ? "" : $" · watermark {ai.InventoryWatermark}")
+                    + (ai.InventoryNeedsRefresh ? " · inventory needs refresh" : "");
 
-                    // A missing string value interpolates as empty, e.g. "mode= engine=…".
-                    FitSystemPromptText = $"mode={S("promptMode")} engine={S("engineVer")} structuredOnly={J("structuredOnly")}";
-                    FitTriagePromptText = $"strict={J("strictAnswer")} fallback={J("includeFallback")} shortlist={S("shortlistCount")} maxItems={J("maxItems")}";
-                    FitCatalogExcerptText = FitHeuristicsSummary;
-                    FitTriageExcerptText = S("answerSummary") ?? "";
-                }
-                catch { /* leave placeholders */ }
+                FitSystemPromptText = ai.FitSystemPrompt;
+                FitTriagePromptText = ai.TriageSystemPrompt;
+                FitCatalogExcerptText = $"Fit excerpt {ai.FitExcerptChars}/{ai.FitExcerptMaxChars} chars: {ai.FitCatalogExcerpt}";
+                FitTriageExcerptText = $"Triage excerpt {ai.TriageExcerptChars}/{ai.TriageExcerptMaxChars} chars: {ai.TriageCatalogExcerpt}";
+                FitOverviewError = "";
+                StatusMessage = "Fit overview loaded.";
             }
-            else
+            catch (Exception ex)
             {
-                // Only the summary shows the failure; all other fields keep their previous values.
-                FitHeuristicsSummary = "(fit describe failed)";
+                FitOverviewError = "Fit overview failed: " + ex.Message;
+                StatusMessage = FitOverviewError;
             }
-        }, "Loading FIT heuristics…");
+        }, "Loading fit overview…");
     }
 
     [RelayCommand]
     private async Task CheckForUpdatesAsync()
     {
-        var (ok, msg) = await AppUpdater.CheckAndConsiderAsync(default);
-        if (ok) await Shell.Current.DisplayAlert("Updated", msg, "OK");
-        else await Shell.Current.DisplayAlert("No update", msg, "OK");
+        // AppUpdateService reports the outcome itself (up to date, or the update prompt).
+        UpdateStatusText = "Checking for updates…";
+        await _updates.CheckFromUiAsync();
+        UpdateStatusText = $"Last checked {DateTime.Now:HH:mm}";
     }
 
     [RelayCommand]
     private async Task RefreshMailCheckAsync()
     {
-        // The current queue is serialized before the script runs and sent on stdin; a good result
-        // replaces the whole queue.
-        var json = _queue.ToJson();
-        var exePath = Config.LocateScriptsExe();
-        var psi = new ProcessStartInfo
-        {
-            FileName = exePath ?? "dotnet",
-            WorkingDirectory = Path.GetDirectoryName(exePath ?? Environment.CurrentDirectory)!
-        };
-        foreach (var arg in new[] { "mail-check", "refresh", "--json" }) psi.ArgumentList.Add(arg);
-        // Same fallback as the fit overview: "run --project <path>" must be inserted after the
-        // subcommand words are added.
-        if (exePath is null) { psi.ArgumentList.Insert(0, "run"); psi.ArgumentList.Insert(1, "--project"); psi.ArgumentList.Insert(2, Path.Combine(Environment.CurrentDirectory, "..", "ProcurementScripts.csproj")); }
-        // The start, ok and fail lines share one prefix so they can be found together in the log.
-        Log.Info("IP-312:mail-check:start");
         await RunBusyAsync(async () =>
         {
-            var r = await ScriptKernel.Default.RunAsync(psi, stdin: json);
-            if (r.Ok && !string.IsNullOrWhiteSpace(r.StdOut))
+            try
             {
-                var updated = MailQueueDto.FromScriptOutput(r.StdOut, MailQueueImportMode.RefreshOnly, "Mail Check");
-                _queue.ReplaceWith(updated);
-                Log.Info($"IP-312:mail-check:ok items={updated.Items.Count} summary={updated.Summary ?? "-"}");
+                var mail = await _api.MailCheckStatusAsync();
+                MailCheckSummary = mail.Summary;
+                MailCheckDetail = mail.Configured
+                    ? $"{mail.Address} · {mail.State} · last success {mail.LastSuccessAt ?? "never"}" + (mail.NextCheckAt is null ? "" : $" · next {mail.NextCheckAt}")
+                    : "No mailbox configured.";
+                MailCheckError = mail.LastError;
+                StatusMessage = "Mail check: " + mail.Summary;
             }
-            else { Log.Info($"IP-312:mail-check:fail code={r.ExitCode} stderr={Trunc(r.StdErr)}"); }
+            catch (Exception ex)
+            {
+                MailCheckError = ex.Message;
+                StatusMessage = "Mail check failed.";
+            }
         }, "Checking integrations…");
-        // Also pull from the server so the desktop and phone stay in sync.
-        if (ProcurementServer.Enabled)
-        {
-            // Runs after the busy block completes, whether the mail check succeeded or not, and
-            // only in server mode.
-            var (ok, status) = await _queue.PullFromServerAsync();
-            Log.Info($"IP-312:server-pull ok={ok} status='{status}'");
-        }
     }
 
     [RelayCommand]
-    private void SaveTheme() { ApplyTheme(SelectedTheme); Preferences.Set(AppThemeKey, $"{SelectedTheme.Mode}:{SelectedTheme.Accent}"); }
+    private void SaveTheme() { _theme.SetPreference(ThemeService.Parse(SelectedTheme)); StatusMessage = "Theme: " + _theme.Preference; }
 
     [RelayCommand]
     private void SaveFontSize()
     {
-        ScriptKernel.Default.Traffic.IncrementRequests();
-        FontScale.Save(SelectedFontSize);
+        // SetSize also stores the size, so it comes back at the next start.
         _fonts.SetSize(FontScale.Parse(SelectedFontSize));
+        StatusMessage = "Text size: " + FontScale.Label(_fonts.Size);
     }
 
     [RelayCommand]
@@ -187,80 +173,73 @@ public partial class SettingsViewModel : BaseViewModel
         var base_ = ApiBase?.Trim().TrimEnd('/');
         if (!string.IsNullOrWhiteSpace(base_))
         {
-            ScriptKernel.Default.Traffic.IncrementRequests();
-            Preferences.Set("ipm_rest_api_base", base_);
+            _settings.ApiBaseUrl = base_;
             ApiBase = base_;
+            StatusMessage = "API URL saved: " + base_;
         }
+        else StatusMessage = "Enter the API URL first.";
     }
 
-    [RelayCommand] private void SaveProposalsRoot() { _proposals.SetRoot(ProposalsRoot); }
+    [RelayCommand] private void SaveProposalsRoot() { _proposals.SetRoot(ProposalsRoot); ProposalsRoot = _proposals.Root; }
 
     [RelayCommand] private void UseZallavoRepo() { _proposals.UseZallavoRepoPathIfPresent(); ProposalsRoot = _proposals.Root; }
 
     [RelayCommand] private void UseDocumentsFallback() { _proposals.UseDocumentsIfNoRepo(); ProposalsRoot = _proposals.Root; }
 
     [RelayCommand]
-    private async Task OpenProposalsRootAsync() { try { await Launcher.Default.OpenAsync(new Uri(ProposalsRoot)); } catch { } }
+    private async Task OpenProposalsRootAsync() { try { await _proposals.OpenPathAsync(ProposalsRoot); } catch (Exception ex) { StatusMessage = "Could not open folder: " + ex.Message; } }
 
     [RelayCommand]
     private async Task SaveKeyVaultAsync()
     {
         var u = KeyVaultUri?.Trim().TrimEnd('/');
-        // A blank entry returns without touching the stored URI.
-        if (string.IsNullOrWhiteSpace(u)) return;
-        try
+        // A blank entry leaves the stored URI as it is.
+        if (string.IsNullOrWhiteSpace(u)) { KeyVaultStatus = "Paste the Key Vault URL first."; return; }
+        await RunBusyAsync(async () =>
         {
-            ScriptKernel.Default.Traffic.IncrementRequests();
-            Preferences.Set("ipm_keyvault_uri", u);
-            KeyVaultUri = u;
-            // The URI is stored before the push and reload; if either throws, the preference stays
-            // saved and the error goes to ErrorPresenter.
-            await AzureSettingsPushService.Default.TryPushAsync();
-            await ReloadServerCredentialsAsync();
-            Log.Info("Key Vault URI saved.");
-        }
-        catch (Exception ex)
-        {
-            await ErrorPresenter.HandleAsync(ex, "Backend configuration save failed.");
-        }
+            try
+            {
+                Apply(await _api.UpdateSettingsAsync(new Dictionary<string, string> { ["azure_key_vault_url"] = u }));
+                StatusMessage = "Key Vault URI saved.";
+            }
+            catch (Exception ex)
+            {
+                KeyVaultStatus = "Backend configuration save failed: " + ex.Message;
+            }
+        });
     }
 
     [RelayCommand]
     private async Task TestKeyVaultAsync()
     {
         KeyVaultStatus = "Testing…";
-        var r = await new KeyVaultClient().GetSecretAsync("SyncZallavoUsername");
-        KeyVaultStatus = r.Ok ? $"OK — sample secret read as '{r.Value}'" : $"Failed ({r.Code}) {r.Error}";
+        var (ok, message) = await TestAsync("key_vault");
+        KeyVaultStatus = ok ? $"OK — {message}" : $"Failed — {message}";
     }
 
     [RelayCommand]
     private async Task SaveAzureAiAsync()
     {
-        // Each field is written only when non-blank, so a blank box keeps the stored value.
-        // Endpoint and deployment go to both Preferences and SecureStorage; keys go to
-        // SecureStorage only.
-        ScriptKernel.Default.Traffic.IncrementRequests();
-        if (!string.IsNullOrWhiteSpace(AzureAiEndpoint))
+        // Each field is sent only when non-blank, so a blank box keeps the stored value. Keys go
+        // to the server and never come back; only their Set flags do.
+        var patch = new Dictionary<string, string>();
+        if (!string.IsNullOrWhiteSpace(AzureAiEndpoint)) patch["azure_ai_endpoint"] = AzureAiEndpoint.Trim().TrimEnd('/');
+        if (!string.IsNullOrWhiteSpace(AzureAiDeployment)) patch["azure_ai_deployment"] = AzureAiDeployment.Trim();
+        if (!string.IsNullOrWhiteSpace(AzureAiApiKey1)) patch["azure_ai_key1"] = AzureAiApiKey1.Trim();
+        if (!string.IsNullOrWhiteSpace(AzureAiApiKey2)) patch["azure_ai_key2"] = AzureAiApiKey2.Trim();
+        try
         {
-            Preferences.Set("ipm_aoai_endpoint", AzureAiEndpoint.Trim().TrimEnd('/'));
-            await SecureStorage.Default.SetAsync("ipm_aoai_endpoint", AzureAiEndpoint.Trim().TrimEnd('/'));
+            var saved = await _api.UpdateSettingsAsync(patch);
+            // Key boxes are emptied after saving; the Set flags come from the server's answer, so
+            // they track stored keys rather than what was typed.
+            AzureAiApiKey1 = ""; AzureAiApiKey2 = "";
+            Apply(saved);
+            AzureAiTestStatus = "Saved. Azure AI settings are stored on the server.";
         }
-        if (!string.IsNullOrWhiteSpace(AzureAiDeployment))
+        catch (Exception ex)
         {
-            Preferences.Set("ipm_aoai_deployment", AzureAiDeployment.Trim());
-            await SecureStorage.Default.SetAsync("ipm_aoai_deployment", AzureAiDeployment.Trim());
+            AzureAiTestStatus = "Save failed: " + ex.Message;
         }
-        if (!string.IsNullOrWhiteSpace(AzureAiApiKey1))
-            await SecureStorage.Default.SetAsync("ipm_aoai_api_key", AzureAiApiKey1.Trim());
-        if (!string.IsNullOrWhiteSpace(AzureAiApiKey2))
-            await SecureStorage.Default.SetAsync("ipm_aoai_api_key_secondary", AzureAiApiKey2.Trim());
-        // Key boxes are emptied after saving; the Set flags are reread from storage, so they track
-        // stored keys rather than what was typed.
-        AzureAiApiKey1 = ""; AzureAiApiKey2 = "";
-        AzureAiKey1Set = !string.IsNullOrWhiteSpace(await SecureStorage.Default.GetAsync("ipm_aoai_api_key"));
-        AzureAiKey2Set = !string.IsNullOrWhiteSpace(await SecureStorage.Default.GetAsync("ipm_aoai_api_key_secondary"));
-        await AzureAiService.Default.EnsureConfiguredAsync();
-        AzureAiTestStatus = "Saved. Server-backed Azure AI should now survive app restart and server-mode reconnect.";
         await Shell.Current.DisplayAlert("Azure AI Foundry", AzureAiTestStatus, "OK");
     }
 
@@ -271,205 +250,148 @@ public partial class SettingsViewModel : BaseViewModel
         // the test result.
         await SaveAzureAiAsync();
         AzureAiTestStatus = "Testing…";
-        var (stage, code, body) = await AzureAiService.Default.TestAsync();
+        var (ok, body) = await TestAsync("azure_ai");
         // The body is cut to 240 characters; shorter bodies are kept whole.
-        AzureAiTestStatus = $"{stage} HTTP {code}: {body[..Math.Min(240, body.Length)]}";
+        AzureAiTestStatus = $"{(ok ? "OK" : "Failed")}: {body[..Math.Min(240, body.Length)]}";
         await Shell.Current.DisplayAlert("Azure AI Foundry", AzureAiTestStatus, "OK");
     }
 
     /// <summary>
-    /// Clearing writes an empty string instead of removing the entry; the whitespace check in
-    /// SaveAzureAiAsync treats it as unset.
+    /// A blank key box means "unchanged" on save, so clearing is its own call.
     /// </summary>
-    [RelayCommand] private async Task ClearAzureAiKey1Async() { await SecureStorage.Default.SetAsync("ipm_aoai_api_key", ""); await ReloadServerCredentialsAsync(); AzureAiKey1Set = false; AzureAiTestStatus = "Cleared primary key. Paste a shared primary key and press Save on this node."; }
-    [RelayCommand] private async Task ClearAzureAiKey2Async() { await SecureStorage.Default.SetAsync("ipm_aoai_api_key_secondary", ""); await ReloadServerCredentialsAsync(); AzureAiKey2Set = false; AzureAiTestStatus = "Cleared secondary key."; }
+    [RelayCommand] private async Task ClearAzureAiKey1Async() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("azure_ai_key1"))); AzureAiTestStatus = "Cleared primary key. Paste a shared primary key and press Save."; }
+    [RelayCommand] private async Task ClearAzureAiKey2Async() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("azure_ai_key2"))); AzureAiTestStatus = "Cleared secondary key."; }
 
+    /// <summary>
+    /// The sender part of the mail settings: the From address and the SendGrid key, which sit
+    /// above this button on the page.
+    /// </summary>
     [RelayCommand]
     private async Task SaveEmailSettingsAsync()
     {
-        ScriptKernel.Default.Traffic.IncrementRequests();
-        await SecureStorage.Default.SetAsync("ipm_graph_tenant_id", GraphTenantId.Trim());
-        await SecureStorage.Default.SetAsync("ipm_graph_client_id", GraphClientId.Trim());
-        // The secret is written when the flag is already on or a secret was typed; typing one
-        // turns the flag on.
-        if (EmailEmbedded || !string.IsNullOrWhiteSpace(GraphClientSecret))
+        CredError = "";
+        var patch = new Dictionary<string, string> { ["from_address"] = T(FromAddress) };
+        if (!string.IsNullOrWhiteSpace(SendgridKey))
+            patch["sendgrid_key"] = SendgridKey.Trim();
+        try
         {
-            await SecureStorage.Default.SetAsync("ipm_graph_client_secret", GraphClientSecret.Trim());
-            EmailEmbedded = true;
+            Apply(await _api.UpdateSettingsAsync(patch));
+            SendgridKey = ""; // never redisplay
         }
-        await SecureStorage.Default.SetAsync("ipm_sender_email", SenderEmail.Trim());
-        await SecureStorage.Default.SetAsync("ipm_sender_name", SenderName.Trim());
-        await SecureStorage.Default.SetAsync("ipm_reply_to_email", ReplyToEmail.Trim());
-        await SecureStorage.Default.SetAsync("ipm_reply_to_name", ReplyToName.Trim());
-
-        // Gmail SMTP settings.
-        await SecureStorage.Default.SetAsync("ipm_gmail_address", GmailAddress.Trim());
-        if (!string.IsNullOrWhiteSpace(GmailSmtpPassword))
-            await SecureStorage.Default.SetAsync("ipm_gmail_password", GmailSmtpPassword.Trim());
-
-        // NBON portal credentials.
-        await SecureStorage.Default.SetAsync("ipm_nbon_username", NbonUsername.Trim());
-        // The flag is stored before the check below, so a password typed for the first time sets
-        // NbonEmbedded in memory while the stored flag stays "0" until the next save. The SAP BN,
-        // Ontario and Bids blocks follow the same order.
-        await SecureStorage.Default.SetAsync("ipm_nbon_embedded", NbonEmbedded ? "1" : "0");
-        if (NbonEmbedded || !string.IsNullOrWhiteSpace(NbonPassword))
+        catch (Exception ex)
         {
-            await SecureStorage.Default.SetAsync("ipm_nbon_password", NbonPassword.Trim());
-            NbonEmbedded = true;
+            CredError = ex.Message;
+            return;
         }
-
-        // SAP BN credentials.
-        await SecureStorage.Default.SetAsync("ipm_sap_bn_username", SapBnUsername.Trim());
-        await SecureStorage.Default.SetAsync("ipm_sap_bn_embedded", SapBnEmbedded ? "1" : "0");
-        if (SapBnEmbedded || !string.IsNullOrWhiteSpace(SapBnPassword))
-        {
-            await SecureStorage.Default.SetAsync("ipm_sap_bn_password", SapBnPassword.Trim());
-            SapBnEmbedded = true;
-        }
-
-        // Public-portal credentials (Ontario + Bids.net), each with its embedded flag.
-        await SecureStorage.Default.SetAsync("ipm_portal_ontario_username", OntarioUsername.Trim());
-        await SecureStorage.Default.SetAsync("ipm_portal_ontario_embedded", OntarioEmbedded ? "1" : "0");
-        if (OntarioEmbedded || !string.IsNullOrWhiteSpace(OntarioPassword))
-        {
-            await SecureStorage.Default.SetAsync("ipm_portal_ontario_password", OntarioPassword.Trim());
-            OntarioEmbedded = true;
-        }
-
-        await SecureStorage.Default.SetAsync("ipm_portal_bids_username", BidsUsername.Trim());
-        await SecureStorage.Default.SetAsync("ipm_portal_bids_embedded", BidsEmbedded ? "1" : "0");
-        if (BidsEmbedded || !string.IsNullOrWhiteSpace(BidsPassword))
-        {
-            await SecureStorage.Default.SetAsync("ipm_portal_bids_password", BidsPassword.Trim());
-            BidsEmbedded = true;
-        }
-
-        // Re-publish EmailService's Graph identity.
-        EmailService.Default.GraphTenantId = GraphTenantId.Trim();
-        EmailService.Default.GraphClientId = GraphClientId.Trim();
-        if (EmailEmbedded || !string.IsNullOrWhiteSpace(GraphClientSecret))
-        {
-            EmailService.Default.GraphClientSecret = GraphClientSecret.Trim();
-        }
-
-        // Push the settings to the server and restage the scripts bundle in the background.
-        _ = Task.Run(async () =>
-        {
-            // Runs on a background thread; the "Saved" alert does not wait for it. The push
-            // finishes before the bundle install starts.
-            await AzureSettingsPushService.Default.TryPushAsync();
-            await BundledScriptsInstaller.Default.EnsureInstalledAsync();
-        });
-
-        await Shell.Current.DisplayAlert("Saved", "Microsoft Graph identity and sender settings saved on this device.", "OK");
+        await Shell.Current.DisplayAlert("Saved", "Email settings saved on the server.", "OK");
     }
 
-    [RelayCommand] private Task ClearSendgridAsync() { SecureStorage.Default.Remove("sendgrid_api_key"); HasSendgrid = false; return Task.CompletedTask; }
+    [RelayCommand] private async Task ClearSendgridAsync() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("sendgrid_key"))); SendgridKey = ""; }
     /// <summary>
-    /// The stored Gmail address stays until the next email settings save; only the field is cleared
-    /// here.
+    /// Only the app password goes; the Gmail address stays stored.
     /// </summary>
-    [RelayCommand] private Task ClearGmailPasswordAsync() { SecureStorage.Default.Remove("ipm_gmail_password"); GmailAddress = ""; GmailSmtpPassword = ""; return Task.CompletedTask; }
-    [RelayCommand] private Task ClearPortalPasswordAsync(PortalCredentialRow? row)
+    [RelayCommand] private async Task ClearGmailPasswordAsync() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("gmail_app_password"))); GmailAppPassword = ""; }
+    [RelayCommand] private async Task ClearPortalPasswordAsync(PortalCredentialRow? row)
     {
-        if (row is null) return Task.CompletedTask;
+        if (row is null) return;
         // Branch order decides the match: Ontario, then anything with "Bids", then NBON, then BN
         // or SAP. A label matching none removes nothing but still raises the row change.
+        string? key = null;
         if (row.Label.Contains("Ontario", StringComparison.OrdinalIgnoreCase))
-        {
-            SecureStorage.Default.Remove("ipm_portal_ontario_password");
-            OntarioUsername = ""; OntarioPassword = ""; OntarioEmbedded = false;
-        }
+            key = "ontario_tenders_password";
         else if (row.Label.Contains("Bids.net", StringComparison.OrdinalIgnoreCase) ||
                  row.Label.Contains("Bids", StringComparison.OrdinalIgnoreCase))
-        {
-            SecureStorage.Default.Remove("ipm_portal_bids_password");
-            BidsUsername = ""; BidsPassword = ""; BidsEmbedded = false;
-        }
+            key = "bidsandtenders_password";
         else if (row.Label.Contains("NBON", StringComparison.OrdinalIgnoreCase))
-        {
-            SecureStorage.Default.Remove("ipm_nbon_password");
-            NbonUsername = ""; NbonPassword = ""; NbonEmbedded = false;
-        }
+            key = "nbon_password";
         else if (row.Label.Contains("BN", StringComparison.OrdinalIgnoreCase) ||
                  row.Label.Contains("SAP", StringComparison.OrdinalIgnoreCase))
-        {
-            SecureStorage.Default.Remove("ipm_sap_bn_password");
-            SapBnUsername = ""; SapBnPassword = ""; SapBnEmbedded = false;
-        }
+            key = "sap_bn_password";
+        if (key is not null)
+            await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync(key)));
         // Makes the credential list rebuild from the cleared fields.
-        OnPropertyChanged(nameof(PortalCredentialRows));
-        return Task.CompletedTask;
+        OnPropertyChanged(nameof(PortalCredentials));
     }
 
-    [RelayCommand] private Task ClearNbonPasswordAsync() { SecureStorage.Default.Remove("ipm_nbon_password"); NbonUsername = ""; NbonPassword = ""; NbonEmbedded = false; OnPropertyChanged(nameof(PortalCredentialRows)); return Task.CompletedTask; }
-    [RelayCommand] private Task ClearBidsPasswordAsync() { SecureStorage.Default.Remove("ipm_portal_bids_password"); BidsUsername = ""; BidsPassword = ""; BidsEmbedded = false; OnPropertyChanged(nameof(PortalCredentialRows)); return Task.CompletedTask; }
+    [RelayCommand] private async Task ClearNbonPasswordAsync() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("nbon_password"))); NbonPassword = ""; OnPropertyChanged(nameof(PortalCredentials)); }
+    [RelayCommand] private async Task ClearBidsPasswordAsync() { await RunBusyAsync(async () => Apply(await _api.ClearSecretAsync("bidsandtenders_password"))); BidsPassword = ""; OnPropertyChanged(nameof(PortalCredentials)); }
 
+    /// <summary>
+    /// The logins part: the Gmail mailbox and the portal accounts.
+    /// </summary>
     [RelayCommand]
     private async Task SaveCredentialsAsync()
     {
-        if (!string.IsNullOrWhiteSpace(SendgridKey))
-            await SecureStorage.Default.SetAsync("sendgrid_api_key", SendgridKey.Trim());
-        HasSendgrid = true; SendgridKey = ""; // never redisplay
-        Preferences.Set("sendgrid_from_email", FromEmail.Trim());
-        // This secret goes under sendgrid_graph_secret, separate from ipm_graph_client_secret
-        // written by SaveEmailSettingsAsync.
-        if (!string.IsNullOrWhiteSpace(GraphClientSecret))
-            await SecureStorage.Default.SetAsync("sendgrid_graph_secret", GraphClientSecret.Trim());
-        Preferences.Set("sendgrid_graph_tenant", GraphTenantId.Trim());
-        Preferences.Set("sendgrid_graph_client_id", GraphClientId.Trim());
-        Preferences.Set("sendgrid_user_email", UserEmail.Trim());
-        // The push and reload run before the server login below is written.
-        await AzureSettingsPushService.Default.TryPushAsync();
-        await ReloadServerCredentialsAsync();
+        CredError = "";
+        var patch = new Dictionary<string, string>
+        {
+            ["gmail_address"] = T(GmailAddress),
+            ["nbon_username"] = T(NbonUsername),
+            ["bidsandtenders_username"] = T(BidsUsername),
+            ["ontario_tenders_username"] = T(OntarioUsername),
+            ["sap_bn_username"] = T(SapBnUsername),
+        };
         // Login secret: only overwrite when the user actually typed one (leaving it blank keeps the
         // existing secret so editing other fields doesn't wipe it). Never echo it back to the UI.
-        if (!string.IsNullOrWhiteSpace(AzureUsername) && !string.IsNullOrWhiteSpace(AzurePassword))
+        void Secret(string key, string? value)
         {
-            await SecureStorage.Default.SetAsync("ipm_server_username", AzureUsername.Trim());
-            await SecureStorage.Default.SetAsync("ipm_server_password", AzurePassword.Trim());
+            if (!string.IsNullOrWhiteSpace(value)) patch[key] = value.Trim();
         }
-        await Shell.Current.DisplayAlert("Saved", "Credentials saved on this device.", "OK");
+        Secret("gmail_app_password", GmailAppPassword);
+        Secret("nbon_password", NbonPassword);
+        Secret("bidsandtenders_password", BidsPassword);
+        Secret("ontario_tenders_password", OntarioPassword);
+        Secret("sap_bn_password", SapBnPassword);
+        try
+        {
+            Apply(await _api.UpdateSettingsAsync(patch));
+            GmailAppPassword = ""; NbonPassword = ""; BidsPassword = ""; OntarioPassword = ""; SapBnPassword = "";
+        }
+        catch (Exception ex)
+        {
+            CredError = ex.Message;
+            return;
+        }
+        await Shell.Current.DisplayAlert("Saved", "Credentials saved on the server.", "OK");
     }
 
     [RelayCommand] private async Task TestGmailAsync()
     {
-        // Both address and password are required; otherwise the status stays unchanged.
-        if (string.IsNullOrWhiteSpace(GmailAddress) || string.IsNullOrWhiteSpace(GmailSmtpPassword)) return;
+        // The server tests the stored mailbox, so the address and app password must be saved.
+        if (string.IsNullOrWhiteSpace(GmailAddress) || !HasGmailPassword)
+        {
+            GmailTestOk = false;
+            GmailTestStatus = "Save the Gmail address and app password first.";
+            return;
+        }
         GmailTestStatus = "Testing…";
-        var (status, detail) = await GmailSmtpService.TestConnectionAsync(GmailAddress, GmailSmtpPassword);
+        var (ok, detail) = await TestAsync("gmail");
+        GmailTestOk = ok;
         GmailTestStatus = detail;
-        await Shell.Current.DisplayAlert("Gmail SMTP test", detail, "OK");
+        await Shell.Current.DisplayAlert("Gmail IMAP test", detail, "OK");
     }
     [RelayCommand] private async Task TestNbonAsync()
     {
         NbonTestStatus = "Testing…";
-        // The connector reports progress through the callback, and each report overwrites the
-        // status.
-        await NbonConnector.TestConnectionAsync(NbonUsername, NbonPassword,
-            status => NbonTestStatus = status);
+        (NbonTestOk, NbonTestStatus) = await TestAsync("nbon");
     }
     [RelayCommand] private async Task TestBidsAsync()
     {
         BidsTestStatus = "Testing…";
-        await BidsNetConnector.TestConnectionAsync(BidsUsername, BidsPassword,
-            status => BidsTestStatus = status);
+        (BidsTestOk, BidsTestStatus) = await TestAsync("bids");
     }
     [RelayCommand]
     private async Task TestOntarioAsync()
     {
         OntarioTestStatus = "Testing…";
-        await OntarioConnector.TestConnectionAsync(OntarioUsername, OntarioPassword,
-            status => OntarioTestStatus = status);
+        (OntarioTestOk, OntarioTestStatus) = await TestAsync("ontario");
     }
 
     [RelayCommand]
     private async Task TestSapBnAsync()
     {
         SapBnTestStatus = "Testing…";
-        await SapBnConnector.TestConnectionAsync(SapBnUsername, SapBnPassword,
-            status => SapBnTestStatus = status);
+        (SapBnTestOk, SapBnTestStatus) = await TestAsync("sap_bn");
     }
 
 }

@@ -16,6 +16,9 @@ public partial class ZallavoFeaturesViewModel : BaseViewModel
 
     public ObservableCollection<ZallavoTrustOpsQuestionDto> TrustQuestions { get; } = new();
 
+    /// <summary>The stances a Trust &amp; ops answer can take.</summary>
+    public static readonly string[] StanceOptions = { "yes", "no", "partial", "unknown" };
+
     [ObservableProperty] private string _catalogSummary = "";
     [ObservableProperty] private string _catalogMarkdown = "";
     [ObservableProperty] private string _operatorFactsText = "";

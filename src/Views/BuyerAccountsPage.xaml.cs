@@ -10,6 +10,7 @@ public partial class BuyerAccountsPage : ContentPage
     {
         InitializeComponent();
         BindingContext = _vm = vm;
+        AccountsList.ItemTemplate = CreateAccountRowTemplate();
     }
 
     protected override void OnAppearing()

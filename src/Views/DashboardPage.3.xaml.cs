@@ -3,8 +3,6 @@ namespace ProcurementMaui.Views;
 using ProcurementMaui.Services;
 using ProcurementMaui.ViewModels;
 using ProcurementMaui.Helpers;
-using ProcurementMaui.Services.Http;
-using ProcurementMaui.Services.Sync;
 
 public partial class DashboardPage : ContentPage
 {
@@ -29,7 +27,7 @@ public partial class DashboardPage : ContentPage
             // Defer one frame so the layout has a chance to complete
             // before networking + binding updates start.
             await Task.Yield();
-            try { await vm.OnAppearingAsync(); } catch { }
+            try { await vm.AppearingCommand.ExecuteAsync(null); } catch { }
         };
     }
 }

@@ -9,6 +9,8 @@ public partial class DocumentJobPage : ContentPage
     {
         InitializeComponent();
         BindingContext = vm;
+        JobItemsView.ItemTemplate = CreateItemRowTemplate();
+        BindJobControls(SignupUrlEntry, OpenSignupUrlButton, UrlEntry, HasBuyerCheckBox, OpenBuyerUrlButton, BuyerUrlEntry, LogEditor, JobItemsView);
     }
 
     protected override bool OnBackButtonPressed()

@@ -73,6 +73,17 @@ public partial class InboxPage : ContentPage
         });
     }
 
+    /// <summary>
+    /// The triage-row template InitializeComponent asks for: a card from CreateRowTemplate's
+    /// factory, built against the page so FindStyle sees the page's resources.
+    /// </summary>
+    private sealed class TriageItemTemplate
+    {
+        internal InboxPage root = null!;
+
+        internal object LoadDataTemplate() => root.CreateRowTemplate().CreateContent();
+    }
+
     private Style? FindStyle(string key)
     {
         // A page resource with the key wins over the application one; if neither has it, null

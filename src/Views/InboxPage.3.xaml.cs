@@ -6,8 +6,11 @@ namespace ProcurementMaui.Views;
 
 public partial class InboxPage
 {
-    private sealed partial class es
+    private sealed partial class BidItemTemplate
     {
+        /// <summary>The page whose name scope holds "InboxRoot" and whose resources win lookups.</summary>
+        internal InboxPage root = null!;
+
         /// <summary>
         /// Builds one inbox row card in code. Every binding except the command bindings resolves
         /// against the row item, because the row's BindingContext is the item itself.
@@ -239,8 +242,9 @@ public partial class InboxPage
 
         /// <summary>
         /// Resolves both colour resources now and returns a binding that follows the app's light or
-        /// dark theme. It passes null as the service provider, which relies on
-        /// AppThemeBindingExtension not needing one.
+        /// dark theme. AppThemeBindingExtension needs a value target to learn the property type (a
+        /// null provider throws), so it is told the colours are for Label.TextColor, the only
+        /// property the triggers above set with it.
         /// </summary>
         private BindingBase CreateThemeBinding(string lightKey, string darkKey)
         {
@@ -249,7 +253,16 @@ public partial class InboxPage
                 Light = LookupResource(lightKey),
                 Dark = LookupResource(darkKey)
             };
-            return ((IMarkupExtension<BindingBase>)themeBinding).ProvideValue(null);
+            return ((IMarkupExtension<BindingBase>)themeBinding).ProvideValue(new TextColorTarget());
+        }
+
+        private sealed class TextColorTarget : IServiceProvider, IProvideValueTarget
+        {
+            public object TargetObject => null!;
+
+            public object TargetProperty => Label.TextColorProperty;
+
+            public object? GetService(Type serviceType) => serviceType == typeof(IProvideValueTarget) ? this : null;
         }
     }
 }

@@ -1,5 +1,6 @@
 using ProcurementMaui.Helpers;
 using ProcurementMaui.ViewModels;
+using InboxVm = ProcurementMaui.ViewModels.InboxViewModel;
 
 namespace ProcurementMaui.Views;
 
@@ -21,7 +22,7 @@ public partial class InboxPage : ContentPage
             return;
         }
 
-        var raw = (FocusPrefs.Get(FocusFilterStateKey, string.Empty, CatalogRuntimeStorage.PreferencesSharedName) ?? string.Empty).Trim();
+        var raw = (FocusPrefs.Get(FocusFilterStateKey, string.Empty) ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raw))
         {
             return;
@@ -59,9 +60,9 @@ public partial class InboxPage : ContentPage
         await Task.Yield();
         await Task.Delay(100);
         // Loading is skipped when the command cannot execute rather than queued.
-        if (vm.LoadCommand.CanExecute(null))
+        if (vm.AppearingCommand.CanExecute(null))
         {
-            await vm.LoadCommand.ExecuteAsync(null);
+            await vm.AppearingCommand.ExecuteAsync(null);
         }
     }
 
@@ -88,6 +89,11 @@ public partial class InboxPage : ContentPage
     private void InitializeComponent()
     {
         InboxRoot = this;
+        // Registers "InboxRoot" the way XAML's x:Name does: the row templates find the page (and
+        // its view model's commands) through FindByName, which throws on a page with no name scope.
+        var nameScope = new global::Microsoft.Maui.Controls.Internals.NameScope();
+        global::Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, nameScope);
+        ((global::Microsoft.Maui.Controls.Internals.INameScope)nameScope).RegisterName("InboxRoot", this);
         Title = "New bids";
 
         var root = new Grid

@@ -6,18 +6,14 @@ namespace ProcurementMaui.Views;
 
 public partial class LibraryPage : ContentPage
 {
-    public LibraryPage(LibraryViewModel viewModel)
-    {
-        InitializeComponent();
-        BindingContext = viewModel;
-    }
-
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        // Nothing else starts the first load (or the connect redirect) of the view model.
+        if (BindingContext is LibraryViewModel shown) shown.AppearingCommand.Execute(null);
         WeakReferenceMessenger.Default.Register<ProposalSavedMessage>(this, (_, _) =>
         {
-            if (BindingContext is LibraryViewModel vm) vm.Reload();
+            if (BindingContext is LibraryViewModel vm) vm.RefreshCommand.Execute(null);
         });
     }
 
@@ -62,18 +58,5 @@ public partial class LibraryPage : ContentPage
             card.Content = stack;
             return card;
         });
-    }
-
-    /// <summary>
-    /// Page resources win over application ones; a missing key or non-Style value gives null,
-    /// keeping the default style.
-    /// </summary>
-    private Style? FindStyle(string key)
-    {
-        if (Resources.TryGetValue(key, out var local))
-            return local as Style;
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var shared))
-            return shared as Style;
-        return null;
     }
 }

@@ -56,7 +56,7 @@ public partial class LibraryPage : ContentPage
         var hitsView = new CollectionView
         {
             SelectionMode = SelectionMode.None,
-            ItemTemplate = new DataTemplate(new HitsTemplate().LoadDataTemplate)
+            ItemTemplate = CreateHitTemplate()
         };
         hitsView.SetBinding(ItemsView.ItemsSourceProperty, "Hits");
         hitsView.SetBinding(VisualElement.IsVisibleProperty, "HasHits");
@@ -72,7 +72,7 @@ public partial class LibraryPage : ContentPage
         {
             SelectionMode = SelectionMode.None,
             HeightRequest = 220,
-            ItemTemplate = new DataTemplate(new ItemsTemplate().LoadDataTemplate)
+            ItemTemplate = CreateProposalRowTemplate()
         };
         itemsView.SetBinding(ItemsView.ItemsSourceProperty, "Items");
         content.Children.Add(itemsView);
@@ -159,7 +159,7 @@ public partial class LibraryPage : ContentPage
         var timelineView = new CollectionView
         {
             SelectionMode = SelectionMode.None,
-            ItemTemplate = new DataTemplate(new TimelineTemplate().LoadDataTemplate)
+            ItemTemplate = CreateTimelineTemplate()
         };
         timelineView.SetBinding(ItemsView.ItemsSourceProperty, "Timeline");
         selectionPanel.Children.Add(timelineView);

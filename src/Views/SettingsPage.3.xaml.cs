@@ -7,15 +7,12 @@ namespace ProcurementMaui.Views
 {
     public partial class SettingsPage : ContentPage
     {
-        public SettingsPage()
-        {
-            // The page sets no BindingContext, so every path bound below resolves only once a
-            // caller assigns a SettingsViewModel; until then the buttons have no command and the
-            // labels stay empty.
-            Content = BuildContent();
-        }
-
-        private static View BuildContent()
+        /// <summary>
+        /// Builds the Matching, Fit overview and About parts; the page puts each into its named
+        /// section. Nothing here sets a BindingContext: every path resolves against the page's
+        /// SettingsViewModel.
+        /// </summary>
+        private static (View Matching, View Fit, View About) BuildContent()
         {
             // Bindings use nameof so a renamed command or property on SettingsViewModel fails at
             // compile time instead of silently unbinding.
@@ -40,19 +37,25 @@ namespace ProcurementMaui.Views
             // instead of leaving a blank slot above the status line.
             busyIndicator.SetBinding(VisualElement.IsVisibleProperty, nameof(SettingsViewModel.IsBusy));
 
-            var layout = new VerticalStackLayout
+            var matching = new VerticalStackLayout
             {
-                Padding = 16,
                 Spacing = 12,
                 Children =
                 {
-                    BuildRuleSection("Procurement rules", nameof(SettingsViewModel.AddProcurementRuleCommand), nameof(SettingsViewModel.ProcurementRules)),
-                    BuildRuleSection("Negative rules", nameof(SettingsViewModel.AddNegativeRuleCommand), nameof(SettingsViewModel.NegativeRules)),
-                    BuildRuleSection("Field weights", nameof(SettingsViewModel.AddFieldWeightCommand), nameof(SettingsViewModel.FieldWeights)),
-                    BuildRuleSection("Score bands", nameof(SettingsViewModel.AddBandCommand), nameof(SettingsViewModel.Bands)),
+                    BuildRuleSection("Procurement rules", nameof(SettingsViewModel.AddProcurementRuleCommand), nameof(SettingsViewModel.ProcurementRules), CreateRuleRowTemplate()),
+                    BuildRuleSection("Negative rules", nameof(SettingsViewModel.AddNegativeRuleCommand), nameof(SettingsViewModel.NegativeRules), CreateRuleRowTemplate()),
+                    BuildRuleSection("Field weights", nameof(SettingsViewModel.AddFieldWeightCommand), nameof(SettingsViewModel.FieldWeights), CreateWeightRowTemplate()),
+                    BuildRuleSection("Score bands", nameof(SettingsViewModel.AddBandCommand), nameof(SettingsViewModel.Bands), CreateBandRowTemplate()),
                     saveButton,
                     BuildBoundLabel(nameof(SettingsViewModel.ProfileError), Colors.Red),
+                }
+            };
 
+            var fit = new VerticalStackLayout
+            {
+                Spacing = 12,
+                Children =
+                {
                     BuildHeader("Fit overview"),
                     refreshButton,
                     BuildMessageLabel(nameof(SettingsViewModel.FitOverviewError), Colors.Red),
@@ -65,7 +68,14 @@ namespace ProcurementMaui.Views
                     BuildBoundLabel(nameof(SettingsViewModel.FitTriagePromptText)),
                     BuildBoundLabel(nameof(SettingsViewModel.FitCatalogExcerptText)),
                     BuildBoundLabel(nameof(SettingsViewModel.FitTriageExcerptText)),
+                }
+            };
 
+            var about = new VerticalStackLayout
+            {
+                Spacing = 12,
+                Children =
+                {
                     BuildHeader("About"),
                     BuildBoundLabel(nameof(SettingsViewModel.AppVersionText)),
                     new HorizontalStackLayout
@@ -80,9 +90,9 @@ namespace ProcurementMaui.Views
                 }
             };
 
-            // The sections and overview texts can outgrow the window, so the whole stack scrolls
-            // as one.
-            return new ScrollView { Content = layout };
+            // The page's MainScroll scrolls all sections as one, so these parts carry no scroll
+            // view of their own.
+            return (matching, fit, about);
         }
 
         private static Label BuildHeader(string text)
@@ -93,15 +103,15 @@ namespace ProcurementMaui.Views
         /// <summary>
         /// Builds a header with its Add button beside it, over a CollectionView bound to itemsPath;
         /// both paths are taken by name from SettingsViewModel, so renaming a member there breaks
-        /// the binding without a compile error unless nameof is kept.
+        /// the binding without a compile error unless nameof is kept. Each row is edited in place
+        /// through itemTemplate.
         /// </summary>
-        private static View BuildRuleSection(string title, string addCommandPath, string itemsPath)
+        private static View BuildRuleSection(string title, string addCommandPath, string itemsPath, DataTemplate itemTemplate)
         {
             var addButton = new Button { Text = "Add" };
             addButton.SetBinding(Button.CommandProperty, addCommandPath);
 
-            // No ItemTemplate is set, so each item is shown through its ToString text.
-            var list = new CollectionView();
+            var list = new CollectionView { ItemTemplate = itemTemplate };
             list.SetBinding(ItemsView.ItemsSourceProperty, itemsPath);
 
             return new VerticalStackLayout

@@ -27,10 +27,11 @@ public SettingsPage()
             // unchanged.
             weightEntry.SetBinding(Entry.TextProperty, new Binding(nameof(ProcurementMaui.Models.FieldWeightDto.Weight), BindingMode.TwoWay));
 
-            var rowButton = new Button();
+            var rowButton = new Button { Text = "Remove" };
             // Binding to "." passes the whole row item, so a command can tell which row was
             // pressed.
             rowButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            rowButton.SetBinding(Button.CommandProperty, RowCommand(nameof(ProcurementMaui.ViewModels.SettingsViewModel.RemoveMatchingRowCommand)));
 
             var grid = new Grid
             {

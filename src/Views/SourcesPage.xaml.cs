@@ -14,4 +14,11 @@ public partial class SourcesPage
         // instance.
         this.BindingContext = viewModel;
     }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        // Each visit reloads coverage and the mail line (or goes to Connect when signed out).
+        if (BindingContext is SourcesViewModel vm) vm.AppearingCommand.Execute(null);
+    }
 }
