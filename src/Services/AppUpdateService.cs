@@ -94,7 +94,7 @@ public sealed class AppUpdateService : IDisposable
             var loc = Shell.Current?.CurrentState?.Location?.OriginalString;
             if (string.IsNullOrWhiteSpace(loc)) return;
             if (!loc.StartsWith("//", StringComparison.Ordinal)) loc = "//" + loc.TrimStart('/');
-            Preferences.Default.Set(LastShellRouteKey, loc);
+            Preferences.Default.Set(LastShellRouteKey, WithoutModalSegments(loc));
         }
         catch { /* best-effort */ }
     }
@@ -127,10 +127,17 @@ public sealed class AppUpdateService : IDisposable
     /// </summary>
     public string? LastRememberedRoute()
     {
-        var raw = Preferences.Default.Get(LastShellRouteKey, "");
+        var raw = WithoutModalSegments(Preferences.Default.Get(LastShellRouteKey, ""));
         if (!NavigationMemory.IsRestorable(raw)) return null;
         return NavigationMemory.Normalize(raw);
     }
+
+    /// <summary>
+    /// A modal page (the update prompt itself) shows in the Shell location as an implicit
+    /// "D_FAULT_…" segment, which Shell cannot navigate to; the page underneath is what to reopen.
+    /// </summary>
+    private static string WithoutModalSegments(string route) =>
+        string.Join("/", route.Split('/').Where(p => !p.StartsWith("D_FAULT_", StringComparison.Ordinal)));
 
     /// <summary>Remember that the user dismissed an update for this version (skip auto-prompt).</summary>
     public void Dismiss(string remoteVersion)

@@ -108,8 +108,9 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         await RunBusyAsync(async () =>
         {
             // The picked stream is buffered fully into memory, because the same bytes feed both
-            // the upload and the local save.
-            await using var stream = await result.OpenReadAsync();
+            // the upload and the local save. The desktop picker hands back a real path, which is
+            // read directly (FileResult's own stream is not available on every host).
+            await using var stream = File.OpenRead(result.FullPath);
             using var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
             var bytes = ms.ToArray();

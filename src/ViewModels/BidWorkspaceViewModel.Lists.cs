@@ -95,12 +95,18 @@ public partial class BidWorkspaceViewModel
         OnPropertyChanged(nameof(CurrentWalkMeta));
     }
 
-    /// <summary>Re-applies the workspace from the server, keeping the current section.</summary>
+    /// <summary>
+    /// Re-applies the workspace from the server, keeping the current section. The status line of
+    /// the action that asked for the reload is kept: ApplyWorkspaceAsync's busy "Stage …" line is
+    /// meant for the first load.
+    /// </summary>
     private async Task ReloadAsync()
     {
         if (string.IsNullOrWhiteSpace(OpportunityId))
             return;
+        var status = StatusMessage;
         await ApplyWorkspaceAsync();
+        StatusMessage = status;
     }
 
     /// <summary>
@@ -228,7 +234,8 @@ public partial class BidWorkspaceViewModel
     }
 
     /// <summary>
-    /// Filters: all, review (not final yet), done (final), match, partial, gap, translations.
+    /// Filters: all, review (not final yet), done (final), match, partial, gap (see Verdict),
+    /// translations.
     /// English mirrors of French rows show only under Translations, so each requirement is
     /// listed once.
     /// </summary>
@@ -243,9 +250,9 @@ public partial class BidWorkspaceViewModel
         {
             "review" => rows.Where(r => !r.Finalized),
             "done" => rows.Where(r => r.Finalized),
-            "match" or "met" => rows.Where(r => r.Status == "met"),
-            "partial" => rows.Where(r => r.Status == "partial"),
-            "gap" or "unmet" => rows.Where(r => r.Status is "unmet" or null or ""),
+            "match" or "met" => rows.Where(r => Verdict(r) == "match"),
+            "partial" => rows.Where(r => Verdict(r) == "partial"),
+            "gap" or "unmet" => rows.Where(r => Verdict(r) == "gap"),
             _ => rows
         };
 
@@ -260,6 +267,25 @@ public partial class BidWorkspaceViewModel
         OnPropertyChanged(nameof(RequirementsSummary));
         NotifyWalk();
     }
+
+    /// <summary>
+    /// Match, partial or gap: the settled status when there is one, else the code (final, then
+    /// draft, then the AI's): Y/C/Yes have it, P is partial, N/No is not claimed.
+    /// </summary>
+    private static string Verdict(BidRequirementDto r) => r.Status switch
+    {
+        "met" => "match",
+        "partial" => "partial",
+        "unmet" => "gap",
+        "na" => "",
+        _ => (r.FinalCode ?? r.DraftCode ?? r.AiMatch ?? "").Trim().ToUpperInvariant() switch
+        {
+            "Y" or "C" or "YES" => "match",
+            "P" => "partial",
+            "N" or "NO" => "gap",
+            _ => ""
+        }
+    };
 
     private static readonly string[] TechnicalWords =
     {

@@ -109,8 +109,11 @@ public partial class SettingsViewModel : BaseViewModel
         LoadLocal();
     }
 
-    /// <summary>The section names the page menu offers; the page's ScrollToSection knows each.</summary>
-    public static readonly string[] SectionLabels =
+    /// <summary>
+    /// The section names the page's section list and menu offer; the page's ScrollToSection knows
+    /// each, and HelpCatalog.ResolveSettings maps each to its help topic.
+    /// </summary>
+    public IReadOnlyList<string> SectionLabels { get; } =
         ["Appearance", "API", "Azure Key Vault", "Azure AI", "Email", "Email senders", "Matching", "Fit overview", "Help"];
 
     public IReadOnlyList<string> ThemeOptions { get; } = ["System", "Light", "Dark"];
@@ -148,7 +151,9 @@ public partial class SettingsViewModel : BaseViewModel
         var loaded = false;
         await RunBusyAsync(async () =>
         {
-            Apply(await _api.SettingsAsync());
+            var settings = await _api.SettingsAsync();
+            Apply(settings);
+            ApplyMatching(settings);
             loaded = true;
         }, "Loading settings…");
         if (!loaded)
@@ -169,11 +174,11 @@ public partial class SettingsViewModel : BaseViewModel
 
     /// <summary>
     /// Takes over what the server holds. Secrets come back only as Has* flags, so the password
-    /// and key boxes are left as they are.
+    /// and key boxes are left as they are. The matching values are left too (ApplyMatching), so
+    /// saving another section keeps unsaved rule edits.
     /// </summary>
     void Apply(SettingsPublicDto s)
     {
-        RelevanceThreshold = s.RelevanceThreshold;
         FromAddress = s.FromAddress ?? "";
         HasSendgridKey = s.HasSendgridKey;
         GmailAddress = s.GmailAddress ?? "";
@@ -203,6 +208,11 @@ public partial class SettingsViewModel : BaseViewModel
         AzureAiKey2Set = s.HasAzureAiKey2;
 
         Replace(ProcurementSenders, s.ProcurementSenders);
+    }
+
+    void ApplyMatching(SettingsPublicDto s)
+    {
+        RelevanceThreshold = s.RelevanceThreshold;
         if (s.RelevanceProfile is { } profile)
             ApplyProfile(profile);
     }
@@ -369,7 +379,9 @@ public partial class SettingsViewModel : BaseViewModel
             try
             {
                 await _api.UpdateSettingsAsync(new { relevance_threshold = RelevanceThreshold });
-                Apply(await _api.SaveRelevanceProfileAsync(profile));
+                var saved = await _api.SaveRelevanceProfileAsync(profile);
+                Apply(saved);
+                ApplyMatching(saved);
                 StatusMessage = $"Matching profile saved ({ProfileVersion}, threshold {RelevanceThreshold:0.#}).";
             }
             catch (Exception ex)
@@ -391,6 +403,7 @@ public partial class SettingsViewModel : BaseViewModel
         {
             var result = await _api.ResetRelevanceProfileAsync();
             Apply(result);
+            ApplyMatching(result);
             if (result.Profile is { } profile)
                 ApplyProfile(profile);
             StatusMessage = $"Matching reset to the seed · {result.Rescored} rescored.";

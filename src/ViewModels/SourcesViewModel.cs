@@ -169,8 +169,9 @@ public partial class SourcesViewModel : BaseViewModel
     Task FetchAllAsync() => RunBusyAsync(async () =>
     {
         await api.FetchSourcesAsync(showDue: false);
-        StatusMessage = "Source fetch requested";
+        // The reload rewrites StatusMessage with the row count, so the result is shown after it.
         await LoadCoreAsync();
+        StatusMessage = "Source fetch requested";
     }, "Fetching active sources…");
 
     [RelayCommand]
@@ -188,10 +189,10 @@ public partial class SourcesViewModel : BaseViewModel
             // makes GetInt32 throw.
             var added = result.TryGetProperty("added", out var a) ? a.GetInt32() : 0;
             var errs = result.TryGetProperty("errors", out var e) ? e.GetInt32() : 0;
+            await LoadCoreAsync();
             StatusMessage = errs > 0
                 ? $"{source.Name}: fetch finished with errors (added {added})"
                 : $"{source.Name}: fetch finished (added {added})";
-            await LoadCoreAsync();
         }, $"Fetching {source.Name}…");
     }
 
@@ -212,8 +213,8 @@ public partial class SourcesViewModel : BaseViewModel
         await RunBusyAsync(async () =>
         {
             var result = await api.RemoveSourceAsync(source.Id);
-            StatusMessage = $"Removed {result.Deleted} opportunities from {source.Name}";
             await LoadCoreAsync();
+            StatusMessage = $"Removed {result.Deleted} opportunities from {source.Name}";
         }, "Removing…");
     }
 

@@ -27,6 +27,10 @@ public static class BidEndpoints
             }
             if (b["submission"] is JsonArray sub) meta.Submission = sub.Select(x => x!.DeepClone().AsObject()).ToList();
             if (b["competitors"] is JsonArray comp) meta.Competitors = comp.Select(x => x!.DeepClone().AsObject()).ToList();
+            // Save scorecard sends its keys (scores, decision, rationale, weight_class); each
+            // replaces the stored value and a null clears it.
+            if (b["scorecard"] is JsonObject card)
+                foreach (var (key, value) in card) meta.Scorecard[key] = value?.DeepClone();
             if (b.ContainsKey("assessment_md")) meta.AssessmentMd = b.Str("assessment_md");
             if (b.Bool("promote", false)) meta.Scorecard["assessment_promoted_at"] = Store.Iso(Store.Now);
             meta.UpdatedAt = Store.Iso(Store.Now);

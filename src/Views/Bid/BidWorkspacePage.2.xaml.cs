@@ -64,6 +64,7 @@ public partial class BidWorkspacePage : ContentPage
 
         var rfpDocs = new CollectionView();
         rfpDocs.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.RfpDocRows));
+        rfpDocs.ItemTemplate = CreateDocRowTemplate();
 
         var sectionHeader = new Label { FontAttributes = FontAttributes.Bold };
         sectionHeader.SetBinding(Label.TextProperty, nameof(BidWorkspaceViewModel.Section));
@@ -75,11 +76,13 @@ public partial class BidWorkspacePage : ContentPage
 
         var workingFiles = new CollectionView();
         workingFiles.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.WorkingFiles));
+        workingFiles.ItemTemplate = CreateWorkingFileTemplate();
 
         var sectionName = new Label();
         sectionName.SetBinding(Label.TextProperty, nameof(BidWorkspaceViewModel.Section));
 
-        var selectSection = CommandButton("Select section", nameof(BidWorkspaceViewModel.SelectSectionCommand));
+        // A pursued bid goes on to the proposal section (its draft step).
+        var selectSection = CommandButton("Select section", nameof(BidWorkspaceViewModel.SelectSectionCommand), "proposal");
         var sectionPicker = new HorizontalStackLayout { Spacing = 6, Children = { selectSection } };
         // The section selector is shown only while IsPursueDisposition is true.
         sectionPicker.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.IsPursueDisposition));
@@ -95,8 +98,8 @@ public partial class BidWorkspacePage : ContentPage
             Children =
             {
                 generateDraft,
-                CommandButton("Record voice", nameof(BidWorkspaceViewModel.RecordVoiceCommand)),
-                CommandButton("Record voice note", nameof(BidWorkspaceViewModel.RecordVoiceCommand)),
+                CommandButton("Keep this voice", nameof(BidWorkspaceViewModel.RecordVoiceCommand), "like"),
+                CommandButton("Never this phrasing", nameof(BidWorkspaceViewModel.RecordVoiceCommand), "dislike"),
             }
         };
         // Draft, polish and read panels each have their own visibility flag; whether they exclude
@@ -112,8 +115,8 @@ public partial class BidWorkspacePage : ContentPage
             Children =
             {
                 polishDraft,
-                CommandButton("Record voice", nameof(BidWorkspaceViewModel.RecordVoiceCommand)),
-                CommandButton("Record voice note", nameof(BidWorkspaceViewModel.RecordVoiceCommand)),
+                CommandButton("Keep this voice", nameof(BidWorkspaceViewModel.RecordVoiceCommand), "like"),
+                CommandButton("Never this phrasing", nameof(BidWorkspaceViewModel.RecordVoiceCommand), "dislike"),
             }
         };
         polishTools.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.ShowPolishTools));
@@ -121,7 +124,7 @@ public partial class BidWorkspacePage : ContentPage
         var readTools = new VerticalStackLayout
         {
             Spacing = 6,
-            Children = { CommandButton("Flag proposal", nameof(BidWorkspaceViewModel.StampProposalFlagCommand)) }
+            Children = { CommandButton("Flag proposal", nameof(BidWorkspaceViewModel.StampProposalFlagCommand), "read") }
         };
         readTools.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.ShowReadTools));
 

@@ -1,6 +1,8 @@
 using CommunityToolkit.Maui.Behaviors;
 using CommunityToolkit.Maui.Converters;
+using ProcurementMaui.Models;
 using ProcurementMaui.ViewModels;
+using ProcurementMaui.Views.Controls;
 
 namespace ProcurementMaui.Views.Bid;
 
@@ -28,13 +30,16 @@ public partial class BidWorkspacePage : ContentPage {
     }
 
     /// <summary>
-    /// Lists get only an items source; rows use the default item rendering.
+    /// Lists get an items source and the row template given for their items.
     /// </summary>
-    private static CollectionView CreateListView(string itemsPath) {
-        var list = new CollectionView();
+    private static CollectionView CreateListView(string itemsPath, DataTemplate? itemTemplate = null) {
+        var list = new CollectionView { ItemTemplate = itemTemplate };
         list.SetBinding(ItemsView.ItemsSourceProperty, itemsPath);
         return list;
     }
+
+    /// <summary>The rendered markdown editor of BuildProposalDraftView; FlushProposalEditor flushes it.</summary>
+    private MarkdownWysiwyg _proposalEditor = null!;
 
     // Proposal draft tools and the proposal documents editor.
     private View BuildProposalDraftView() {
@@ -53,7 +58,8 @@ public partial class BidWorkspacePage : ContentPage {
         var iterateTools = new HorizontalStackLayout {
             Spacing = 8,
             Children = {
-                CreateCommandButton("Stamp flag", nameof(BidWorkspaceViewModel.StampProposalFlagCommand)),
+                // Iterate is the last step: "happy" stamps the proposal as finished.
+                CommandButton("Stamp flag", nameof(BidWorkspaceViewModel.StampProposalFlagCommand), "happy"),
                 CreateCommandButton("Polish again",
                     nameof(BidWorkspaceViewModel.PolishProposalDraftCommand),
                     nameof(BidWorkspaceViewModel.AzureAiConfigured)),
@@ -99,9 +105,15 @@ public partial class BidWorkspacePage : ContentPage {
             }
         };
 
-        var documentList = CreateListView(nameof(BidWorkspaceViewModel.ProposalDocuments));
+        var documentList = CreateListView(nameof(BidWorkspaceViewModel.ProposalDocuments), CreateProposalDocTemplate());
         // Single selection matches the one SelectedProposalDoc the panel below shows.
         documentList.SelectionMode = SelectionMode.Single;
+        // Selecting goes through SelectProposalDocCommand, which asks about unsaved edits, loads
+        // the file and only then sets SelectedProposalDoc.
+        documentList.SelectionChanged += (_, e) => {
+            if (e.CurrentSelection.FirstOrDefault() is ProposalDocumentRow row && BindingContext is BidWorkspaceViewModel vm)
+                vm.SelectProposalDocCommand.Execute(row);
+        };
 
         var fileName = new Label { FontAttributes = FontAttributes.Bold };
         // Binds through SelectedProposalDoc to FileName; with no selection the path resolves to
@@ -125,6 +137,13 @@ public partial class BidWorkspacePage : ContentPage {
             new Binding("BindingContext." + nameof(BidWorkspaceViewModel.MarkProposalDocDirtyCommand), source: markdownEditor));
         markdownEditor.Behaviors.Add(markDirty);
 
+        // The rendered editor of a markdown draft; the editor below keeps its markdown source.
+        _proposalEditor = new MarkdownWysiwyg();
+        _proposalEditor.SetBinding(MarkdownWysiwyg.MarkdownProperty, nameof(BidWorkspaceViewModel.ProposalDocText));
+        _proposalEditor.SetBinding(MarkdownWysiwyg.DocumentDirectoryProperty, nameof(BidWorkspaceViewModel.ProposalDocDirectory));
+        _proposalEditor.SetBinding(MarkdownWysiwyg.EditedCommandProperty, nameof(BidWorkspaceViewModel.MarkProposalDocDirtyCommand));
+        _proposalEditor.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.ProposalDocIsMarkdown));
+
         var docDirectory = new Label { FontSize = 12 };
         docDirectory.SetBinding(Label.TextProperty, nameof(BidWorkspaceViewModel.ProposalDocDirectory));
 
@@ -136,7 +155,7 @@ public partial class BidWorkspacePage : ContentPage {
 
         var selectedDocPanel = new VerticalStackLayout {
             Spacing = 6,
-            Children = { fileName, markdownEditor, docDirectory, plainEditor }
+            Children = { fileName, _proposalEditor, markdownEditor, docDirectory, plainEditor }
         };
         selectedDocPanel.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.HasSelectedProposalDoc));
 
@@ -168,11 +187,11 @@ public partial class BidWorkspacePage : ContentPage {
                         CreateCommandButton("Add section", nameof(BidWorkspaceViewModel.AddOutlineCommand)),
                     }
                 },
-                CreateListView(nameof(BidWorkspaceViewModel.Outline)),
+                CreateListView(nameof(BidWorkspaceViewModel.Outline), CreateOutlineRowTemplate()),
                 CreateCommandButton("Add requirement", nameof(BidWorkspaceViewModel.AddComplianceCommand)),
-                CreateListView(nameof(BidWorkspaceViewModel.Compliance)),
+                CreateListView(nameof(BidWorkspaceViewModel.Compliance), CreateComplianceRowTemplate()),
                 CreateCommandButton("Add question", nameof(BidWorkspaceViewModel.AddQuestionCommand)),
-                CreateListView(nameof(BidWorkspaceViewModel.Questions)),
+                CreateListView(nameof(BidWorkspaceViewModel.Questions), CreateQuestionRowTemplate()),
             }
         };
     }

@@ -19,10 +19,11 @@ public partial class BidWorkspacePage : ContentPage
     var body = new Editor { AutoSize = EditorAutoSizeOption.TextChanges };
     body.SetBinding(Editor.TextProperty, static (BoilerplateDto b) => b.Body);
 
-    var action = new Button();
+    var action = new Button { Text = "Save snippet" };
     // Binding to the item itself hands the whole DTO as the parameter, so edits made in the fields
-    // above arrive with it.
+    // above arrive with it; SaveBoilerplateCommand then replaces the saved snippet.
     action.SetBinding(Button.CommandParameterProperty, static (BoilerplateDto b) => b);
+    action.SetBinding(Button.CommandProperty, ViewModelBinding(nameof(ProcurementMaui.ViewModels.BidWorkspaceViewModel.SaveBoilerplateCommand)));
 
     return new VerticalStackLayout
     {

@@ -27,9 +27,10 @@ public partial class BidWorkspacePage : ContentPage
             textLabel.SetBinding(Label.TextProperty, static (FitSnapshotRow row) => row.Text);
 
             var tap = new TapGestureRecognizer();
-            // The tap carries the whole row as its parameter, so whatever command gets set on it
-            // receives the tapped FitSnapshotRow, not only its text.
+            // The tap carries the whole row as its parameter, so ExplainFitItemCommand receives
+            // the tapped FitSnapshotRow, not only its text.
             tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, static (FitSnapshotRow row) => row);
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, ViewModelBinding(nameof(BidWorkspaceViewModel.ExplainFitItemCommand)));
 
             var layout = new VerticalStackLayout
             {

@@ -9,19 +9,16 @@ namespace ProcurementMaui.Views.Bid;
 public partial class BidWorkspacePage : ContentPage
 {
     /// <summary>
-    /// The setter writes into the view model through a null-forgiving cast, so BindingContext must
-    /// already be a BidWorkspaceViewModel when the "id" query value is applied, or it throws. The
-    /// getter returns an empty string while no such view model is set. The value is stored in
-    /// BpTitle.
+    /// The setter writes into the view model through a null-forgiving cast; the constructor sets
+    /// the view model before Shell applies the "id" query value. Setting OpportunityId starts the
+    /// load. The getter returns an empty string while no such view model is set.
     /// </summary>
-    public string OpportunityId { get => (BindingContext as BidWorkspaceViewModel)?.BpTitle   ?? ""; set => (BindingContext as BidWorkspaceViewModel)!.BpTitle  = value; }
+    public string OpportunityId { get => (BindingContext as BidWorkspaceViewModel)?.OpportunityId ?? ""; set => (BindingContext as BidWorkspaceViewModel)!.OpportunityId = value; }
     /// <summary>
-    /// The "section" query value goes into BpCategory under the same rule: the setter needs a
-    /// BidWorkspaceViewModel as BindingContext first, and the getter falls back to an empty string.
+    /// The "section" query value (a section or process-step key) selects that section and step
+    /// through ApplyIncomingSection; the getter gives the section shown, or an empty string.
     /// </summary>
-    public string Section       { get => (BindingContext as BidWorkspaceViewModel)?.BpCategory ?? ""; set => (BindingContext as BidWorkspaceViewModel)!.BpCategory = value; }
-
-    public BidWorkspacePage() => InitializeComponent();
+    public string Section       { get => (BindingContext as BidWorkspaceViewModel)?.Section ?? ""; set => (BindingContext as BidWorkspaceViewModel)!.ApplyIncomingSection(value); }
 
     /// <summary>
     /// One converter instance is shared by every hint label. It keeps no per-label state, so
@@ -71,6 +68,7 @@ public partial class BidWorkspacePage : ContentPage
 
         var list = new CollectionView();
         list.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.Boilerplate));
+        list.ItemTemplate = CreateBoilerplateTemplate();
 
         return new VerticalStackLayout
         {
@@ -108,6 +106,7 @@ public partial class BidWorkspacePage : ContentPage
 
         var chat = new CollectionView();
         chat.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.Chat));
+        chat.ItemTemplate = CreateChatRowTemplate();
 
         var input = new Entry { Placeholder = "Ask about this item" };
         input.SetBinding(Entry.TextProperty, nameof(BidWorkspaceViewModel.WalkInput));

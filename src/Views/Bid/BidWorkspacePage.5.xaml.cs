@@ -21,7 +21,7 @@ public partial class BidWorkspacePage : ContentPage
         // edited text.
         promptEditor.SetBinding(Editor.TextProperty, nameof(BidWorkspaceViewModel.CopilotPromptText), BindingMode.TwoWay);
 
-        var copyPromptButton = new Button();
+        var copyPromptButton = new Button { Text = "Copy prompt" };
         copyPromptButton.SetBinding(Button.CommandProperty, nameof(BidWorkspaceViewModel.CopyCopilotPromptCommand));
 
         return new VerticalStackLayout

@@ -16,6 +16,7 @@ public partial class BidWorkspacePage : ContentPage
     {
         InitializeComponent();
         BindingContext = vm;
+        BuildSections();
         // The picker opens on its first section.
         SectionPicker.SelectedIndex = 0;
     }

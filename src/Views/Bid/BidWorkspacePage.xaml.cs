@@ -46,12 +46,15 @@ public partial class BidWorkspacePage
 
         var matchItemsView = new CollectionView();
         matchItemsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.MatchItems));
+        matchItemsView.ItemTemplate = CreateFitSnapshotRowTemplate();
 
         var gapItemsView = new CollectionView();
         gapItemsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.GapItems));
+        gapItemsView.ItemTemplate = CreateFitSnapshotRowTemplate();
 
         var scoreRowsView = new CollectionView();
         scoreRowsView.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.ScoreRows));
+        scoreRowsView.ItemTemplate = CreateScoreRowTemplate();
 
         var refreshJudgmentButton = new Button { Text = "刷新判断" };
         refreshJudgmentButton.SetBinding(Button.CommandProperty, nameof(BidWorkspaceViewModel.RefreshJudgmentCommand));
@@ -77,11 +80,13 @@ public partial class BidWorkspacePage
 
         var gapThemesView = new CollectionView();
         gapThemesView.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.GapThemes));
+        gapThemesView.ItemTemplate = CreateGapThemeTemplate();
         // Visibility follows HasGapThemes, which must track GapThemes.
         gapThemesView.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.HasGapThemes));
 
         var tableScoresView = new CollectionView();
         tableScoresView.SetBinding(ItemsView.ItemsSourceProperty, nameof(BidWorkspaceViewModel.TableScores));
+        tableScoresView.ItemTemplate = CreateTableScoreTemplate();
         // Visibility follows HasTableScores, which must track TableScores.
         tableScoresView.SetBinding(IsVisibleProperty, nameof(BidWorkspaceViewModel.HasTableScores));
 
