@@ -278,7 +278,9 @@ public sealed partial class PortalBrowserViewModel : ObservableObject
         var text = "";
         var links = new List<(string, string)>();
 
-        if (_web is null)
+        // Without a native view the script request is never answered, so the snapshot is the
+        // address alone, as after a script failure.
+        if (_web?.Handler is null)
             return (url, text, links);
 
         try

@@ -177,7 +177,8 @@ public partial class BidWorkspacePage : ContentPage
         return new VerticalStackLayout
         {
             Spacing = 6,
-            Children = { walkMode, panel }
+            // The label beside the switch names it.
+            Children = { new HorizontalStackLayout { Spacing = 6, Children = { walkMode, new Label { Text = "Walk one by one" } } }, panel }
         };
     }
 
