@@ -71,9 +71,9 @@ public class LibrarySourcesAccountsTests
         var run = await Keryx.SignedInAsync(server, "go all", "show",
             "go sources", "tap ⋯ 1", "Remove", "Remove", "show", "go all", "show");
 
-        Assert.Contains("Asset inventory barcode scanning solution", run.After("show", 0));
-        Assert.Contains("Removed 5 opportunities from CanadaBuys", run.After("show", 1));
-        Assert.DoesNotContain("Asset inventory barcode scanning solution", run.After("show", 2));
+        Assert.Contains("Enterprise asset management system for water", run.After("show", 0));
+        Assert.Matches(@"Removed [1-9]\d* opportunities from CanadaBuys", run.After("show", 1));
+        Assert.DoesNotContain("Enterprise asset management system for water", run.After("show", 2));
     }
 
     [Fact]

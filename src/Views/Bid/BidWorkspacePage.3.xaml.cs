@@ -121,7 +121,7 @@ public partial class BidWorkspacePage : ContentPage {
         fileName.SetBinding(Label.TextProperty,
             nameof(BidWorkspaceViewModel.SelectedProposalDoc) + "." + nameof(ProcurementMaui.Models.ProposalDocumentRow.FileName));
 
-        var markdownEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges };
+        var markdownEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges, Placeholder = "Markdown" };
         markdownEditor.SetBinding(Editor.TextProperty, nameof(BidWorkspaceViewModel.ProposalDocText));
         // The markdown and plain editors are switched by separate flags; if both flags were true
         // the same text would show twice.
@@ -147,7 +147,7 @@ public partial class BidWorkspacePage : ContentPage {
         var docDirectory = new Label { FontSize = 12 };
         docDirectory.SetBinding(Label.TextProperty, nameof(BidWorkspaceViewModel.ProposalDocDirectory));
 
-        var plainEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges };
+        var plainEditor = new Editor { AutoSize = EditorAutoSizeOption.TextChanges, Placeholder = "Text" };
         // Both editors bind the same ProposalDocText, so an edit in either updates the one text
         // the Save command writes; only the markdown editor marks the document dirty.
         plainEditor.SetBinding(Editor.TextProperty, nameof(BidWorkspaceViewModel.ProposalDocText));
