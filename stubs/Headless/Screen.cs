@@ -74,7 +74,9 @@ sealed class Screen
                 output.Add(new Shown(ib, "button", ib.AutomationId ?? ib.Source?.ToString() ?? "image", depth) { Value = ib.IsEnabled ? "" : "disabled" });
                 return;
             case RadioButton r:
-                output.Add(Field(r, "radio", r.Content?.ToString() ?? "", r.IsChecked ? "on" : "off", depth, r.Content?.ToString()));
+                // Its text is its string content, else its value, else the label beside it.
+                var caption = r.Content as string ?? r.Value?.ToString() ?? NeighbourLabel(r, prefersNext: true) ?? "";
+                output.Add(Field(r, "radio", caption, r.IsChecked ? "on" : "off", depth, caption));
                 return;
             case SearchBar s:
                 output.Add(Field(s, "entry", s.Placeholder ?? "", s.Text ?? "", depth, s.Placeholder));

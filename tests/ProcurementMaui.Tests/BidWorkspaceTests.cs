@@ -13,7 +13,7 @@ public class BidWorkspaceTests
 
     /// <summary>
     /// Signs in with a data folder whose proposals root is a fresh temporary folder. A line
-    /// "@pause" is not sent: once the host has taken the line before it, the next line follows three
+    /// "@pause" is not sent: once the host has taken the line before it, the next line follows five
     /// seconds later while the host keeps running,
     /// as a user who waits for a server job before looking again.
     /// </summary>
@@ -52,7 +52,7 @@ public class BidWorkspaceTests
             {
                 // Until the host has echoed the last line sent, then the pause itself.
                 for (var i = 0; i < 600 && !Echoed(sent); i++) await Task.Delay(100);
-                await Task.Delay(TimeSpan.FromSeconds(3));
+                await Task.Delay(TimeSpan.FromSeconds(5));
                 continue;
             }
             await process.StandardInput.WriteLineAsync(line);

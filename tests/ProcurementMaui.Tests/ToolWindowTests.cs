@@ -22,7 +22,7 @@ public class ToolWindowTests
         Assert.Contains("1  Keryx help — Dashboard", run.After("windows", 0));
         Assert.Contains("1  Keryx help — Sources", run.After("windows", 1));
         Assert.Contains("1  Keryx help — Help contents", run.After("windows", 2));
-        Assert.Contains("Imported past proposals", run.After("show", 0));
+        Assert.Contains("Imported past bids and RFIs", run.After("show", 0));
         Assert.DoesNotContain("Keryx help", run.After("windows", 3));
         Assert.Contains("HelpPage \"Notice browser\"", run.After("show", 1));
     }
