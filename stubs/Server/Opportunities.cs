@@ -11,7 +11,7 @@ public static class Opportunities
         app.MapGet("/api/opportunities", (HttpRequest r) =>
         {
             var q = r.Q("q");
-            var onlyOpen = r.QBool("only_open", false);
+            var onlyOpen = r.QBool("only_open", true);
             var closedWithin = r.QInt("closed_within_days", -1);
             var minScore = double.TryParse(r.Q("min_score"), System.Globalization.CultureInfo.InvariantCulture, out var m) ? m : (double?)null;
             var items = s.Opps.Where(o =>

@@ -99,9 +99,9 @@ public class BidWorkspaceTests
     {
         await using var server = await Server();
         var (run, _) = await RunAsync(server, OpenBid,
-            "menu Bid > Documents > Collect from buyer site", "menu Bid > Requirements > Find reqs (rules)", "@pause", "show");
+            "menu Bid > Documents > Collect from buyer site", "menu Bid > Requirements > Find reqs (rules)", "@pause", "show", "@pause", "show");
 
-        var shown = run.After("show");
+        var shown = run.Last("show");
         Assert.Contains("Extracted 11 new requirement(s)", shown);
         Assert.Contains("11 row(s)", shown);
     }

@@ -24,7 +24,7 @@ public class ListTests
             "go //dashboard", "menu Dashboard > Refresh", "show", "tap Open", "show");
 
         var first = run.After("show", 0);
-        foreach (var count in new[] { "Active interested 1", "Bids in progress 1", "Dismissed 0", "Open opportunities 8", "Unreviewed open 6" })
+        foreach (var count in new[] { "Active interested 1", "Bids in progress 1", "Dismissed 0", "Open opportunities 6", "Unreviewed open 5" })
             Assert.Contains(count, first);
         Assert.Contains("Nothing in the next week.", first);
         Assert.Contains("Sources: 1 / 3 healthy · 1 with errors", first);

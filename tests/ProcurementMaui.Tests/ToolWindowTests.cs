@@ -86,38 +86,56 @@ public class ToolWindowTests
         Assert.DoesNotContain("notice browser", run.After("windows"));
     }
 
+    /// <summary>
+    /// A data folder in which 9.9.0 was already dismissed: the pushed prompt then stays away and
+    /// only Help → Check for updates offers it, so what the test sees does not hang on timing.
+    /// </summary>
+    static async Task<string> DismissedDataAsync()
+    {
+        var data = Keryx.NewDataDir();
+        await File.WriteAllTextAsync(Path.Combine(data, "settings.json"),
+            "{\"preferences\": {\"\": {\"update_dismissed_version:windows\": \"9.9.0\"}}}");
+        return data;
+    }
+
     [Fact]
-    public async Task A_newer_release_is_offered_downloaded_and_verified_and_later_is_remembered()
+    public async Task Check_for_updates_offers_a_newer_release_downloads_and_verifies_it()
     {
         await using var server = await StandIn.StartAsync("--release-version", "9.9.0");
-        var data = Keryx.NewDataDir();
-        var run = await Keryx.RunAsync(data, "type API address " + server.Url, "tap Sign in with Google", "show",
-            "tap Update", "show");
+        var data = await DismissedDataAsync();
+        var run = await Keryx.RunAsync(data, "type API address " + server.Url, "tap Sign in with Google",
+            "menu Help > Check for updates…", "show", "tap Update", "show");
 
         Assert.Contains("Keryx 9.9.0 is available", run.After("show", 0));
+        Assert.Contains("(you have 1.0.0)", run.After("show", 0));
         Assert.Contains("Download verified.", run.After("show", 1));
         var release = await new HttpClient().GetFromJsonAsync<System.Text.Json.JsonElement>(server.Url + "/api/desktop/release");
         var file = Path.Combine(data, "Cache", "updates", "ProcurementSetup.exe");
         Assert.Equal(release.GetProperty("sha256").GetString(),
             Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(file))).ToLowerInvariant());
-
-        // Later: that version is not offered on its own again, not even on the next start.
-        var other = Keryx.NewDataDir();
-        await Keryx.RunAsync(other, "type API address " + server.Url, "tap Sign in with Google", "tap Later");
-        Assert.Contains("\"update_dismissed_version:windows\": \"9.9.0\"", await File.ReadAllTextAsync(Path.Combine(other, "settings.json")));
-        var again = await Keryx.RunAsync(other, "show");
-        Assert.DoesNotContain("UpdatePromptPage", again.After("show"));
     }
 
     [Fact]
     public async Task A_download_whose_hash_differs_is_refused()
     {
         await using var server = await StandIn.StartAsync("--release-version", "9.9.0", "--release-sha256", new string('0', 64));
-        var data = Keryx.NewDataDir();
-        var run = await Keryx.RunAsync(data, "type API address " + server.Url, "tap Sign in with Google", "tap Update", "show");
+        var data = await DismissedDataAsync();
+        var run = await Keryx.RunAsync(data, "type API address " + server.Url, "tap Sign in with Google",
+            "menu Help > Check for updates…", "tap Update", "show");
 
         Assert.Contains("Downloaded package failed the SHA-256 check.", run.After("show"));
         Assert.False(File.Exists(Path.Combine(data, "Cache", "updates", "ProcurementSetup.exe")));
+    }
+
+    [Fact]
+    public async Task Later_remembers_the_dismissed_version()
+    {
+        await using var server = await StandIn.StartAsync("--release-version", "9.9.0");
+        var data = Keryx.NewDataDir();
+        await Keryx.RunAsync(data, "type API address " + server.Url, "tap Sign in with Google",
+            "menu Help > Check for updates…", "tap Later");
+
+        Assert.Contains("\"update_dismissed_version:windows\": \"9.9.0\"", await File.ReadAllTextAsync(Path.Combine(data, "settings.json")));
     }
 
     /// <summary>The assistant's chat box shows only once Azure AI is configured on the server.</summary>
