@@ -125,7 +125,7 @@ public static class Requirements
                 }
                 else if (patch.Str("requirement_text") is { Length: > 0 })
                 {
-                    if (!dry) bid.Requirements.Add(Http.Merge(new Req { OpportunityId = id, Id = (int)s.NextId(), Category = "mandatory", Status = "open" }, patch));
+                    if (!dry) bid.Requirements.Add(Http.Merge(new Req { OpportunityId = id, Id = (int)s.NextId(), Category = "mandatory", Status = "unmet" }, patch));
                     added++;
                 }
             }
@@ -159,7 +159,7 @@ public static class Requirements
                 var text = item.Str("requirement_text");
                 if (string.IsNullOrWhiteSpace(text)) continue;
                 if (bid.Requirements.Any(q => string.Equals(q.RequirementText, text, StringComparison.OrdinalIgnoreCase))) { dupes++; continue; }
-                bid.Requirements.Add(Http.Merge(new Req { OpportunityId = id, Id = (int)s.NextId(), Category = "mandatory", Status = "open" }, item));
+                bid.Requirements.Add(Http.Merge(new Req { OpportunityId = id, Id = (int)s.NextId(), Category = "mandatory", Status = "unmet" }, item));
                 added++;
             }
             return Http.Json(new { message = $"Imported {added} requirement(s)" + (dupes > 0 ? $", skipped {dupes} already present." : ".") });
@@ -208,7 +208,7 @@ public static class Requirements
                 bid.Requirements.Add(new Req
                 {
                     OpportunityId = id, Id = (int)s.NextId(), RequirementText = text, ExternalRef = reference, PageRef = e.Label, SourceExcerpt = text,
-                    TableCode = reference?.Split('-')[0], Status = "open", SortOrder = bid.Requirements.Count + 1,
+                    TableCode = reference?.Split('-')[0], Status = "unmet", SortOrder = bid.Requirements.Count + 1,
                     Category = System.Text.RegularExpressions.Regex.IsMatch(text, @"\b(must|shall|required|mandatory)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? "mandatory" : "rated",
                 });
                 added++;

@@ -39,12 +39,12 @@ public class ShellTests
     {
         await using var server = await Server();
         var run = await Keryx.SignedInAsync(server,
-            "tap All", "show", "type Search road inspection", "show",
-            "tap Road inspection mobile app with GIS mapping", "show");
+            "tap All", "show", "type Search resident portal", "show",
+            "tap Municipal service request (311) and resident portal", "show");
 
         Assert.Contains("Snow clearing services", run.After("show", 0));
         var searched = run.After("show", 1);
-        Assert.Contains("Road inspection mobile app", searched);
+        Assert.Contains("Municipal service request (311)", searched);
         Assert.DoesNotContain("Snow clearing services", searched);
         Assert.Contains("/bid | BidWorkspacePage", run.After("show", 2));
     }
