@@ -392,6 +392,11 @@ public static class CursorRequirementPrompt
         {
             yield return xref;
         }
+        else
+        {
+            // Build labels a row without a ref "#Id", so the reply names it by its id.
+            yield return row.Id.ToString();
+        }
 
         if (table.Length > 0)
         {
