@@ -557,9 +557,6 @@ public sealed class ApiClient
     public Task<ProcurementSenderResultDto> AddProcurementSenderAsync(string sender) =>
         PostAsync<ProcurementSenderResultDto>("/api/settings/senders", new { sender });
 
-    public Task<ProcurementSenderResultDto> RemoveProcurementSenderAsync(string sender) =>
-        DeleteAsync<ProcurementSenderResultDto>($"/api/settings/senders/{Esc(sender)}");
-
     // ── Downloads and updates ───────────────────────────────────────────────
 
     public Task<DesktopReleaseDto> DesktopReleaseAsync(CancellationToken ct = default) =>

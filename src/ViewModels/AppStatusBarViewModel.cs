@@ -47,7 +47,7 @@ public partial class AppStatusBarViewModel : ObservableObject
             // Same rule as the Sources screen: only "ok" and "checking" count as healthy.
             MailIsHealthy = mail.State is "ok" or "checking";
 
-            var sources = (await _api.SourcesAsync()).ToList();
+            var sources = await _api.SourcesAsync();
             var newest = sources
                 .Select(s => s.Runtime?.LastSuccessAt)
                 .Where(t => !string.IsNullOrWhiteSpace(t))

@@ -17,12 +17,11 @@ public partial class BidWorkspaceViewModel
     /// The AI steps need Azure AI on the server; without it the user is told why nothing
     /// happens instead of getting a server error.
     /// </summary>
-    private async Task<bool> CanUseAiAsync(bool alert)
+    private async Task<bool> CanUseAiAsync()
     {
         if (AzureAiConfigured)
             return true;
-        if (alert)
-            await PageActions.AlertAsync("Azure AI", "Configure Azure AI in Settings on the server first.");
+        await PageActions.AlertAsync("Azure AI", "Configure Azure AI in Settings on the server first.");
         return false;
     }
 
@@ -93,14 +92,8 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task ProcessAndAssessDocsAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
-
-        await ProcessAndAssessDocsCoreAsync();
-    }
-
-    private async Task ProcessAndAssessDocsCoreAsync()
-    {
         await RunBusyAsync(async () =>
         {
             await ProcessDocsCoreAsync();
@@ -118,7 +111,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task EnrichAzureAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
         await RunBusyAsync(async () =>
         {
@@ -208,11 +201,6 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private void CloseDocViewer()
     {
-        ResetDocViewer();
-    }
-
-    private void ResetDocViewer()
-    {
         ShowDocViewer = false;
         DocViewerTitle = "";
         DocViewerText = "";
@@ -291,20 +279,15 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private void GoEvaluate() => SelectSection("evaluate");
 
-    [RelayCommand]
-    private async Task ExplainFitItemAsync(FitSnapshotRow? row)
-    {
-        if (row == null)
-            return;
-        await ExplainFitItemCoreAsync(row);
-    }
-
     /// <summary>
     /// Explains a Fit line from what the snapshot already knows: the AI's own explanation when
     /// it gave one, otherwise where the line came from.
     /// </summary>
-    private Task ExplainFitItemCoreAsync(FitSnapshotRow row)
+    [RelayCommand]
+    private void ExplainFitItem(FitSnapshotRow? row)
     {
+        if (row == null)
+            return;
         var side = row.Kind == "gap" ? "counts against the bid" : "counts for the bid";
         var origin = row.Source switch
         {
@@ -317,16 +300,10 @@ public partial class BidWorkspaceViewModel
         FitExplainText = string.IsNullOrWhiteSpace(row.Explanation)
             ? $"{row.Text}\n\nFrom {origin}; it {side}."
             : $"{row.Text}\n\n{row.Explanation.Trim()}";
-        return Task.CompletedTask;
     }
 
     [RelayCommand]
     private void HideFitExplain()
-    {
-        HideFitExplainCore();
-    }
-
-    private void HideFitExplainCore()
     {
         FitExplainText = "";
     }
@@ -335,7 +312,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task RefreshAiFitAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
         await RunBusyAsync(async () =>
         {
@@ -349,7 +326,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task ReassessOpportunityAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
         await RunBusyAsync(async () =>
         {
@@ -397,7 +374,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task GenerateOutlineAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
         await RunBusyAsync(async () =>
         {
@@ -414,7 +391,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task RedTeamAsync()
     {
-        if (!await CanUseAiAsync(true))
+        if (!await CanUseAiAsync())
             return;
         await RunBusyAsync(async () =>
         {

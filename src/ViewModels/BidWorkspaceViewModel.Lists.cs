@@ -234,7 +234,7 @@ public partial class BidWorkspaceViewModel
     }
 
     /// <summary>
-    /// Filters: all, review (not final yet), done (final), match, partial, gap (see Verdict),
+    /// Filters: all, review (not final yet), done (final), met, partial, gap (see Verdict),
     /// translations.
     /// English mirrors of French rows show only under Translations, so each requirement is
     /// listed once.
@@ -250,9 +250,9 @@ public partial class BidWorkspaceViewModel
         {
             "review" => rows.Where(r => !r.Finalized),
             "done" => rows.Where(r => r.Finalized),
-            "match" or "met" => rows.Where(r => Verdict(r) == "match"),
+            "met" => rows.Where(r => Verdict(r) == "match"),
             "partial" => rows.Where(r => Verdict(r) == "partial"),
-            "gap" or "unmet" => rows.Where(r => Verdict(r) == "gap"),
+            "gap" => rows.Where(r => Verdict(r) == "gap"),
             _ => rows
         };
 

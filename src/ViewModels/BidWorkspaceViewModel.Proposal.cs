@@ -23,10 +23,12 @@ public partial class BidWorkspaceViewModel
     {
         if (Workspace is null)
             return Task.CompletedTask;
-        // The filter change rebuilds FilteredRequirements through its hook, and the walk starts
-        // at the first row of that list.
-        ReqFilter = filter;
-        RefreshFilteredRequirements();
+        // A changed filter rebuilds FilteredRequirements through its hook; the same filter is
+        // rebuilt here, so rows settled since drop out. The walk starts at the first row.
+        if (ReqFilter == filter)
+            RefreshFilteredRequirements();
+        else
+            ReqFilter = filter;
         WalkIndex = 0;
         WalkMode = true;
         ShowWalkWhy = false;
@@ -278,46 +280,28 @@ public partial class BidWorkspaceViewModel
     // ---------------- Workspace stubs ----------------
 
     [RelayCommand]
-    private async Task AddOutlineAsync()
-    {
-        if (Workspace is null)
-            return;
-        var title = await PageActions.PromptAsync("Add outline section", "Section title", "");
-        if (string.IsNullOrWhiteSpace(title))
-            return;
-        await RunBusyAsync(async () =>
-        {
-            await _api.UpsertBidOutlineAsync(new { OpportunityId, Title = title.Trim(), Status = "todo", SortOrder = Outline.Count + 1 });
-            await ReloadAsync();
-        });
-    }
+    private Task AddOutlineAsync() => AddWorkspaceItemAsync("Add outline section", "Section title",
+        title => _api.UpsertBidOutlineAsync(new { OpportunityId, Title = title, Status = "todo", SortOrder = Outline.Count + 1 }));
 
     [RelayCommand]
-    private async Task AddComplianceAsync()
+    private Task AddComplianceAsync() => AddWorkspaceItemAsync("Add requirement", "Submission item (form, certificate, signature…)",
+        text => _api.UpsertBidComplianceAsync(new { OpportunityId, Requirement = text, Status = "missing" }));
+
+    [RelayCommand]
+    private Task AddQuestionAsync() => AddWorkspaceItemAsync("Add question", "Clarification question for the buyer",
+        text => _api.UpsertBidQuestionAsync(new { OpportunityId, Question = text, Status = "draft", SortOrder = Questions.Count + 1 }));
+
+    /// <summary>Asks for the new row's text, saves it with the trimmed text and reloads the workspace.</summary>
+    private async Task AddWorkspaceItemAsync(string title, string message, Func<string, Task> save)
     {
         if (Workspace is null)
             return;
-        var text = await PageActions.PromptAsync("Add requirement", "Submission item (form, certificate, signature…)", "");
+        var text = await PageActions.PromptAsync(title, message, "");
         if (string.IsNullOrWhiteSpace(text))
             return;
         await RunBusyAsync(async () =>
         {
-            await _api.UpsertBidComplianceAsync(new { OpportunityId, Requirement = text.Trim(), Status = "missing" });
-            await ReloadAsync();
-        });
-    }
-
-    [RelayCommand]
-    private async Task AddQuestionAsync()
-    {
-        if (Workspace is null)
-            return;
-        var text = await PageActions.PromptAsync("Add question", "Clarification question for the buyer", "");
-        if (string.IsNullOrWhiteSpace(text))
-            return;
-        await RunBusyAsync(async () =>
-        {
-            await _api.UpsertBidQuestionAsync(new { OpportunityId, Question = text.Trim(), Status = "draft", SortOrder = Questions.Count + 1 });
+            await save(text.Trim());
             await ReloadAsync();
         });
     }
@@ -370,7 +354,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task GenerateProposalDraftAsync()
     {
-        if (Workspace is null || !await CanUseAiAsync(true))
+        if (Workspace is null || !await CanUseAiAsync())
             return;
         var folder = EnsureLocalProposalFolder();
         SelectSection("draft");
@@ -411,7 +395,7 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task PolishProposalDraftAsync()
     {
-        if (Workspace is null || !await CanUseAiAsync(true))
+        if (Workspace is null || !await CanUseAiAsync())
             return;
         var row = SelectedProposalDoc;
         if (row is not { Editable: true } || !ProposalDocIsMarkdown)
@@ -443,22 +427,12 @@ public partial class BidWorkspaceViewModel
         }, "Polishing the draft…");
     }
 
-    /// <summary>
-    /// "like" keeps a phrasing, "dislike" bans it. The page's buttons pass no kind, so the user
-    /// picks it then.
-    /// </summary>
+    /// <summary>"like" keeps a phrasing, "dislike" bans it; the page and the Bid menu pass one of them.</summary>
     [RelayCommand]
     private async Task RecordVoiceAsync(string? kind)
     {
-        if (string.IsNullOrWhiteSpace(OpportunityId))
+        if (string.IsNullOrWhiteSpace(OpportunityId) || kind is not ("like" or "dislike"))
             return;
-        if (kind is not ("like" or "dislike"))
-        {
-            var pick = await PageActions.SheetAsync("Voice", "Keep this voice", "Never this phrasing");
-            if (pick is null)
-                return;
-            kind = pick == "Keep this voice" ? "like" : "dislike";
-        }
 
         var rule = await PageActions.PromptAsync(
             kind == "like" ? "Keep this voice" : "Never this phrasing",
@@ -480,15 +454,8 @@ public partial class BidWorkspaceViewModel
     [RelayCommand]
     private async Task StampProposalFlagAsync(string? flag)
     {
-        if (string.IsNullOrWhiteSpace(OpportunityId))
+        if (string.IsNullOrWhiteSpace(OpportunityId) || flag is not ("read" or "happy"))
             return;
-        if (flag is not ("read" or "happy"))
-        {
-            var pick = await PageActions.SheetAsync("Proposal", "Mark as read", "I am happy");
-            if (pick is null)
-                return;
-            flag = pick == "Mark as read" ? "read" : "happy";
-        }
 
         await RunBusyAsync(async () =>
         {

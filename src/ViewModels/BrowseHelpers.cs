@@ -22,15 +22,9 @@ public static class BrowseHelpers
         new("uk", "United Kingdom"),
     ];
 
-    /// <summary>Sort ids as the server takes them (sort_by).</summary>
-    public static IReadOnlyList<string> SortByOptions { get; } = ["relevance_score", "closing_date", "published_date"];
-
-    /// <summary>Sort directions as the server takes them (sort_dir).</summary>
-    public static IReadOnlyList<string> SortDirOptions { get; } = ["desc", "asc"];
-
     /// <summary>
-    /// The same sort ids with the names the sort menus show, for FilterBar's pickers (a Picker's
-    /// ItemsSource must be an IList, hence the read-only collections).
+    /// Sort ids as the server takes them (sort_by) with the names the sort menus show, for
+    /// FilterBar's pickers (a Picker's ItemsSource must be an IList, hence the read-only collections).
     /// </summary>
     public static ReadOnlyCollection<NamedOption> BrowseSortOptions { get; } = Array.AsReadOnly(new NamedOption[]
     {
@@ -39,11 +33,17 @@ public static class BrowseHelpers
         new("published_date", "Published date"),
     });
 
+    /// <summary>Sort directions as the server takes them (sort_dir), with their names.</summary>
     public static ReadOnlyCollection<NamedOption> DirOptions { get; } = Array.AsReadOnly(new NamedOption[]
     {
         new("desc", "Descending"),
         new("asc", "Ascending"),
     });
+
+    // The bare ids of the two lists above; declared after them, since static initialisers run in order.
+    public static IReadOnlyList<string> SortByOptions { get; } = BrowseSortOptions.Select(o => o.Id).ToArray();
+
+    public static IReadOnlyList<string> SortDirOptions { get; } = DirOptions.Select(o => o.Id).ToArray();
 
     /// <summary>
     /// Fills a source picker with "All sources" followed by the sources by name. New bids passes

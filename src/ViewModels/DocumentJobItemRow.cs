@@ -22,7 +22,6 @@ public sealed partial class DocumentJobItemRow : ObservableObject
 
     [ObservableProperty] private string _title = "";
     [ObservableProperty] private string _status = "";
-    [ObservableProperty] private string? _message;
     // Declared as partial properties (not fields) so the page's typed bindings can see them.
     [ObservableProperty] public partial string? Url { get; set; }
     [ObservableProperty] public partial string? SignupUrl { get; set; }
@@ -34,7 +33,6 @@ public sealed partial class DocumentJobItemRow : ObservableObject
         Title = dto.Title;
         State = dto.Status;
         Status = string.IsNullOrWhiteSpace(dto.Message) ? dto.Status : $"{dto.Status} — {dto.Message}";
-        Message = dto.Message;
         Url = dto.Url;
         SignupUrl = dto.SignupUrl;
         HasBuyer = dto.HasBuyer;

@@ -122,13 +122,13 @@ public sealed partial class DocumentJobViewModel : BaseViewModel
         StatusMessage = string.IsNullOrEmpty(StatusMessage) ? entry : StatusMessage + Environment.NewLine + entry;
     }
 
+    /// <summary>Written out rather than generated so the page's typed bindings can see it.</summary>
+    public IAsyncRelayCommand<string?> OpenLinkCommand { get; }
+
     /// <summary>
     /// Opens a link of the selected notice in the notice browser; without a parameter the first
     /// link the row has (buyer site, signup page, notice).
     /// </summary>
-    /// <summary>Written out rather than generated so the page's typed bindings can see it.</summary>
-    public IAsyncRelayCommand<string?> OpenLinkCommand { get; }
-
     private Task OpenLinkAsync(string? url)
     {
         var row = SelectedItem;

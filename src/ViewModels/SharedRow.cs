@@ -17,7 +17,7 @@ public sealed class SharedRow
     public string ReviewedAt { get; init; } = "";
     public string ClosingRelative { get; init; } = "";
 
-    /// <summary>"interested" shows as "Interested", "no_fit" as "No fit".</summary>
+    /// <summary>"interested" shows as "Interested", "no_fit" as "Didn't fit".</summary>
     public string StatusLabel => ReviewStatus switch
     {
         "" => "",

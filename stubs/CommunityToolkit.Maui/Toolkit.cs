@@ -15,37 +15,18 @@ namespace CommunityToolkit.Maui
 
 namespace CommunityToolkit.Maui.Storage
 {
-    public sealed record FileSaverResult(string? FilePath, Exception? Exception)
-    {
-        public bool IsSuccessful => Exception is null;
-    }
-
-    public interface IFileSaver
-    {
-        Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default);
-    }
-
     // No save dialog exists off a desktop shell, so the file goes to a "Saved" folder under the
-    // app's data directory and the result carries its path.
-    public sealed class FileSaver : IFileSaver
+    // app's data directory. A failure throws: the caller then falls back to its own copy.
+    public sealed class FileSaver
     {
-        public static IFileSaver Default { get; } = new FileSaver();
+        public static FileSaver Default { get; } = new();
 
-        public async Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default)
+        public async Task SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken)
         {
-            try
-            {
-                var dir = Path.Combine(FileSystem.Current.AppDataDirectory, "Saved");
-                Directory.CreateDirectory(dir);
-                var path = Path.Combine(dir, Path.GetFileName(fileName));
-                await using var file = File.Create(path);
-                await stream.CopyToAsync(file, cancellationToken);
-                return new FileSaverResult(path, null);
-            }
-            catch (Exception ex)
-            {
-                return new FileSaverResult(null, ex);
-            }
+            var dir = Path.Combine(FileSystem.Current.AppDataDirectory, "Saved");
+            Directory.CreateDirectory(dir);
+            await using var file = File.Create(Path.Combine(dir, Path.GetFileName(fileName)));
+            await stream.CopyToAsync(file, cancellationToken);
         }
     }
 }
@@ -64,59 +45,31 @@ namespace CommunityToolkit.Maui.Converters
 
 namespace CommunityToolkit.Maui.Behaviors
 {
-    // Runs Command when the named event of the attached element fires.
+    // Runs Command when the named event of the attached element fires. The caller binds Command
+    // with an explicit source, so the behavior keeps no BindingContext of its own.
     public sealed class EventToCommandBehavior : Behavior<VisualElement>
     {
         public static readonly BindableProperty CommandProperty =
             BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(EventToCommandBehavior));
 
-        public static readonly BindableProperty CommandParameterProperty =
-            BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(EventToCommandBehavior));
-
         public string EventName { get; set; } = "";
 
-        public ICommand? Command
-        {
-            get => (ICommand?)GetValue(CommandProperty);
-            set => SetValue(CommandProperty, value);
-        }
+        public ICommand? Command => (ICommand?)GetValue(CommandProperty);
 
-        public object? CommandParameter
-        {
-            get => GetValue(CommandParameterProperty);
-            set => SetValue(CommandParameterProperty, value);
-        }
-
-        EventInfo? _event;
-        Delegate? _handler;
-
+        // The program never removes the behavior, so it only attaches.
         protected override void OnAttachedTo(VisualElement bindable)
         {
             base.OnAttachedTo(bindable);
-            // Follow the element's context so a binding on Command resolves like the element's own.
-            BindingContext = bindable.BindingContext;
-            bindable.BindingContextChanged += OnBindingContextChanged;
-            _event = bindable.GetType().GetEvent(EventName)
+            var @event = bindable.GetType().GetEvent(EventName)
                 ?? throw new ArgumentException($"No event '{EventName}' on {bindable.GetType().Name}.");
             var method = typeof(EventToCommandBehavior).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance)!;
-            _handler = method.CreateDelegate(_event.EventHandlerType!, this);
-            _event.AddEventHandler(bindable, _handler);
+            @event.AddEventHandler(bindable, method.CreateDelegate(@event.EventHandlerType!, this));
         }
-
-        protected override void OnDetachingFrom(VisualElement bindable)
-        {
-            bindable.BindingContextChanged -= OnBindingContextChanged;
-            if (_event is not null && _handler is not null)
-                _event.RemoveEventHandler(bindable, _handler);
-            base.OnDetachingFrom(bindable);
-        }
-
-        void OnBindingContextChanged(object? sender, EventArgs e) => BindingContext = ((BindableObject)sender!).BindingContext;
 
         void OnEvent(object? sender, EventArgs e)
         {
-            if (Command?.CanExecute(CommandParameter) == true)
-                Command.Execute(CommandParameter);
+            if (Command?.CanExecute(null) == true)
+                Command.Execute(null);
         }
     }
 }

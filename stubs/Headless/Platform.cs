@@ -63,10 +63,9 @@ sealed class HeadlessPlatform(MainLoop loop, Dialogs dialogs) : IPlatformApplica
         Realise(window);
         window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) Realise(window); };
         window.ModalPushed += (_, e) => EnsureHandler(e.Modal, window);
-        // The new window takes the focus, as a newly shown desktop window does.
-        foreach (var other in Windows.Where(w => w != window && w.IsActivated).ToList()) ((IWindow)other).Deactivated();
         ((IWindow)window).Created();
-        ((IWindow)window).Activated();
+        // The new window takes the focus, as a newly shown desktop window does.
+        Activate(window);
         if (Windows.Count > 1) Console.WriteLine($"[host] window {IndexOf(window)} opened: {window.Title}");
         return window;
     }
@@ -99,7 +98,6 @@ sealed class HeadlessPlatform(MainLoop loop, Dialogs dialogs) : IPlatformApplica
         if (window.Page is not { } page) return;
         EnsureHandler(page, window);
         if (page is Shell shell) RealiseShell(shell, window);
-        else if (page is NavigationPage nav && nav.CurrentPage is { } top) EnsureHandler(top, window);
         foreach (var modal in window.Navigation.ModalStack) EnsureHandler(modal, window);
     }
 
@@ -170,18 +168,11 @@ sealed class HeadlessPlatform(MainLoop loop, Dialogs dialogs) : IPlatformApplica
         return window.Page is null ? null : Innermost(window.Page);
     }
 
-    static Page Innermost(Page page) => page switch
-    {
-        Shell shell => shell.CurrentPage ?? shell,
-        NavigationPage nav when nav.CurrentPage is not null => Innermost(nav.CurrentPage),
-        FlyoutPage flyout => Innermost(flyout.Detail),
-        TabbedPage tabs when tabs.CurrentPage is not null => Innermost(tabs.CurrentPage),
-        _ => page,
-    };
+    static Page Innermost(Page page) => page is Shell shell ? shell.CurrentPage ?? shell : page;
 }
 
-/// <summary>The application's handler: OpenWindow/CloseWindow/ActivateWindow requests, as the
-/// platform's ApplicationHandler maps them, go to the host.</summary>
+/// <summary>The application's handler: OpenWindow/CloseWindow requests, as the platform's
+/// ApplicationHandler maps them, go to the host.</summary>
 sealed class HeadlessApplicationHandler(HeadlessPlatform host) : ApplicationHandler(
     new PropertyMapper<IApplication, ApplicationHandler>(),
     new CommandMapper<IApplication, ApplicationHandler>
@@ -193,10 +184,6 @@ sealed class HeadlessApplicationHandler(HeadlessPlatform host) : ApplicationHand
         [nameof(IApplication.CloseWindow)] = (h, _, args) =>
         {
             if (args is Window window) ((HeadlessApplicationHandler)h).Host.CloseWindow(window);
-        },
-        [nameof(IApplication.ActivateWindow)] = (h, _, args) =>
-        {
-            if (args is Window window) ((HeadlessApplicationHandler)h).Host.Activate(window);
         },
         // Application.Quit(): the command loop ends after the current command.
         ["Terminate"] = (h, _, _) => ((HeadlessApplicationHandler)h).Host.ExitRequested = true,

@@ -11,28 +11,20 @@ static class Program
 {
     const string Usage =
         "commands: show | go ROUTE | tap TEXT [N] | type FIELD TEXT | pick FIELD ITEM | check FIELD on|off | " +
-        "menu Menu > Item | windows | window N | close | quit";
+        "menu Menu > Item | windows | window N | quit";
 
     static int Main(string[] args)
     {
-        string? dataDir = null;
+        // How long a command may keep the app busy before the next line is read.
         var maxWait = TimeSpan.FromSeconds(5);
+        // How long the app must stay quiet to count as idle (e.g. for Task.Delay debounces).
         var quiet = TimeSpan.FromMilliseconds(200);
-        for (var i = 0; i < args.Length; i++)
+        if (args is not ["--data", var data])
         {
-            switch (args[i])
-            {
-                case "--data" when i + 1 < args.Length: dataDir = args[++i]; break;
-                // How long a command may keep the app busy before the next line is read.
-                case "--wait" when i + 1 < args.Length: maxWait = TimeSpan.FromSeconds(double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture)); break;
-                // How long the app must stay quiet to count as idle (e.g. for Task.Delay debounces).
-                case "--quiet" when i + 1 < args.Length: quiet = TimeSpan.FromMilliseconds(double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture)); break;
-                default:
-                    Console.Error.WriteLine("usage: Headless [--data DIR] [--wait SECONDS] [--quiet MS]");
-                    return 2;
-            }
+            Console.Error.WriteLine("usage: Headless --data DIR");
+            return 2;
         }
-        dataDir = Path.GetFullPath(dataDir ?? DefaultDataDir());
+        var dataDir = Path.GetFullPath(data);
         Directory.CreateDirectory(dataDir);
 
         // The main thread becomes the UI thread: its loop, dispatcher and SynchronizationContext.
@@ -82,12 +74,6 @@ static class Program
         return 0;
     }
 
-    static string DefaultDataDir()
-    {
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return string.IsNullOrEmpty(local) ? Path.Combine(Environment.CurrentDirectory, ".keryx-data") : Path.Combine(local, "Keryx");
-    }
-
     /// <summary>The commands: each acts on the current window as a person at the screen would.</summary>
     sealed class Commands(HeadlessPlatform host, TimeSpan quiet, TimeSpan maxWait)
     {
@@ -118,8 +104,7 @@ static class Program
                 case "menu" when rest.Length > 0: Menu(rest); break;
                 case "windows": ListWindows(); break;
                 case "window" when int.TryParse(rest, out var n): SelectWindow(n); break;
-                case "close": CloseCurrent(); break;
-                case "quit" or "exit": return false;
+                case "quit": return false;
                 default: Console.WriteLine(Usage); break;
             }
             return true;
@@ -271,14 +256,6 @@ static class Program
             _selected = host.Windows[n];
             host.Activate(host.Windows[n]);
             Say($"window {n}: {host.Windows[n].Title}");
-        }
-
-        /// <summary>The window's own close button (title bar).</summary>
-        void CloseCurrent()
-        {
-            if (Current is not { } window) { Say("no window is open"); return; }
-            if (host.Windows.Count == 1) { Say("this is the last window; `quit` ends the app"); return; }
-            Microsoft.Maui.Controls.Application.Current!.CloseWindow(window);
         }
 
         /// <summary>

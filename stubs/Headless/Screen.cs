@@ -1,7 +1,6 @@
 // Stand-in for the platform host: no MAUI renderer runs on Linux, so this console program plays
 // the platform's part. This file is its screen and mouse: it turns the visible page into text and
 // finds the element a command names (by its text, placeholder, title, name or the label beside it).
-using System.Collections;
 using System.Runtime.CompilerServices;
 
 namespace ProcurementMaui.Headless;
@@ -14,17 +13,16 @@ sealed class Shown(Element element, string kind, string text, int depth)
     public string Kind { get; } = kind;
     public string Text { get; set; } = text;
     public int Depth { get; } = depth;
-    /// <summary>Names a field answers to: placeholder, title, x:Name (StyleId), AutomationId, label beside it.</summary>
+    /// <summary>Names a field answers to: placeholder, title, x:Name (StyleId), label beside it.</summary>
     public List<string> Names { get; } = [];
     public string Value { get; set; } = "";
     /// <summary>For a list item: the list and the item's data.</summary>
     public Element? List { get; init; }
     public object? Data { get; init; }
-    public int Index { get; init; }
     public bool Selected { get; init; }
 
     public bool IsTappable => Kind is "button" or "link" or "tap" or "item" or "radio" or "toolbar";
-    public bool IsField => Kind is "entry" or "editor" or "picker" or "check" or "switch" or "radio" or "date" or "time" or "slider" or "stepper";
+    public bool IsField => Kind is "entry" or "editor" or "picker" or "check" or "switch" or "radio" or "slider";
 }
 
 sealed class Screen
@@ -49,7 +47,6 @@ sealed class Screen
     static bool ShowsToolbar(Page page)
     {
         if (page.ToolbarItems.Count == 0) return false;
-        if (page.Parent is NavigationPage) return NavigationPage.GetHasNavigationBar(page);
         if (Ancestor<Shell>(page) is not { } shell) return false;
         // A page's own Shell.NavBarIsVisible wins over the shell's.
         return page.IsSet(Shell.NavBarIsVisibleProperty) ? Shell.GetNavBarIsVisible(page) : Shell.GetNavBarIsVisible(shell);
@@ -70,16 +67,10 @@ sealed class Screen
             case Button b:
                 output.Add(new Shown(b, "button", b.Text ?? "", depth) { Value = b.IsEnabled ? "" : "disabled" });
                 return;
-            case ImageButton ib:
-                output.Add(new Shown(ib, "button", ib.AutomationId ?? ib.Source?.ToString() ?? "image", depth) { Value = ib.IsEnabled ? "" : "disabled" });
-                return;
             case RadioButton r:
                 // Its text is its string content, else its value, else the label beside it.
                 var caption = r.Content as string ?? r.Value?.ToString() ?? NeighbourLabel(r, prefersNext: true) ?? "";
                 output.Add(Field(r, "radio", caption, r.IsChecked ? "on" : "off", depth, caption));
-                return;
-            case SearchBar s:
-                output.Add(Field(s, "entry", s.Placeholder ?? "", s.Text ?? "", depth, s.Placeholder));
                 return;
             case Entry en:
                 output.Add(Field(en, "entry", en.Placeholder ?? "", en.IsPassword && !string.IsNullOrEmpty(en.Text) ? new string('*', en.Text.Length) : en.Text ?? "", depth, en.Placeholder));
@@ -93,12 +84,6 @@ sealed class Screen
                 shown.Text = choices;
                 output.Add(shown);
                 return;
-            case DatePicker dp:
-                output.Add(Field(dp, "date", "", dp.Date?.ToString(dp.Format) ?? "", depth));
-                return;
-            case TimePicker tp:
-                output.Add(Field(tp, "time", "", tp.Time?.ToString() ?? "", depth));
-                return;
             case CheckBox c:
                 output.Add(Field(c, "check", "", c.IsChecked ? "on" : "off", depth));
                 return;
@@ -108,9 +93,6 @@ sealed class Screen
             case Slider sl:
                 output.Add(Field(sl, "slider", "", sl.Value.ToString("0.##"), depth));
                 return;
-            case Stepper st:
-                output.Add(Field(st, "stepper", "", st.Value.ToString("0.##"), depth));
-                return;
             case ProgressBar pb:
                 output.Add(new Shown(pb, "text", $"[progress {pb.Progress:P0}]", depth));
                 return;
@@ -119,9 +101,6 @@ sealed class Screen
                 return;
             case WebView web:
                 output.Add(new Shown(web, "text", "[web] " + WebSource(web), depth));
-                return;
-            case ListView lv:
-                WalkListView(lv, depth, output);
                 return;
             case ItemsView iv:
                 WalkItemsView(iv, depth, output);
@@ -144,7 +123,6 @@ sealed class Screen
         var beside = NeighbourLabel(e, prefersNext: toggle);
         if (toggle && beside is not null) shown.Names.Add(beside);
         if (!string.IsNullOrWhiteSpace(e.StyleId)) shown.Names.Add(e.StyleId);
-        if (e is VisualElement { AutomationId: { Length: > 0 } id }) shown.Names.Add(id);
         if (!toggle && beside is not null) shown.Names.Add(beside);
         shown.Names.RemoveAll(n => n.Length == 0);
         return shown;
@@ -190,64 +168,32 @@ sealed class Screen
     void WalkItemsView(ItemsView iv, int depth, List<Shown> output)
     {
         var data = iv.ItemsSource?.Cast<object>().ToList() ?? [];
-        var grouped = iv is GroupableItemsView { IsGrouped: true };
         var selectable = iv as SelectableItemsView;
-        var listLine = new Shown(iv, "list", $"[list, {(grouped ? $"{data.Count} groups" : $"{data.Count} items")}]", depth);
-        output.Add(listLine);
+        output.Add(new Shown(iv, "list", $"[list, {data.Count} items]", depth));
+        // The lists' empty views are views of their own (a label), shown when there is no item.
+        if (data.Count == 0 && iv.EmptyView is View empty) Walk(empty, depth + 1, output);
         var keep = new HashSet<object>();
-        if (iv is StructuredItemsView { Header: { } header } sh) Extra(iv, header, sh.HeaderTemplate, ("header", iv), depth + 1, output, keep);
-        if (data.Count == 0 && (iv.EmptyView ?? (object?)iv.EmptyViewTemplate) is { } empty)
-            Extra(iv, iv.EmptyView ?? "", iv.EmptyViewTemplate, ("empty", iv), depth + 1, output, keep);
-        var index = 0;
-        foreach (var entry in data)
-        {
-            if (grouped && entry is IEnumerable group and not string)
-            {
-                if (iv is GroupableItemsView { GroupHeaderTemplate: { } gh })
-                    Extra(iv, entry, gh, ("group", entry), depth + 1, output, keep);
-                foreach (var item in group) AddItem(item);
-            }
-            else AddItem(entry);
-        }
-        if (iv is StructuredItemsView { Footer: { } footer } sf) Extra(iv, footer, sf.FooterTemplate, ("footer", iv), depth + 1, output, keep);
-        Forget(iv, keep);
-
-        void AddItem(object item)
+        foreach (var item in data)
         {
             keep.Add(item);
-            var view = RealiseItem(iv, item, item, iv.ItemTemplate);
-            var selected = selectable is not null && (Equals(selectable.SelectedItem, item) || selectable.SelectedItems?.Contains(item) == true);
-            var line = new Shown(view, "item", "", depth + 1) { List = iv, Data = item, Index = index++, Selected = selected };
+            var view = RealiseItem(iv, item, iv.ItemTemplate);
+            var line = new Shown(view, "item", "", depth + 1) { List = iv, Data = item, Selected = Equals(selectable?.SelectedItem, item) };
             output.Add(line);
             var from = output.Count;
             Walk(view, depth + 2, output, itemRoot: true);
             line.Text = JoinText(output, from);
         }
+        Forget(iv, keep);
     }
 
-    /// <summary>A header, footer, group header or empty view: a string, a view, or data shown through a template.</summary>
-    void Extra(Element owner, object value, DataTemplate? template, object key, int depth, List<Shown> output, HashSet<object> keep)
-    {
-        if (template is null && value is string s) { output.Add(new Shown(owner, "label", s, depth)); return; }
-        if (template is null && value is View v) { Walk(v, depth, output); return; }
-        keep.Add(key);
-        Walk(RealiseItem(owner, key, value, template), depth, output);
-    }
-
-    Element RealiseItem(Element owner, object key, object item, DataTemplate? template)
+    Element RealiseItem(Element owner, object item, DataTemplate? template)
     {
         var cache = _realised.GetOrCreateValue(owner);
-        if (cache.TryGetValue(key, out var existing)) return existing;
-        if (template is DataTemplateSelector selector) template = selector.SelectTemplate(item, owner);
-        Element view = template?.CreateContent() switch
-        {
-            ViewCell cell => cell.View,
-            Element made => made,
-            _ => new Label { Text = item?.ToString() },
-        };
+        if (cache.TryGetValue(item, out var existing)) return existing;
+        Element view = template?.CreateContent() as Element ?? new Label { Text = item?.ToString() };
         view.BindingContext = item;
         owner.AddLogicalChild(view);
-        cache[key] = view;
+        cache[item] = view;
         return view;
     }
 
@@ -259,34 +205,6 @@ sealed class Screen
             owner.RemoveLogicalChild(cache[key]);
             cache.Remove(key);
         }
-    }
-
-    void WalkListView(ListView lv, int depth, List<Shown> output)
-    {
-        // ListView makes its cells in the core (TemplatedItems), with their item as context.
-        var cells = ((ITemplatedItemsView<Cell>)lv).TemplatedItems;
-        output.Add(new Shown(lv, "list", $"[list, {cells.Count} items]", depth));
-        if (lv.Header is string h) output.Add(new Shown(lv, "label", h, depth + 1));
-        var index = 0;
-        foreach (Cell cell in cells)
-        {
-            var line = new Shown(cell, "item", "", depth + 1) { List = lv, Data = cell.BindingContext, Index = index, Selected = Equals(lv.SelectedItem, cell.BindingContext) };
-            index++;
-            output.Add(line);
-            var from = output.Count;
-            switch (cell)
-            {
-                case ViewCell vc when vc.View is not null: Walk(vc.View, depth + 2, output); break;
-                case TextCell tc:
-                    output.Add(new Shown(tc, "label", tc.Text ?? "", depth + 2));
-                    if (!string.IsNullOrEmpty(tc.Detail)) output.Add(new Shown(tc, "label", tc.Detail, depth + 2));
-                    break;
-                case SwitchCell sc: output.Add(new Shown(sc, "label", $"{sc.Text}: {(sc.On ? "on" : "off")}", depth + 2)); break;
-                case EntryCell ec: output.Add(new Shown(ec, "label", $"{ec.Label} = {ec.Text}", depth + 2)); break;
-            }
-            line.Text = JoinText(output, from);
-        }
-        if (lv.Footer is string f) output.Add(new Shown(lv, "label", f, depth + 1));
     }
 
     // ── Printing ─────────────────────────────────────────────────────────────────────────
@@ -340,7 +258,7 @@ sealed class Screen
     {
         for (var p = e.Parent; p is not null; p = p.Parent)
         {
-            if (p is ItemsView or ListView or Page) return false;
+            if (p is ItemsView or Page) return false;
             if (p is View v && Taps(v).Any() && shown.Any(s => s.Kind == "tap" && ReferenceEquals(s.Element, p))) return true;
         }
         return false;
@@ -421,12 +339,6 @@ sealed class Screen
             case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                 list.SelectedItem = s.Data;
                 return null;
-            case SelectableItemsView list when list.SelectionMode == SelectionMode.Multiple:
-                if (!list.SelectedItems.Remove(s.Data!)) list.SelectedItems.Add(s.Data!);
-                return null;
-            case ListView lv:
-                lv.NotifyRowTapped(s.Index, s.Element as Cell);
-                return null;
             default:
                 return fired ? null : "the list does not select its items";
         }
@@ -437,7 +349,6 @@ sealed class Screen
         switch (s.Element)
         {
             case Entry en: en.Text = text; en.SendCompleted(); return null;
-            case SearchBar sb: sb.Text = text; ((ISearchBar)sb).SearchButtonPressed(); return null;
             case Editor ed: ed.Text = text; ed.SendCompleted(); return null;
             default: return "not a text field";
         }

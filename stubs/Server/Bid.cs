@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): the bid workspace endpoints.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -298,7 +299,7 @@ public static class BidEndpoints
             opportunity = s.Dto(o), notes = bid.Notes, files = s.Files.Where(f => f.OpportunityId == id),
             attachments = s.Attachments.Where(a => a.OpportunityId == id), chat = bid.Chat, azure_ai_configured = s.AzureConfigured,
             meta = bid.Meta, requirements = bid.Requirements, outline = bid.Outline, questions = bid.Questions, compliance = bid.Compliance,
-            pricing = Array.Empty<object>(), boilerplate = s.Boilerplate, stages = Store.Stages, cost = bid.Cost,
+            boilerplate = s.Boilerplate, stages = Store.Stages, cost = bid.Cost,
         };
     }
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): a notice's documents and their extracts.
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;

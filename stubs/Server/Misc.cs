@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): library, catalog, fit overview, portal help, buyer accounts, addons.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -118,7 +119,7 @@ public static class Misc
                 {
                     azure_configured = s.AzureConfigured, azure_endpoint = s.Setting("azure_ai_endpoint"), azure_deployment = s.Setting("azure_ai_deployment"),
                     catalog_source = (string?)catalog["source"], catalog_message = (string?)catalog["message"], inventory_captured_at = Store.Iso(s.FactsUpdatedAt),
-                    inventory_watermark = (string?)catalog["inventory_watermark"], inventory_needs_refresh = false, has_catalog_override = false, has_catalog_json = true,
+                    inventory_watermark = (string?)catalog["inventory_watermark"], inventory_needs_refresh = false,
                     capability_count = (int)catalog["capability_count"]!, fact_count = (int)catalog["fact_count"]!,
                     high_confidence_facts = s.TrustOps.Count(q => (string?)q["stance"] == "yes"),
                     fit_system_prompt = (string?)prompts["fit"], explain_system_prompt = (string?)prompts["explain"], triage_system_prompt = (string?)prompts["triage"],

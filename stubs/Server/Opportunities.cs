@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): notice lists, reviews, fit and triage.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

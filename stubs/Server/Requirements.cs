@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): a bid's requirement rows.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): relevance and catalog-fit scoring.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

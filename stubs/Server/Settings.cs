@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): the settings endpoints.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -86,14 +87,6 @@ public static class SettingsEndpoints
             if (!list.Contains(sender)) list.Add(sender);
             s.Settings["procurement_senders"] = new JsonArray(list.Select(x => (JsonNode)x).ToArray());
             return Http.Json(new { ok = true, senders = list, sender });
-        });
-
-        app.MapDelete("/api/settings/senders/{sender}", (string sender) =>
-        {
-            var list = Senders(s);
-            if (!list.Remove(sender.Trim().ToLowerInvariant())) throw new ApiError(404, $"\"{sender}\" is not a procurement sender.");
-            s.Settings["procurement_senders"] = new JsonArray(list.Select(x => (JsonNode)x).ToArray());
-            return Http.Json(new { ok = true, senders = list, removed = sender });
         });
     }
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): sources, fetching, activity and the log.
 using System.Text.Json.Nodes;
 
 namespace ProcurementServer;

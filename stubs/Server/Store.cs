@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): the in-memory state and its rows.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -77,7 +78,6 @@ public sealed class Extract
     public string? Error { get; set; }
     public string? LocalPath { get; set; }
     public string? ExtractedAt { get; set; }
-    public bool Skipped { get; set; }
     [JsonIgnore] public string OpportunityId { get; set; } = "";
     [JsonIgnore] public string Text { get; set; } = "";
     /// <summary>Set when a deeper read (Azure re-read or imported enrichment) replaced the text.</summary>
@@ -175,7 +175,6 @@ public sealed class BidMeta
     public Dictionary<string, object?> Scorecard { get; set; } = new();
     public List<JsonObject> Submission { get; set; } = new();
     public List<JsonObject> Competitors { get; set; } = new();
-    public Dictionary<string, object?> Addenda { get; set; } = new();
     public string? AssessmentMd { get; set; }
     public string? SteeringMd { get; set; }
 }
@@ -461,6 +460,5 @@ public sealed class Release
         };
         Record = package.DeepClone().AsObject();
         Record["windows"] = package;
-        Record["android"] = new JsonObject { ["available"] = false, ["platform"] = "android" };
     }
 }

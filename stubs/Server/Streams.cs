@@ -1,3 +1,4 @@
+// Part of the stand-in for the procurement back end (see Program.cs): sign-in, event streams, installer download.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -73,14 +74,15 @@ public sealed class JobHub
     }
 }
 
-/// <summary>Sign-in, the two event streams, the installer download and the plain pages.</summary>
+/// <summary>Sign-in, the two event streams, the installer download and its page.</summary>
 public static class Streams
 {
     static readonly TimeSpan KeepAlive = TimeSpan.FromSeconds(15);
 
     public static void Map(WebApplication app, Store s)
     {
-        app.MapMethods("/", ["GET", "HEAD"], () => Results.Text("Procurement back end (stand-in). Sign in from Keryx.\n"));
+        // The Connect page's reachability probe.
+        app.MapMethods("/", ["HEAD"], () => Results.Ok());
 
         // The browser lands here; the token goes back to the app's loopback callback.
         app.MapGet("/mobile/login/google", (HttpRequest r) =>
@@ -141,10 +143,8 @@ public static class Streams
             finally { s.Hub.Unsubscribe(id, ch); }
         });
 
-        app.MapGet("/download/procurement-setup.exe", (HttpResponse resp) =>
+        app.MapGet("/download/procurement-setup.exe", () =>
             Results.File(s.Release.Bytes, "application/vnd.microsoft.portable-executable", (string?)s.Release.Record["filename"] ?? "ProcurementSetup.exe"));
-
-        app.MapGet("/download/tenders.apk", () => Results.Json(new { detail = "No Android package is published." }, statusCode: 404));
 
         app.MapGet("/install", () => Results.Content(
             $"<!doctype html><html><body><h1>Keryx {s.Release.Version}</h1><p><a href=\"/download/procurement-setup.exe\">Download the Windows installer</a> " +
