@@ -72,6 +72,9 @@ sealed class MainLoop
             if (listener.Name != "HttpHandlerDiagnosticListener") return;
             listener.Subscribe(new Observer<KeyValuePair<string, object?>>(e =>
             {
+                // An event stream stays open for the app's life: it is no command's unfinished work.
+                if (e.Value?.GetType().GetProperty("Request")?.GetValue(e.Value) is HttpRequestMessage request
+                    && request.Headers.Accept.Any(a => a.MediaType == "text/event-stream")) return;
                 if (e.Key == "System.Net.Http.HttpRequestOut.Start") Interlocked.Increment(ref _httpInFlight);
                 else if (e.Key == "System.Net.Http.HttpRequestOut.Stop") { Interlocked.Decrement(ref _httpInFlight); Wake(); }
             }));

@@ -16,9 +16,9 @@ static class Program
     static int Main(string[] args)
     {
         // How long a command may keep the app busy before the next line is read.
-        var maxWait = TimeSpan.FromSeconds(5);
+        var maxWait = TimeSpan.FromSeconds(20);
         // How long the app must stay quiet to count as idle (e.g. for Task.Delay debounces).
-        var quiet = TimeSpan.FromMilliseconds(200);
+        var quiet = TimeSpan.FromMilliseconds(500);
         if (args is not ["--data", var data])
         {
             Console.Error.WriteLine("usage: Headless --data DIR");
