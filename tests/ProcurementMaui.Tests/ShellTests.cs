@@ -62,6 +62,18 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task The_status_bar_words_the_servers_health_and_its_documents_line_opens_the_job_window()
+    {
+        await using var server = await Server();
+        var run = await Keryx.SignedInAsync(server, "show", "tap Documents: idle", "windows");
+
+        var shown = run.After("show");
+        Assert.Contains("Gmail is not configured (Settings, Logins).", shown);
+        Assert.Contains("Sources: last checked 5 hours ago · 1 error", shown);
+        Assert.Contains("1  Keryx — document downloads", run.After("windows"));
+    }
+
+    [Fact]
     public async Task The_next_start_connects_by_itself_and_restores_the_last_route()
     {
         await using var server = await Server();
