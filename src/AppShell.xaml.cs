@@ -44,9 +44,6 @@ public partial class AppShell : Shell
             // CurrentPage is only set once the shell has loaded, so chrome cannot be attached in
             // the constructor.
             AppChromeHost.Ensure(CurrentPage, _services);
-            // The one update check of the run waits for the shell, so an update prompt has a page
-            // to show on. Not awaited; it fails silently and the release stream retries.
-            _ = _services.GetService<AppUpdateService>()?.CheckOnStartupAsync();
         };
     }
 

@@ -129,6 +129,10 @@ public partial class ConnectViewModel : BaseViewModel
             ? NavigationMemory.Normalize(pending)
             : _updates.LastRememberedRoute() ?? "//dashboard";
         await Shell.Current.GoToAsync(route);
+        // The one update check of the run waits until the server is known and the restored screen
+        // stands, so no navigation drops its prompt. Not awaited; it fails silently and the
+        // release stream retries.
+        _ = _updates.CheckOnStartupAsync();
     }
 
     private static async Task<string?> ReadSavedTokenAsync()

@@ -1,5 +1,5 @@
 // Stand-in for the platform host: no MAUI renderer runs on Linux, so this console program plays
-// the platform's part (see /work/shared/CONVENTIONS.md, "The start: the headless host"). It
+// the platform's part (see the README's Start section). It
 // installs the Essentials, the dispatcher and the dialog answers, starts the app as the Windows
 // head does (MauiProgram.CreateMauiApp, the App's window with its AppShell), and then stands in
 // for the screen, mouse and keyboard: commands are read from standard input, one a line.

@@ -38,11 +38,11 @@ public static class BidEndpoints
             return Http.Json(meta);
         });
 
-        app.MapPost("/api/bid/{id}/cost", async (string id, HttpRequest r) =>
+        app.MapPost("/api/bid/{id}/cost", (string id) =>
         {
             var o = Opportunities.Need(s, id);
             var bid = s.BidFor(id);
-            bid.Cost = Cost(s, o, (await r.Body()).Bool("use_ai", false));
+            bid.Cost = Cost(s, o);
             s.Write("bid", $"{o.Title}: cost {(string?)bid.Cost["summary"]}");
             return Http.Json(bid.Cost);
         });
@@ -328,7 +328,7 @@ public static class BidEndpoints
     static string Cell(string? text) => (text ?? "").Replace("|", "/").Replace('\n', ' ');
     static IEnumerable<string> Quoted(string text) => Regex.Matches(text, "[\"'“‘]([^\"'”’]{2,})[\"'”’]").Select(m => m.Groups[1].Value);
 
-    static JsonObject Cost(Store s, Opp o, bool useAi)
+    static JsonObject Cost(Store s, Opp o)
     {
         var text = o.Description + "\n" + s.DocumentText(o.Id);
         var sentences = Regex.Split(text, @"(?<=[.!?])\s+|\n").Where(x => Regex.IsMatch(x, @"\bfee\b", RegexOptions.IgnoreCase)).Select(x => x.Trim()).Distinct().ToList();
@@ -347,7 +347,8 @@ public static class BidEndpoints
             ["cost"] = new JsonObject
             {
                 ["document_fee"] = doc, ["document_fee_refundable"] = refundable, ["registration_fee"] = reg, ["currency"] = "CAD",
-                ["basis"] = useAi ? "notice text and processed documents (read as for AI)" : "notice text and processed documents",
+                // A fee read from the text is stated in the documents; with none, the basis is not established.
+                ["basis"] = doc is null && reg is null ? "" : "stated-in-documents",
                 ["notes"] = new JsonArray(), ["evidence"] = new JsonArray(sentences.Select(x => (JsonNode)x).ToArray()), ["summary"] = summary, ["generated_at"] = now,
             },
             ["summary"] = summary, ["generated_at"] = now, ["error"] = "",

@@ -19,14 +19,14 @@ public static class Sources
         app.MapDelete("/api/sources/{id}", (string id) =>
         {
             var src = s.Sources.FirstOrDefault(x => x.Id == id) ?? throw new ApiError(404, $"No source \"{id}\".");
+            // The source stays listed: its notices and their data go, and its status is cleared.
             var ids = s.Opps.Where(o => o.Source == id).Select(o => o.Id).ToHashSet();
-            s.Sources.Remove(src);
+            src.Runtime = null;
             s.Opps.RemoveAll(o => ids.Contains(o.Id));
-            s.Pending.RemoveAll(p => (string?)p["source"] == id);
             s.Attachments.RemoveAll(a => ids.Contains(a.OpportunityId));
             s.Extracts.RemoveAll(e => ids.Contains(e.OpportunityId));
             foreach (var oid in ids) { s.Reviews.Remove(oid); s.Starred.Remove(oid); s.Bids.Remove(oid); }
-            var message = $"Removed {src.Name} and its {ids.Count} opportunit{(ids.Count == 1 ? "y" : "ies")}.";
+            var message = $"Removed the stored data of {src.Name}: {ids.Count} opportunit{(ids.Count == 1 ? "y" : "ies")}.";
             s.Write("sources", message);
             return Http.Json(new { deleted = ids.Count, message });
         });

@@ -2,7 +2,8 @@ namespace ProcurementMaui.Tests;
 
 /// <summary>
 /// The bid workspace page: opening a notice, the route's section, the section strip and process
-/// steps, a fit row's explanation, and a proposal draft edited and saved in the editor.
+/// steps, the status line in the sections without the document panels, a fit row's explanation,
+/// and a proposal draft edited and saved in the editor.
 /// </summary>
 public class BidPageTests
 {
@@ -45,6 +46,17 @@ public class BidPageTests
         Assert.Contains("[picker Section] = Fit", run.After("show", 2));
         Assert.Contains("[picker 投标决策]", run.After("show", 2));
         Assert.Contains("[button] Walk the gaps", run.After("show", 3));
+    }
+
+    [Fact]
+    public async Task The_status_line_shows_in_Overview_and_Requirements()
+    {
+        await using var server = await Server();
+        var (run, _) = await RunAsync(server, "go bid?id=cb-2291&section=overview", "tap Add note", "show",
+            "pick Section Requirements", "tap Evaluate ▾", "tap Paste Cursor reply", "type Cursor reply (JSON) looks good", "tap Apply reply", "show");
+
+        Assert.Contains("Write the note first.", run.After("show", 0));
+        Assert.Contains("No ref | Y/C/N/D | comment lines found in the paste", run.After("show", 1));
     }
 
     [Fact]

@@ -84,13 +84,14 @@ public class BidWorkspaceTests
     public async Task A_bid_opens_with_its_overview_scores_cost_and_pack_folder()
     {
         await using var server = await Server();
-        var (run, root) = await RunAsync(server, OpenBid, "show");
+        var (run, root) = await RunAsync(server, OpenBid, "show", "tap Refresh cost", "show");
 
         var shown = run.After("show");
         Assert.Contains("Halton Regional Water Services · CanadaBuys", shown);
         Assert.Contains("Rules  92  high", shown);
         Assert.Contains("WS-2291", shown);
         Assert.Contains("Cost to bid not checked", shown);
+        Assert.Contains("Stated in the notice or documents", run.After("show", 1));
         Assert.Single(Directory.GetFiles(root, "README.md", SearchOption.AllDirectories));
     }
 
@@ -173,7 +174,7 @@ public class BidWorkspaceTests
         await using var server = await Server();
         var (run, _) = await RunAsync(server, "go bid?id=cb-2291&section=evaluate", "tap Load ▾", "tap Add requirement", "The system shall export work orders",
             "tap Evaluate ▾", "tap Cursor prompt", "tap Evaluate ▾", "tap Paste Cursor reply", "type Cursor reply (JSON) #1009 | Y | Exports via REST",
-            "tap Apply reply", "pick Section Documents", "show");
+            "tap Apply reply", "show");
 
         var shown = run.After("show");
         Assert.Contains("Remaining to respond: 1\n  \n  ### 1. #1009", shown);

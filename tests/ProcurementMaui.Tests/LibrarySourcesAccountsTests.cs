@@ -65,7 +65,7 @@ public class LibrarySourcesAccountsTests
     }
 
     [Fact]
-    public async Task Removing_a_source_after_confirming_takes_its_notices_out_of_All()
+    public async Task Removing_a_source_after_confirming_takes_its_notices_out_of_All_and_keeps_it_with_its_status_cleared()
     {
         await using var server = await Server();
         var run = await Keryx.SignedInAsync(server, "go all", "show",
@@ -73,6 +73,7 @@ public class LibrarySourcesAccountsTests
 
         Assert.Contains("Enterprise asset management system for water", run.After("show", 0));
         Assert.Matches(@"Removed [1-9]\d* opportunities from CanadaBuys", run.After("show", 1));
+        Assert.Contains("- CanadaBuys\n    active\n    Public feed; no login needed.\n    —\n    —\n    0\n", run.After("show", 1));
         Assert.DoesNotContain("Enterprise asset management system for water", run.After("show", 2));
     }
 
