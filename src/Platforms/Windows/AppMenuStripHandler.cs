@@ -9,6 +9,16 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using WinVirtualKey = global::Windows.System.VirtualKey;
 using WinModifiers = global::Windows.System.VirtualKeyModifiers;
+// MAUI's implicit usings (Microsoft.Maui.Controls, Microsoft.Maui.Graphics) hold these names too;
+// the handler builds the WinUI ones.
+using MenuBar = Microsoft.UI.Xaml.Controls.MenuBar;
+using MenuBarItem = Microsoft.UI.Xaml.Controls.MenuBarItem;
+using MenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
+using MenuFlyoutSubItem = Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem;
+using MenuFlyoutSeparator = Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator;
+using KeyboardAccelerator = Microsoft.UI.Xaml.Input.KeyboardAccelerator;
+using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
+using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace ProcurementMaui.Platforms.Windows;
 
