@@ -344,7 +344,11 @@ public sealed class AppUpdateService : IDisposable
         try
         {
             var promptKey = AppUpdatePlatform.PromptKey(platform, remote);
-            if (string.Equals(_promptedVersion, promptKey, StringComparison.OrdinalIgnoreCase)) return;
+            // An absolute navigation (the auto-connect's) clears the modal stack: a prompt it closed
+            // no longer counts as shown.
+            var promptOpen = await MainThread.InvokeOnMainThreadAsync(() =>
+                Shell.Current?.Navigation.ModalStack.OfType<Views.UpdatePromptPage>().Any() == true);
+            if (promptOpen && string.Equals(_promptedVersion, promptKey, StringComparison.OrdinalIgnoreCase)) return;
             var shown = await ShowPromptAsync(check);
             if (shown) _promptedVersion = promptKey;
         }
