@@ -65,11 +65,13 @@ public partial class App : Application
                 return false;
             }
         }
-        catch (HttpRequestException)
+        catch (HttpRequestException ex) when (ex.StatusCode is not null)
         {
             // Reached the API but with an unexpected redirect/auth code — not
             // an offline condition. Let the caller proceed; subsequent pages
-            // surface real status codes via the normal error path.
+            // surface real status codes via the normal error path. Refused
+            // connections and DNS failures carry no status code and fall
+            // through to the offline route below.
             return false;
         }
         catch
@@ -141,14 +143,6 @@ public partial class App : Application
         // page offers either "log in with credentials" or "continue without
         // login" which both produce a usable state.
         var token = await ApiSettings.GetTokenAsync();
-        // With no token the method returns here. That means the refresh and dev-login blocks
-        // further down only run once a token already exists.
-        if (string.IsNullOrWhiteSpace(token))
-        {
-            // The route goes to login rather than leaving each page to fail with a 401.
-            await Shell.Current.GoToAsync("//login");
-            return;
-        }
 
         // Three-tier failover for MikeChat / general chat memory loss. Slice 1 is
         // the accessToken-mirrored-to-Keychain backstop (already cached in `token`
@@ -159,8 +153,7 @@ public partial class App : Application
         // Cold-start blank is inexcusable — everything else on the accountant's
         // critical path is behind a login bounce.
         var bootToken = await ApiSettings.GetTokenAsync();
-        // The token is read again instead of reusing `token`. In this path both reads come after
-        // the same check, so they hold the same value.
+        // The token is read again instead of reusing `token`; both reads hold the same value.
         var bootRefresh = await ApiSettings.GetRefreshTokenAsync();
         var bootUserId = await ApiSettings.GetUserIdAsync();
         // The refresh attempt needs both an empty access token and a stored refresh token. A
@@ -224,6 +217,14 @@ public partial class App : Application
             }
         }
 
+        // Tier 3: with no token after the refresh and dev-login tiers, the route goes to login
+        // rather than leaving each page to fail with a 401.
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            await Shell.Current.GoToAsync("//login");
+            return;
+        }
+
         // iOS-style cache-first launch.
         //
         // LaunchCache.InitializeAsync() runs entirely in the background:
@@ -254,11 +255,15 @@ public partial class App : Application
                 // launch mode lasts as long as the refresh plus 15s.
                 await Task.Delay(TimeSpan.FromSeconds(15));
                 LaunchCache.SetLaunchMode(false);
-                // If any earlier step throws, the catch skips this line and also skips turning
-                // launch mode off.
+                // If any earlier step throws, the catch skips this line; it turns launch mode off.
                 LaunchCache.Cleanup();
             }
-            catch { /* non-fatal: cold start still works against whatever disk caches exist */ }
+            catch
+            {
+                // non-fatal: cold start still works against whatever disk caches exist, and
+                // later cache reads no longer pay the launch-mode cost.
+                LaunchCache.SetLaunchMode(false);
+            }
         });
     }
 }

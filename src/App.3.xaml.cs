@@ -197,16 +197,18 @@ public partial class App : Application
             if (winform?.Page is not null)
             {
                 var threadDocument = $"Thread technical data:\n{ex}";
-                // The continuation runs on the captured UI context, so shutdown starts only after
-                // the user dismisses the alert.
-                _ = winform.Page.DisplayAlert(
-                    title,
-                    "Application encountered a failure and will close.",
-                    "Exit",
-                    threadDocument)
-                    .ContinueWith(
-                        _ => TryUserInitiatedShutdown(),
-                        TaskScheduler.FromCurrentSynchronizationContext());
+                // The alert is shown from the page's UI thread, since a crash may be reported from a
+                // thread with no synchronization context; shutdown starts only after the user
+                // dismisses it. The dump is part of the message, under the single Exit button.
+                var page = winform.Page;
+                page.Dispatcher.Dispatch(async () =>
+                {
+                    await page.DisplayAlert(
+                        title,
+                        "Application encountered a failure and will close.\n\n" + threadDocument,
+                        "Exit");
+                    TryUserInitiatedShutdown();
+                });
                 return;
             }
 

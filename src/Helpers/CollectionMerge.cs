@@ -32,10 +32,10 @@ public static class CollectionMerge
                 if (i <= target.Count) target.Insert(Math.Min(i, target.Count), item);
                 else target.Add(item);
             }
-            else if (!ReferenceEquals(target[existing], item))
+            else if (typeof(T).IsValueType ? !Equals(target[existing], item) : !ReferenceEquals(target[existing], item))
             {
-                // Replaced only for a different instance, which avoids redundant change
-                // notifications.
+                // Replaced only for a different instance (a different value for value types, which
+                // have no identity), which avoids redundant change notifications.
                 target[existing] = item;
             }
         }

@@ -63,8 +63,8 @@ public static class CursorRequirementPrompt
             sb.AppendLine($"### {i}. {refLabel}");
             if (!string.IsNullOrWhiteSpace(r.Priority) || !string.IsNullOrWhiteSpace(r.Category))
             {
-                // Priority wins over Category when both are set.
-                sb.AppendLine($"Priority: {NullDash(r.Priority ?? r.Category)}");
+                // Priority wins over Category when both are set; a blank Priority counts as unset.
+                sb.AppendLine($"Priority: {NullDash(string.IsNullOrWhiteSpace(r.Priority) ? r.Category : r.Priority)}");
             }
 
             var scope = string.Join(" / ", new[] { r.TableCode, r.Module }.Where(s => !string.IsNullOrWhiteSpace(s)));

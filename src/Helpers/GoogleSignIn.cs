@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Linq;
 
@@ -44,7 +45,9 @@ public static class GoogleSignIn
         try
         {
             // The callback is escaped as a whole so its "://" and port survive as one query value.
-            var callback = Uri.EscapeDataString(callbackPrefix);
+            // It carries a state value of this sign-in's own, which the redirect brings back.
+            var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            var callback = Uri.EscapeDataString(callbackPrefix + "?state=" + state);
             var url = baseUrl + "/mobile/login/google?callback=" + callback;
             await Launcher.Default.OpenAsync(url);
 
@@ -63,6 +66,10 @@ public static class GoogleSignIn
             // stopped.
             var context = await contextTask;
             var result = ParseQuery(context.Request.Url?.Query ?? "");
+            // A request without that state value was not sent by the site's redirect, so its token
+            // is not taken and the sign-in counts as not finished.
+            if (!result.TryGetValue("state", out var returned) || returned != state)
+                result.Remove("token");
             // The response is written before returning so the browser tab shows a result and does
             // not hang.
             WriteClosePage(context.Response, result.ContainsKey("token"));

@@ -18,7 +18,9 @@ public static class PageActions
     public static Task<string?> SheetAsync(string title, params string[] buttons)
         => SheetAsync(title, null, buttons);
 
-    public static async Task<string?> SheetAsync(string title, string? destroy, params string[] buttons)
+    // Not params: with both overloads expanded, C# prefers the one with more parameters, so plain
+    // labels would make the first one the destructive button.
+    public static async Task<string?> SheetAsync(string title, string? destroy, string[] buttons)
     {
         var page = HostPage();
         if (page is null)

@@ -304,6 +304,8 @@ public sealed class AppUpdateService : IDisposable
             var expectedHash = pkg.Sha256.Trim().ToLowerInvariant();
             if (!string.Equals(hash, expectedHash, StringComparison.OrdinalIgnoreCase))
             {
+                // The hashing stream is closed first: Windows refuses to delete a file still open.
+                await fs.DisposeAsync();
                 try { File.Delete(dest); } catch { /* ignore */ }
                 throw new InvalidOperationException("Downloaded package failed the SHA-256 check.");
             }

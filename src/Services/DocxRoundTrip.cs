@@ -141,9 +141,9 @@ public static class DocxRoundTrip
         // one-item lists. Nesting level is not read.
         if (blockTag == "li")
         {
-            // Any numbering id above zero counts as ordered; the numbering definition is not
-            // consulted.
-            var ordered = IsNumbered(paragraph);
+            // The numbering definition of the paragraph's level decides: a bullet format is
+            // unordered, any other format ordered.
+            var ordered = IsNumbered(paragraph, main);
             html.Append(ordered ? "<ol><li>" : "<ul><li>");
             WriteRuns(html, paragraph, main, media);
             html.Append(ordered ? "</li></ol>" : "</li></ul>");
@@ -308,10 +308,18 @@ public static class DocxRoundTrip
     static bool LooksLikeList(Paragraph paragraph) =>
         paragraph.ParagraphProperties?.NumberingProperties?.NumberingId is not null;
 
-    static bool IsNumbered(Paragraph paragraph)
+    static bool IsNumbered(Paragraph paragraph, MainDocumentPart? main)
     {
-        var id = paragraph.ParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value;
-        return id is > 0;
+        var numbering = paragraph.ParagraphProperties?.NumberingProperties;
+        var id = numbering?.NumberingId?.Val?.Value;
+        var definitions = main?.NumberingDefinitionsPart?.Numbering;
+        var abstractId = definitions?.Elements<NumberingInstance>()
+            .FirstOrDefault(n => n.NumberID?.Value == id)?.AbstractNumId?.Val?.Value;
+        var level = numbering?.NumberingLevelReference?.Val?.Value ?? 0;
+        var format = definitions?.Elements<AbstractNum>()
+            .FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId)?.Elements<Level>()
+            .FirstOrDefault(l => l.LevelIndex?.Value == level)?.NumberingFormat?.Val?.Value;
+        return id is > 0 && format != NumberFormatValues.Bullet;
     }
 
     /// <summary>

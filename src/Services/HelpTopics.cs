@@ -194,7 +194,7 @@ internal static class HelpTopics
 
         ## Related
         - Bid workspace Similar — past packs next to related notices
-        - Proposals folder — the source packs under `zallavo-docs\\proposals`
+        - Proposals folder — the source packs under `zallavo-docs\proposals`
         """;
 
     private const string Settings = """
@@ -236,7 +236,7 @@ internal static class HelpTopics
         Base URL is normally https://tenders.example. Leave it unless you were told otherwise.
 
         ## Folders
-        - **Use Zallavo repo** — packs under `zallavo-docs\\proposals\\selvizo\\{name}\\`
+        - **Use Zallavo repo** — packs under `zallavo-docs\proposals\selvizo\{name}\`
         - **Documents fallback** — for machines without that checkout
         - File → Open proposals folder jumps to the same root
 

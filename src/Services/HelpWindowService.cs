@@ -16,8 +16,8 @@ public sealed class HelpWindowService
     private Microsoft.Maui.Controls.Window? _window;
     private HelpViewModel? _vm;
     /// <summary>
-    /// Holds "contents" or "about" while either is shown pinned; empty means the window follows
-    /// page navigation.
+    /// Holds the id of the topic shown pinned (contents and about always pin); empty means the
+    /// window follows page navigation.
     /// </summary>
     private string _pinnedTopic = "";
 
@@ -44,13 +44,13 @@ public sealed class HelpWindowService
         return OpenAsync(topic);
     }
 
-    /// <summary>Page-sync hook: follow navigation while the window is open, unless the contents
-    /// or about page is pinned.</summary>
+    /// <summary>Page-sync hook: follow navigation while the window is open, unless a topic is
+    /// pinned.</summary>
     public Task FollowAsync(string topicId)
     {
         if (!IsOpen)
             return Task.CompletedTask;
-        if (_pinnedTopic is "contents" or "about")
+        if (_pinnedTopic.Length > 0)
             return Task.CompletedTask;
         return ShowAsync(topicId, pin: false);
     }

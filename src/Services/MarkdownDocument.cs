@@ -65,9 +65,9 @@ public static class MarkdownDocument
             return null;
         if (!Uri.TryCreate(src, UriKind.Absolute, out var uri))
             return null;
-        // LocalPath can still hold percent escapes such as %20, so it is unescaped to get a usable
-        // file path.
-        return Uri.UnescapeDataString(uri.LocalPath);
+        // LocalPath is already unescaped (%20 is a space); unescaping again would change a name
+        // that holds a percent sign.
+        return uri.LocalPath;
     }
 
     /// <summary>Copy any data-URI or file images found in the HTML into <paramref name="mediaDirectory"/>
@@ -85,12 +85,12 @@ public static class MarkdownDocument
             if (filePath is not null && File.Exists(filePath))
                 return CopyIntoMedia(filePath, mediaDirectory);
             // Only non-absolute sources are tried relative to the media folder's parent, so
-            // media/x.png resolves beside the document.
+            // media/x.png resolves beside the document; a file outside media/ is copied in.
             if (!Uri.TryCreate(src, UriKind.Absolute, out var abs))
             {
                 var maybeRel = Path.GetFullPath(Path.Combine(mediaDirectory, "..", src.Replace('/', Path.DirectorySeparatorChar)));
                 if (File.Exists(maybeRel))
-                    return ToRelativeMedia(maybeRel, mediaDirectory);
+                    return CopyIntoMedia(maybeRel, mediaDirectory);
             }
             // Sources that cannot be resolved, such as http links or missing files, stay as they
             // are.
@@ -164,10 +164,9 @@ public static class MarkdownDocument
 
     private static string ToRelativeMedia(string filePath, string mediaDirectory)
     {
-        var fileName = Path.GetFileName(filePath);
-        // Only the file name is kept, so a file from a media subfolder maps to media/name, which
-        // points at the top level.
-        return "media/" + fileName;
+        // The path below the media folder is kept, so a file from a media subfolder maps to
+        // media/sub/name.
+        return "media/" + Path.GetRelativePath(mediaDirectory, filePath).Replace('\\', '/');
     }
 
     private static string MimeFromExt(string ext) => ext.ToLowerInvariant() switch

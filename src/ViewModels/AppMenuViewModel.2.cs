@@ -486,9 +486,9 @@ public partial class AppMenuViewModel : ObservableObject
         var choice = await PageActions.SheetAsync(
             "Check addenda",
             null,
-            "Select all synced and check",
+            ["Select all synced and check",
             "Check selected synced only",
-            "Select all synced only");
+            "Select all synced only"]);
 
         // Dismissing the sheet returns null or "", which is treated like Cancel.
         if (choice is null or "" or "Cancel")
@@ -553,9 +553,9 @@ public partial class AppMenuViewModel : ObservableObject
         var choice = await PageActions.SheetAsync(
             "Write proposal",
             null,
-            "CLI — reasoned draft for Codex",
+            ["CLI — reasoned draft for Codex",
             "CLI + Codex — writer + reviewer handoff",
-            "Desktop — drafted by Konio in the app");
+            "Desktop — drafted by Konio in the app"]);
 
         // Checked before the switch, so cancelling creates no files.
         if (choice is null or "" or "Cancel")

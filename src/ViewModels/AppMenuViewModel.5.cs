@@ -89,7 +89,7 @@ public partial class AppMenuViewModel : ObservableObject
     [RelayCommand] private async Task LibrarySaveAsync()
     {
         try { await Services.ScoutUi.RunLibrarySaveAsync(); }
-        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Menu] LIBRARY SAVE failed: {ex.Message}"); }
+        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Menu] LIBRARY SAVE failed: {ex.Message}"); await Helpers.PageActions.AlertAsync("Library save failed", ex.Message); }
     }
 
     [RelayCommand] private async Task LibraryAddNoteAsync()

@@ -35,7 +35,9 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         var idChanged = string.IsNullOrWhiteSpace(_loadedId);
         if (IsBusy || !idChanged)
         {
-            await ApplyWorkspaceAsync();
+            // A failed refresh shows in the status line, as the busy wrapper does for the first load.
+            try { await ApplyWorkspaceAsync(); }
+            catch (Exception ex) { StatusMessage = ex.Message; }
         }
         else
         {
@@ -361,7 +363,7 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         // otherwise it opens the first unfinished checklist item.
         var item = Checklist.FirstOrDefault(c =>
             string.Equals(c.Label, NextActionLabel, StringComparison.OrdinalIgnoreCase)
-            || (!string.IsNullOrWhiteSpace(c.Id) && NextActionLabel.Contains(c.Label, StringComparison.OrdinalIgnoreCase)));
+            || (!string.IsNullOrWhiteSpace(c.Label) && NextActionLabel.Contains(c.Label, StringComparison.OrdinalIgnoreCase)));
         if (item is not null)
         {
             OpenChecklistStep(item);

@@ -385,11 +385,13 @@ public partial class BidWorkspaceViewModel : BaseViewModel
     /// </summary>
     private void OnWordImported(string path, string markdown)
     {
-        if (SelectedProposalDoc is null ||
-            !string.Equals(SelectedProposalDoc.FullPath, path, StringComparison.OrdinalIgnoreCase))
-            return;
+        // The selection is checked on the main thread, where it changes, just before the text is
+        // replaced.
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            if (SelectedProposalDoc is null ||
+                !string.Equals(SelectedProposalDoc.FullPath, path, StringComparison.OrdinalIgnoreCase))
+                return;
             // The loaded snapshot is set together with the text, so the imported content counts as
             // saved and not dirty.
             _loadedProposalDocText = markdown;
@@ -412,7 +414,7 @@ public partial class BidWorkspaceViewModel : BaseViewModel
             return;
         // The editor is flushed before the prompt so the save writes the text the user actually
         // sees. Declining drops the dirty flag, and the unsaved edits are then lost when the new
-        // row loads.
+        // row loads; a save that fails keeps them and the current draft stays open.
         if (ProposalDocDirty && SelectedProposalDoc is not null)
         {
             if (FlushProposalEditor is not null)
@@ -421,7 +423,10 @@ public partial class BidWorkspaceViewModel : BaseViewModel
                     "Unsaved edits",
                     $"Save {SelectedProposalDoc.FileName} first?",
                     "Save"))
+            {
                 await SaveProposalDocAsync();
+                if (ProposalDocDirty) return;
+            }
             else
                 ProposalDocDirty = false;
         }

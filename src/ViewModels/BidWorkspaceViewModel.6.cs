@@ -504,7 +504,8 @@ public partial class BidWorkspaceViewModel : BaseViewModel
         try
         {
             using var stream = new MemoryStream(bytes);
-            await FileSaver.Default.SaveAsync(filename, stream, CancellationToken.None);
+            // A failed or cancelled save comes back in the result; EnsureSuccess throws it here.
+            (await FileSaver.Default.SaveAsync(filename, stream, CancellationToken.None)).EnsureSuccess();
         }
         catch
         {

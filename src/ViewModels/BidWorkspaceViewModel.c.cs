@@ -34,7 +34,7 @@ public partial class BidWorkspaceViewModel
             var prompt = _edParser!.BuildCandidateEnrichmentPrompt(EdInspector?.BuildCandidate() ?? new Models.OpportunityCandidate());
             // Same naming rule as the extract folder, so both sides of one bid land under matching
             // folder names under different roots.
-            var safeName = (_bidTitle ?? "bid").Replace(" ", "_").Replace("/", "_");
+            var safeName = string.Join("_", (_bidTitle ?? "bid").Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
             var dir = Path.Combine(_repo.RootPath, "10_Temp", safeName);
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "Copilot_Enrichment_Handoff.md");
@@ -119,9 +119,8 @@ public partial class BidWorkspaceViewModel
                     VehicleInfoItems = _edParser.MergeWithCandidate(VehicleInfoItems ?? new List<string>(), candidate);
             }
             AppendCandidateEnrichmentLog(structured, CopilotEnrichmentParser.Normalizedway(text));
-            // WorkStatus was set to the importing message above and nothing in between clears it,
-            // so the "Imported." fallback is reached only if a called member blanks the status.
-            WorkStatus = string.IsNullOrWhiteSpace(WorkStatus) ? "Imported." : WorkStatus;
+            // The importing message above is replaced, so the user sees whether anything applied.
+            WorkStatus = structured > 0 ? $"Imported {structured} line item(s)." : "Imported; no line items to apply.";
         }
         catch (Exception ex)
         {
@@ -151,9 +150,9 @@ public partial class BidWorkspaceViewModel
         try
         {
             WorkStatus = "Extracting package with 7-Zip…";
-            // Only spaces and forward slashes are replaced, so other characters in the title pass
-            // into the folder name unchanged, e.g. "RFP 12/3" becomes "RFP_12_3".
-            var safeName = (_bidTitle ?? "bid").Replace(" ", "_").Replace("/", "_");
+            // Spaces and every character not allowed in a file name become underscores, e.g.
+            // "RFP 12/3: IT" becomes "RFP_12_3__IT".
+            var safeName = string.Join("_", (_bidTitle ?? "bid").Replace(" ", "_").Split(Path.GetInvalidFileNameChars()));
             var dir = Path.Combine(_repo.RootPath, "10_Temp_extract", safeName);
             // The output folder is created before the user picks a ZIP, so cancelling the picker
             // still leaves an empty folder behind.
@@ -165,12 +164,9 @@ public partial class BidWorkspaceViewModel
                 return;
             }
 
-            // A fresh GUID per run keeps concurrent or repeated extractions from writing over each
-            // other's temp ZIP.
-            var tmp = Path.Combine(Path.GetTempPath(), $"hal_package_{Guid.NewGuid():N}.zip");
-            await File.WriteAllBytesAsync(tmp, halBytes);
             // Only the two standard install locations are tried; a 7-Zip installed anywhere else
-            // is reported as not found.
+            // is reported as not found. This is checked before the temp ZIP is written, so none is
+            // left behind.
             var exe = @"C:\Program Files\7-Zip\7z.exe";
             if (!File.Exists(exe))
                 exe = @"C:\Program Files (x86)\7-Zip\7z.exe";
@@ -179,6 +175,11 @@ public partial class BidWorkspaceViewModel
                 WorkStatus = "7-Zip not found.";
                 return;
             }
+
+            // A fresh GUID per run keeps concurrent or repeated extractions from writing over each
+            // other's temp ZIP.
+            var tmp = Path.Combine(Path.GetTempPath(), $"hal_package_{Guid.NewGuid():N}.zip");
+            await File.WriteAllBytesAsync(tmp, halBytes);
 
             var startInfo = new ProcessStartInfo
             {
@@ -198,15 +199,15 @@ public partial class BidWorkspaceViewModel
             startInfo.ArgumentList.Add("-y");
             // Process.Start can return null when no new process is started; the wait is skipped
             // then and the folder check below decides the outcome.
-            var proc = Process.Start(startInfo);
+            using var proc = Process.Start(startInfo);
             if (proc != null)
                 await proc.WaitForExitAsync();
             // The temp ZIP is removed whether or not extraction worked; a failed delete is ignored
             // so it cannot hide the extraction result.
             try { File.Delete(tmp); } catch { }
-            // The folder is created before extraction begins, so this check fails only if
-            // something removed it meanwhile; an empty extraction still counts as success here.
-            if (!Directory.Exists(dir))
+            // 7-Zip's exit code tells a failed extraction (corrupt, protected or not a ZIP); the
+            // folder exists from before, so it alone cannot.
+            if (!Directory.Exists(dir) || proc is { ExitCode: not 0 })
             {
                 WorkStatus = "Extraction failed.";
                 return;

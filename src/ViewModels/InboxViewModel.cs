@@ -181,14 +181,17 @@ public partial class InboxViewModel : BaseViewModel
         // one.
         var remaining = limit ?? int.MaxValue;
         var done = 0;
+        var failed = 0;
+        var tried = new HashSet<string>();
         try
         {
             while (remaining > 0)
             {
-                // Rows already scored or still being fitted are skipped, so a pass over the page
-                // never scores a row twice. When nothing is left on this page, the loop advances a
-                // page and reloads instead of ending early.
-                var targets = Items.Where(r => !r.AiScore.HasValue && !r.IsFitting).Take(remaining).ToList();
+                // Rows already scored, still being fitted or already tried in this run are skipped,
+                // so a pass over the page never scores a row twice and a failed fit is not retried.
+                // When nothing is left on this page, the loop advances a page and reloads instead
+                // of ending early.
+                var targets = Items.Where(r => !r.AiScore.HasValue && !r.IsFitting && !tried.Contains(r.Id)).Take(remaining).ToList();
                 if (targets.Count == 0)
                 {
                     if (!CanNext)
@@ -204,8 +207,12 @@ public partial class InboxViewModel : BaseViewModel
                 foreach (var row in targets)
                 {
                     StatusMessage = $"Catalog Fit {done + 1}…";
+                    tried.Add(row.Id);
                     await CatalogFitAsync(row);
                     done++;
+                    // A row still listed without a score got no fit (the call failed or gave none).
+                    if (!row.AiScore.HasValue && Items.Contains(row))
+                        failed++;
                     // A row counts against the limit even when its fit failed or removed it as not
                     // applicable. The limit caps the number of attempts, not the number of
                     // successes.
@@ -214,7 +221,7 @@ public partial class InboxViewModel : BaseViewModel
                         break;
                 }
             }
-            StatusMessage = done == 0 ? "Every listed notice already has a catalog Fit" : $"Catalog Fit on {done} notice(s)";
+            StatusMessage = done == 0 ? "Every listed notice already has a catalog Fit" : $"Catalog Fit on {done} notice(s)" + (failed > 0 ? $", {failed} failed" : "");
         }
         finally
         {
@@ -404,11 +411,11 @@ public partial class InboxViewModel : BaseViewModel
             // The snapshot is taken before the row is removed locally, so the published review
             // still carries the row's data.
             var snapshot = ReviewListHelpers.ToSnapshot(row);
-            // The session and list are updated before the server call, so the row disappears
-            // immediately. If SetReviewAsync throws, the local removal is not rolled back here.
+            // The session and list change only once the server has stored the review, so a failed
+            // call leaves the row and its flag as they were.
+            var flags = await _api.SetReviewAsync(row.Id, status);
             _session.ApplyFlagChange(row.Id, status);
             RemoveLocal(row.Id);
-            var flags = await _api.SetReviewAsync(row.Id, status);
             _session.ApplyFlags(flags);
             StatusMessage = done;
             _session.PublishReview(row.Id, status, snapshot);

@@ -98,7 +98,8 @@ public partial class LibraryViewModel : BaseViewModel
             var full = await _api.LibraryProposalAsync(slug);
             Selected = full;
             HasSelection = full != null;
-            ApplySelected(full!);
+            if (full != null)
+                ApplySelected(full);
         });
     }
 

@@ -22,6 +22,7 @@ public partial class OpportunityExplorerViewModel : ObservableObject
     private readonly ApiClient _api;
     private readonly AppSession _session;
     private bool _loaded;
+    private int _loadVersion;
 
     public OpportunityExplorerViewModel(ApiClient api, AppSession session)
     {
@@ -241,6 +242,7 @@ public partial class OpportunityExplorerViewModel : ObservableObject
     private async Task LoadAsync()
     {
         if (_session.AuthNeeded) return;
+        var version = ++_loadVersion;
         try
         {
             IsBusy = true;
@@ -268,6 +270,8 @@ public partial class OpportunityExplorerViewModel : ObservableObject
                         interested: false, show_interested: true, show_bid: false, show_not_responding: false,
                         include_closed: false),
             };
+            // A load started later (another filter or search) owns the list; this page is stale.
+            if (version != _loadVersion) return;
             // The flagged lists come from FlaggedAsync, which takes no query, so the search is
             // applied here on title or organization, ignoring case. Total keeps the server count,
             // so it can be larger than the filtered item count.

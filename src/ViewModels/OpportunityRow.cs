@@ -230,8 +230,9 @@ public partial class OpportunityRow : ObservableObject
     [RelayCommand]
     private async Task OpenUrlAsync()
     {
-        if (!HasUrl) return;
-        await Launcher.Default.OpenAsync(new Uri(Url!));
+        // An address that is not absolute (no scheme) cannot be opened.
+        if (!HasUrl || !Uri.TryCreate(Url, UriKind.Absolute, out var uri)) return;
+        await Launcher.Default.OpenAsync(uri);
     }
 
     /// <summary>

@@ -234,6 +234,9 @@ public sealed partial class PortalBrowserViewModel : ObservableObject
         }
 
         Busy = true;
+        // The page's own state (loaded address or load failure) goes to the service, not the
+        // placeholder shown while reading.
+        var pageStatus = Status;
         Status = "Reading the page…";
         try
         {
@@ -242,7 +245,7 @@ public sealed partial class PortalBrowserViewModel : ObservableObject
                 url,
                 Title,
                 body,
-                Status,
+                pageStatus,
                 links,
                 _opportunityId);
 

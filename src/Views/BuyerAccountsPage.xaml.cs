@@ -17,7 +17,8 @@ public partial class BuyerAccountsPage : ContentPage
     {
         base.OnAppearing();
         // Runs on every appearance, so the data reloads each time the page is shown.
-        if (_vm.AppearingCommand.CanExecute(null))
+        // A page made without its view model (the parameterless constructor) has nothing to load.
+        if (_vm?.AppearingCommand.CanExecute(null) == true)
             _vm.AppearingCommand.Execute(null);
     }
 

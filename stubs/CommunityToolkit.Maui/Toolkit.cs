@@ -16,17 +16,35 @@ namespace CommunityToolkit.Maui
 namespace CommunityToolkit.Maui.Storage
 {
     // No save dialog exists off a desktop shell, so the file goes to a "Saved" folder under the
-    // app's data directory. A failure throws: the caller then falls back to its own copy.
+    // app's data directory. A failure comes back in the result, which the caller checks.
     public sealed class FileSaver
     {
         public static FileSaver Default { get; } = new();
 
-        public async Task SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken)
+        public async Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken)
         {
-            var dir = Path.Combine(FileSystem.Current.AppDataDirectory, "Saved");
-            Directory.CreateDirectory(dir);
-            await using var file = File.Create(Path.Combine(dir, Path.GetFileName(fileName)));
-            await stream.CopyToAsync(file, cancellationToken);
+            try
+            {
+                var dir = Path.Combine(FileSystem.Current.AppDataDirectory, "Saved");
+                Directory.CreateDirectory(dir);
+                var path = Path.Combine(dir, Path.GetFileName(fileName));
+                await using var file = File.Create(path);
+                await stream.CopyToAsync(file, cancellationToken);
+                return new(path, null);
+            }
+            catch (Exception ex)
+            {
+                return new(null, ex);
+            }
+        }
+    }
+
+    // What a save came to: the file written, or the failure.
+    public sealed record FileSaverResult(string? FilePath, Exception? Exception)
+    {
+        public void EnsureSuccess()
+        {
+            if (Exception is not null) throw Exception;
         }
     }
 }

@@ -73,6 +73,16 @@ public class ListTests
     }
 
     [Fact]
+    public async Task Catalog_fit_of_all_ends_and_counts_the_failures_when_the_server_cannot_be_reached()
+    {
+        await using var server = await Server();
+        var run = await Keryx.SignedInAsync(server, "go //inbox", "go //settings", "type API URL http://127.0.0.1:1",
+            "tap Save API URL", "go //inbox", "menu New bids > Catalog Fit > All", "show");
+
+        Assert.Contains("Catalog Fit on 4 notice(s), 4 failed", run.After("show"));
+    }
+
+    [Fact]
     public async Task Ai_triage_suggests_and_applies_dismissals()
     {
         await using var server = await Server();

@@ -111,8 +111,10 @@ public partial class BidWorkspacePage : ContentPage
         }
         catch (Exception ex)
         {
-            // Failures are written to debug output only, so the page shows no error to the user.
+            // Failures are written to debug output and shown, since the page still holds the
+            // previous opportunity's items.
             Debug.WriteLine($"[BidWorkspace] LoadAsync failed: {ex.Message}");
+            await DisplayAlert("Bid workspace", "This opportunity could not be loaded: " + ex.Message, "OK");
         }
     }
 

@@ -78,6 +78,7 @@ public partial class BidWorkspacePage : ContentPage
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"Error parsing  : {ex}");
+            await DisplayAlert("Bid workspace", "The workspace could not be loaded: " + ex.Message, "OK");
         }
     }
     #endregion

@@ -206,10 +206,10 @@ public partial class FilterBar : ContentView
     private void CommitMinScore()
     {
         // Invalid text restores the last committed value. Valid values are clamped to 0–100, so
-        // "150" commits 100 and "-5" commits 0.
+        // "150" commits 100 and "-5" commits 0. The text is synced either way: a clamped value
+        // equal to the current score raises no change.
         if (double.TryParse(MinScoreText?.Trim(), out var v))
             MinScore = Math.Clamp(v, 0, 100);
-        else
-            SyncMinScoreText();
+        SyncMinScoreText();
     }
 }
