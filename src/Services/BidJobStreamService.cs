@@ -88,12 +88,8 @@ public sealed class BidJobStreamService : IDisposable
             {
                 break;
             }
-            catch (Exception ex)
+            catch
             {
-                // A stream that connected and later closed starts the backoff over; only failures
-                // in a row make it grow.
-                if (ex is EndOfStreamException)
-                    delay = TimeSpan.FromSeconds(2);
                 try
                 {
                     await Task.Delay(delay, ct).ConfigureAwait(false);
@@ -141,9 +137,9 @@ public sealed class BidJobStreamService : IDisposable
         while (!ct.IsCancellationRequested)
         {
             var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            // End of stream ends this connection; the loop reconnects after a fresh backoff delay.
+            // End of stream counts as a failure so the loop reconnects after the backoff delay.
             if (line is null)
-                throw new EndOfStreamException("Bid job stream closed.");
+                throw new IOException("Bid job stream closed.");
             if (line.StartsWith(':'))
                 continue; // ": ping" keepalive
 
