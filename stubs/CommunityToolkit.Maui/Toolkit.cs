@@ -27,20 +27,19 @@ namespace CommunityToolkit.Maui.Storage
             {
                 var dir = Path.Combine(FileSystem.Current.AppDataDirectory, "Saved");
                 Directory.CreateDirectory(dir);
-                var path = Path.Combine(dir, Path.GetFileName(fileName));
-                await using var file = File.Create(path);
+                await using var file = File.Create(Path.Combine(dir, Path.GetFileName(fileName)));
                 await stream.CopyToAsync(file, cancellationToken);
-                return new(path, null);
+                return new(null);
             }
             catch (Exception ex)
             {
-                return new(null, ex);
+                return new(ex);
             }
         }
     }
 
-    // What a save came to: the file written, or the failure.
-    public sealed record FileSaverResult(string? FilePath, Exception? Exception)
+    // What a save came to: no exception, or the failure.
+    public sealed record FileSaverResult(Exception? Exception)
     {
         public void EnsureSuccess()
         {
