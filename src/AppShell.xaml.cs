@@ -61,16 +61,15 @@ public partial class AppShell : Shell
 
         try
         {
-            var loc2 = loc;
-            if (!string.IsNullOrWhiteSpace(loc2))
+            if (!string.IsNullOrWhiteSpace(loc))
             {
                 // Normalise and save the last-visited route.
-                if (!loc2.StartsWith("//", StringComparison.Ordinal))
-                    loc2 = "//" + loc2.TrimStart('/');
+                if (!loc.StartsWith("//", StringComparison.Ordinal))
+                    loc = "//" + loc.TrimStart('/');
                 // Connect is not saved: the start opens on it, and saving it would overwrite the
                 // route that sign-in is about to restore.
-                if (NavigationMemory.IsRestorable(loc2))
-                    Preferences.Default.Set("last_shell_route", loc2);
+                if (NavigationMemory.IsRestorable(loc))
+                    Preferences.Default.Set(NavigationMemory.LastRouteKey, loc);
             }
         }
         catch { }
