@@ -29,7 +29,7 @@ public partial class AppMenuViewModel : ObservableObject
     /// Sources-page action: invokes Fetch all on the active SourcesViewModel
     /// if Shell is currently on the Sources page. Falls back to a route-only
     /// Shell.GoToAsync when the user hasn't landed on the page yet (so the
-    /// click still navigates). Named apart from .3's SourcesFetchAllAsync, whose
+    /// click still navigates). Named apart from ScreenCommands' SourcesFetchAllAsync, whose
     /// command the Sources menu binds.
     /// </summary>
     private static async Task SourcesFetchAllOrOpenAsync()
