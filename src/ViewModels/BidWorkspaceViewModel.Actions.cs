@@ -10,7 +10,7 @@ using ProcurementMaui.Services;
 namespace ProcurementMaui.ViewModels;
 
 // Document, fit and pack actions that the actions sheet, the Bid menu and the page call. The
-// same names in BidWorkspaceViewModel.c.cs belong to another program and are not compiled.
+// same names in BidWorkspaceViewModel.OtherBidDesk.cs belong to another program and are not compiled.
 public partial class BidWorkspaceViewModel
 {
     /// <summary>
