@@ -270,7 +270,7 @@ public partial class SettingsViewModel : BaseViewModel
     private async Task SaveEmailSettingsAsync()
     {
         CredError = "";
-        var patch = new Dictionary<string, string> { ["from_address"] = T(FromAddress) };
+        var patch = new Dictionary<string, string> { ["from_address"] = Trimmed(FromAddress) };
         if (!string.IsNullOrWhiteSpace(SendgridKey))
             patch["sendgrid_key"] = SendgridKey.Trim();
         try
@@ -325,11 +325,11 @@ public partial class SettingsViewModel : BaseViewModel
         CredError = "";
         var patch = new Dictionary<string, string>
         {
-            ["gmail_address"] = T(GmailAddress),
-            ["nbon_username"] = T(NbonUsername),
-            ["bidsandtenders_username"] = T(BidsUsername),
-            ["ontario_tenders_username"] = T(OntarioUsername),
-            ["sap_bn_username"] = T(SapBnUsername),
+            ["gmail_address"] = Trimmed(GmailAddress),
+            ["nbon_username"] = Trimmed(NbonUsername),
+            ["bidsandtenders_username"] = Trimmed(BidsUsername),
+            ["ontario_tenders_username"] = Trimmed(OntarioUsername),
+            ["sap_bn_username"] = Trimmed(SapBnUsername),
         };
         // Login secret: only overwrite when the user actually typed one (leaving it blank keeps the
         // existing secret so editing other fields doesn't wipe it). Never echo it back to the UI.

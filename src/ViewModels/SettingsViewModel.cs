@@ -235,7 +235,7 @@ public partial class SettingsViewModel : BaseViewModel
             target.Add(item);
     }
 
-    static string T(string? value) => (value ?? "").Trim();
+    static string Trimmed(string? value) => (value ?? "").Trim();
 
     static string RulesText(IEnumerable<WeightedRuleDto> rules) =>
         string.Join("\n", rules.Select(r => $"{r.Name} ({r.Weight:0.##}): {r.TermsText}"));
@@ -259,7 +259,7 @@ public partial class SettingsViewModel : BaseViewModel
     [RelayCommand]
     async Task AddSenderAsync()
     {
-        var sender = T(NewSender);
+        var sender = Trimmed(NewSender);
         if (sender.Length == 0)
         {
             CredError = "Type a sender address or domain first.";
@@ -294,7 +294,7 @@ public partial class SettingsViewModel : BaseViewModel
     [RelayCommand]
     async Task AdviseNewSourceAsync()
     {
-        var url = T(NewSourceUrl);
+        var url = Trimmed(NewSourceUrl);
         HasAdvisedSignup = false;
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
         {
