@@ -275,8 +275,7 @@ public partial class AllViewModel : BaseViewModel
             TriageItems.Clear();
             foreach (var item in result.Items)
             {
-                var suggested = item.DismissSuggested;
-                TriageItems.Add(AiTriageRow.From(item, suggested));
+                TriageItems.Add(AiTriageRow.From(item, item.DismissSuggested));
             }
 
             TriageStatus = result.Message;

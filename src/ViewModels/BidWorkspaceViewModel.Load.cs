@@ -16,8 +16,7 @@ public partial class BidWorkspaceViewModel : BaseViewModel
     {
         get
         {
-            var d = Decision;
-            return d is "go" or "pursue";
+            return Decision is "go" or "pursue";
         }
     }
 

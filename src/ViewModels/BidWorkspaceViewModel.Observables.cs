@@ -110,14 +110,12 @@ public partial class BidWorkspaceViewModel
             // with no application dispatcher it runs at once instead.
             dispatcher.Dispatch(() =>
             {
-                var services = IPlatformApplication.Current?.Services;
-                services?.GetService<AppMenuViewModel>()?.RefreshContext();
+                IPlatformApplication.Current?.Services?.GetService<AppMenuViewModel>()?.RefreshContext();
             });
         }
         else
         {
-            var services = IPlatformApplication.Current?.Services;
-            services?.GetService<AppMenuViewModel>()?.RefreshContext();
+            IPlatformApplication.Current?.Services?.GetService<AppMenuViewModel>()?.RefreshContext();
         }
     }
 
