@@ -5,7 +5,7 @@ namespace ProcurementMaui.Views;
 
 /// <summary>
 /// Code-behind only wires help navigation; the XAML declares x:DataType="vm:DashboardViewModel"
-/// for compiled bindings, and the DI constructor (DashboardPage.3.xaml.cs) sets that view model
+/// for compiled bindings, and the DI constructor (DashboardPage.Constructor.xaml.cs) sets that view model
 /// as the BindingContext.
 /// </summary>
 public partial class DashboardPage : ContentPage
