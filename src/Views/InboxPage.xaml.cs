@@ -35,19 +35,19 @@ public partial class InboxPage : ContentPage
             return;
         }
 
-        var savedA = (parts[0] ?? string.Empty).Trim();
-        var savedB = (parts[1] ?? string.Empty).Trim();
+        var savedRegion = (parts[0] ?? string.Empty).Trim();
+        var savedSource = (parts[1] ?? string.Empty).Trim();
 
         // Saved state is "region\nsource", matched by trimmed name ignoring case; a region match
         // wins and clears the source, so at most one filter is restored.
-        if (vm.Regions.FirstOrDefault(x => string.Equals((x.Name ?? string.Empty).Trim(), savedA, StringComparison.OrdinalIgnoreCase)) is { } region)
+        if (vm.Regions.FirstOrDefault(x => string.Equals((x.Name ?? string.Empty).Trim(), savedRegion, StringComparison.OrdinalIgnoreCase)) is { } region)
         {
             vm.SelectedRegion = region;
             vm.SelectedSource = null;
             return;
         }
 
-        if (vm.Sources.FirstOrDefault(x => string.Equals((x.Name ?? string.Empty).Trim(), savedB, StringComparison.OrdinalIgnoreCase)) is { } source)
+        if (vm.Sources.FirstOrDefault(x => string.Equals((x.Name ?? string.Empty).Trim(), savedSource, StringComparison.OrdinalIgnoreCase)) is { } source)
         {
             vm.SelectedSource = source;
             vm.SelectedRegion = null;
