@@ -18,7 +18,7 @@ public partial class InboxPage
         internal object LoadDataTemplate()
         {
             // Looked up once per template instance and shared by every action button below.
-            object inboxRoot = (root as Element)?.FindByName("InboxRoot");
+            object inboxRoot = root?.FindByName("InboxRoot");
 
             var titleLabel = new Label
             {
