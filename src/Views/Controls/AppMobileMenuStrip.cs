@@ -59,17 +59,16 @@ public sealed class AppMobileMenuStrip : ContentView
         {
             // Each tap reports the spec of its own button, along with the button so a submenu can
             // be placed at it.
-            var captured = spec;
             var btn = new Button
             {
-                Text = captured.Text,
+                Text = spec.Text,
                 BackgroundColor = Colors.Transparent,
                 BorderWidth = 0,
                 Padding = new Thickness(12, 6),
                 FontSize = 13 * _menu.FontFactor,
                 MinimumHeightRequest = 32
             };
-            btn.Clicked += (_, _) => MenuRequested?.Invoke(this, (btn, captured));
+            btn.Clicked += (_, _) => MenuRequested?.Invoke(this, (btn, spec));
             _row.Add(btn);
         }
         // New buttons start unstyled, so the bold mark is reapplied to the current open title.
