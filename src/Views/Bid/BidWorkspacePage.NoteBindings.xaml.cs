@@ -10,21 +10,19 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static System.ValueTuple<string, bool> GetBody(ProcurementMaui.Models.BidNoteDto a)
         {
-            ProcurementMaui.Models.BidNoteDto note = a;
             if (a != null)
             {
-                return new System.ValueTuple<string, bool>(note.Body, true);
+                return new System.ValueTuple<string, bool>(a.Body, true);
             }
             return default(System.ValueTuple<string, bool>);
         }
 
         private static void SetBody(ProcurementMaui.Models.BidNoteDto a, string b)
         {
-            ProcurementMaui.Models.BidNoteDto note = a;
             // With no note the new text is silently dropped.
             if (a != null)
             {
-                note.Body = b;
+                a.Body = b;
             }
         }
 

@@ -11,13 +11,10 @@ public partial class BidWorkspacePage : ContentPage
     {
         private static ValueTuple<string, bool> GetExternalRef1(BidRequirementDto a)
         {
-            // The local copy is read after the null test on a; both refer to the same instance, so
-            // the test also covers the copy.
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
                 // The true flag says the path resolved, even when ExternalRef itself is null.
-                return new ValueTuple<string, bool>(bidRequirementDto.ExternalRef, true);
+                return new ValueTuple<string, bool>(a.ExternalRef, true);
             }
             // A null item yields (null, false); the false flag marks the value as unavailable
             // rather than as a real null ExternalRef.
@@ -26,12 +23,11 @@ public partial class BidWorkspacePage : ContentPage
 
         private static void SetExternalRef1(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
                 // Writes to a null item are dropped silently, so an edit made while no item is
                 // bound is lost rather than throwing.
-                bidRequirementDto.ExternalRef = b;
+                a.ExternalRef = b;
             }
         }
 
@@ -48,20 +44,18 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetExternalRef2(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.ExternalRef, true);
+                return new ValueTuple<string, bool>(a.ExternalRef, true);
             }
             return default(ValueTuple<string, bool>);
         }
 
         private static void SetExternalRef2(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.ExternalRef = b;
+                a.ExternalRef = b;
             }
         }
 
@@ -75,10 +69,9 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetTranslationBadge1(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.TranslationBadge, true);
+                return new ValueTuple<string, bool>(a.TranslationBadge, true);
             }
             return default(ValueTuple<string, bool>);
         }
@@ -90,10 +83,9 @@ public partial class BidWorkspacePage : ContentPage
 
         private static ValueTuple<string, bool> GetTranslationBadge2(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.TranslationBadge, true);
+                return new ValueTuple<string, bool>(a.TranslationBadge, true);
             }
             return default(ValueTuple<string, bool>);
         }
@@ -108,10 +100,9 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetRequirementText(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.RequirementText, true);
+                return new ValueTuple<string, bool>(a.RequirementText, true);
             }
             return default(ValueTuple<string, bool>);
         }
@@ -121,10 +112,9 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static void SetRequirementText(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.RequirementText = b;
+                a.RequirementText = b;
             }
         }
 
@@ -139,20 +129,18 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetDraftCode1(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.DraftCode, true);
+                return new ValueTuple<string, bool>(a.DraftCode, true);
             }
             return default(ValueTuple<string, bool>);
         }
 
         private static void SetDraftCode1(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.DraftCode = b;
+                a.DraftCode = b;
             }
         }
 
@@ -163,20 +151,18 @@ public partial class BidWorkspacePage : ContentPage
 
         private static ValueTuple<string, bool> GetDraftCode2(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.DraftCode, true);
+                return new ValueTuple<string, bool>(a.DraftCode, true);
             }
             return default(ValueTuple<string, bool>);
         }
 
         private static void SetDraftCode2(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.DraftCode = b;
+                a.DraftCode = b;
             }
         }
 
@@ -190,20 +176,18 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetFinalCode(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.FinalCode, true);
+                return new ValueTuple<string, bool>(a.FinalCode, true);
             }
             return default(ValueTuple<string, bool>);
         }
 
         private static void SetFinalCode(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.FinalCode = b;
+                a.FinalCode = b;
             }
         }
 
@@ -217,20 +201,18 @@ public partial class BidWorkspacePage : ContentPage
         /// </summary>
         private static ValueTuple<string, bool> GetFinalComment(BidRequirementDto a)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                return new ValueTuple<string, bool>(bidRequirementDto.FinalComment, true);
+                return new ValueTuple<string, bool>(a.FinalComment, true);
             }
             return default(ValueTuple<string, bool>);
         }
 
         private static void SetFinalComment(BidRequirementDto a, string b)
         {
-            BidRequirementDto bidRequirementDto = a;
             if (a != null)
             {
-                bidRequirementDto.FinalComment = b;
+                a.FinalComment = b;
             }
         }
 
