@@ -8,9 +8,9 @@ using ProcurementMaui.Views;
 namespace ProcurementMaui.Views.Bid;
 
 /// <summary>
-/// Step 5.1 — Bid Workspace unified host page.
+/// Bid Workspace unified host page.
 ///
-/// Phase E-3 (v1.2.63) — Pricing + Pricing Review are now chapter
+/// Pricing + Pricing Review are now chapter
 /// documents (BidPricingDocumentEnvelope types 8 + 9) with the same
 /// dense-list visual language as forms and production logs. Both sections
 /// always use the document list — no more 3-state UI for Pricing Review.
